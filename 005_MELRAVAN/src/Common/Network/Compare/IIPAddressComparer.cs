@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace MELRAVAN.Common.Network.Compare
+{
+    public interface IIPAddressComparer
+    {
+        int Compare(IPAddress x, IPAddress y);
+    }
+}

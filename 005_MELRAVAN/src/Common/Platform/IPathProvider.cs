@@ -1,0 +1,9 @@
+namespace MELRAVAN.Common.Platform
+{
+    public interface IPathProvider
+    {
+        string StandardAppDataPath { get; }
+
+        string AppDataLogPath { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MELRAVAN.Common.Platform
+{
+    public interface IUrlLauncher
+    {
+        void Open(string uri);
+    }
+}

@@ -1,0 +1,11 @@
+namespace MELRAVAN.Common.Switch;
+
+/// <summary>
+/// Service environment.
+/// </summary>
+public enum SvcEnv
+{
+    PRD = 0,
+    STG = 1,
+    DEV = 2,
+}

@@ -1,0 +1,1 @@
+namespace MELRAVAN.Common.Utils;
