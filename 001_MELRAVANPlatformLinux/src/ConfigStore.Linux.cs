@@ -5,7 +5,7 @@ namespace MELRAVAN.Platform.Linux;
 /// <summary>
 /// Linux INI file–backed configuration store: <c>$XDG_CONFIG_HOME/BrariRia-Endpoint/config.ini</c>.
 /// </summary>
-public class LinuxConfigStore : Common.Platform.IConfigStore
+public class LinuxConfigStore : MELRAVAN.Common.Platform.IConfigStore
 {
     /// <summary>
     /// Every file path derives from this one; the temporary file is always this path plus ".tmp",
@@ -101,7 +101,7 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
                 result[k] = v;
             }
         }
-        catch (Exception ex) { Common.Logger.Warn($"LinuxConfigStore.ReadAll({_filePath}) failed: {ex.Message}", "[SETTINGS]"); }
+        catch (Exception ex) { MELRAVAN.Common.Logger.Warn($"LinuxConfigStore.ReadAll({_filePath}) failed: {ex.Message}", "[SETTINGS]"); }
         return result;
     }
 
@@ -153,7 +153,7 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
                         if (fsyncRc != 0)
                         {
                             int errno = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                            Common.Logger.Warn($"LinuxConfigStore.WriteAll fsync failed (errno={errno})", "[SETTINGS]");
+                            MELRAVAN.Common.Logger.Warn($"LinuxConfigStore.WriteAll fsync failed (errno={errno})", "[SETTINGS]");
                         }
                     }
                     finally
@@ -170,7 +170,7 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
             // may leave the .tmp file behind.
             FsyncParentDirectory();
         }
-        catch (Exception ex) { Common.Logger.Warn($"LinuxConfigStore.WriteAll({_filePath}) failed: {ex.Message}", "[SETTINGS]"); }
+        catch (Exception ex) { MELRAVAN.Common.Logger.Warn($"LinuxConfigStore.WriteAll({_filePath}) failed: {ex.Message}", "[SETTINGS]"); }
     }
 
     /// <summary>
@@ -192,7 +192,7 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
         if (dirFd < 0)
         {
             int errno = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-            Common.Logger.Warn($"LinuxConfigStore.WriteAll dir open('{dir}') failed (errno={errno})", "[SETTINGS]");
+            MELRAVAN.Common.Logger.Warn($"LinuxConfigStore.WriteAll dir open('{dir}') failed (errno={errno})", "[SETTINGS]");
             return;
         }
         try
@@ -201,7 +201,7 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
             if (fsyncRc != 0)
             {
                 int errno = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                Common.Logger.Warn($"LinuxConfigStore.WriteAll dir fsync failed (errno={errno})", "[SETTINGS]");
+                MELRAVAN.Common.Logger.Warn($"LinuxConfigStore.WriteAll dir fsync failed (errno={errno})", "[SETTINGS]");
             }
         }
         finally
@@ -290,5 +290,5 @@ public class LinuxConfigStore : Common.Platform.IConfigStore
     }
 
     private static string ResolveDefaultPath()
-        => Path.Combine(Common.Platform.XdgPaths.ConfigHome, "BrariRia-Endpoint", "config.ini");
+        => Path.Combine(MELRAVAN.Common.Platform.XdgPaths.ConfigHome, "BrariRia-Endpoint", "config.ini");
 }

@@ -8,7 +8,7 @@ namespace MELRAVAN.Platform.Linux;
 /// (libsecret / gnome-keyring), reached through <c>LibsecretSecret</c>.
 /// Stores SMB credentials keyed by target name and username.
 /// </summary>
-internal sealed class LinuxCredentialVault : IWindowsCredentialVault, ICredentialVault
+internal sealed class LinuxCredentialVault : ICredentialVault
 {
     /// <summary>
     /// Static and unsynchronised, so the notice appears at most once per process across all
@@ -21,19 +21,19 @@ internal sealed class LinuxCredentialVault : IWindowsCredentialVault, ICredentia
     {
         if (string.IsNullOrEmpty(target))
         {
-            Common.Logger.Error(Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: empty target", "[UNAS]");
+            MELRAVAN.Common.Logger.Error(MELRAVAN.Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: empty target", "[UNAS]");
             return false;
         }
 
         if (string.IsNullOrEmpty(username))
         {
-            Common.Logger.Error(Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: empty username", "[UNAS]");
+            MELRAVAN.Common.Logger.Error(MELRAVAN.Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: empty username", "[UNAS]");
             return false;
         }
 
         if (password == null)
         {
-            Common.Logger.Error(Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: null password", "[UNAS]");
+            MELRAVAN.Common.Logger.Error(MELRAVAN.Common.Logger.UnasLogger, "LinuxCredentialVault.Write rejected: null password", "[UNAS]");
             return false;
         }
 
@@ -41,7 +41,7 @@ internal sealed class LinuxCredentialVault : IWindowsCredentialVault, ICredentia
         {
             // Defensive guard: an empty secret would be accepted by the secret service
             // and later yield an unusable credential.
-            Common.Logger.Error(Common.Logger.UnasLogger,
+            MELRAVAN.Common.Logger.Error(MELRAVAN.Common.Logger.UnasLogger,
                 "LinuxCredentialVault.Write rejected: empty password",
                 "[UNAS]");
             return false;
@@ -56,12 +56,12 @@ internal sealed class LinuxCredentialVault : IWindowsCredentialVault, ICredentia
 
         if (success)
         {
-            Common.Logger.Info(Common.Logger.UnasLogger, $"LinuxCredentialVault.Write OK target='{target}'", "[UNAS]");
+            MELRAVAN.Common.Logger.Info(MELRAVAN.Common.Logger.UnasLogger, $"LinuxCredentialVault.Write OK target='{target}'", "[UNAS]");
         }
         else
         {
             // Log the failure and, if the secret service is unavailable, warn the user once.
-            Common.Logger.Error(Common.Logger.UnasLogger, $"LinuxCredentialVault.Write failed target='{target}'", "[UNAS]");
+            MELRAVAN.Common.Logger.Error(MELRAVAN.Common.Logger.UnasLogger, $"LinuxCredentialVault.Write failed target='{target}'", "[UNAS]");
 
             // The insecure-storage notice is shown only when the service is unavailable; other
             // write failures are just logged.
@@ -80,12 +80,12 @@ internal sealed class LinuxCredentialVault : IWindowsCredentialVault, ICredentia
     {
         if (string.IsNullOrEmpty(target))
         {
-            Common.Logger.Warn(Common.Logger.UnasLogger, "LinuxCredentialVault.Delete rejected: empty target", "[UNAS]");
+            MELRAVAN.Common.Logger.Warn(MELRAVAN.Common.Logger.UnasLogger, "LinuxCredentialVault.Delete rejected: empty target", "[UNAS]");
             return false;
         }
 
         var result = LibsecretSecret.ClearSmbCredential(target);
-        Common.Logger.Info(Common.Logger.UnasLogger, $"LinuxCredentialVault.Delete target='{target}' ok={result}", "[UNAS]");
+        MELRAVAN.Common.Logger.Info(MELRAVAN.Common.Logger.UnasLogger, $"LinuxCredentialVault.Delete target='{target}' ok={result}", "[UNAS]");
         return result;
     }
 

@@ -72,11 +72,11 @@ public static class LinuxCursorEnv
             Environment.SetEnvironmentVariable(XCursorSizeVar, size.ToString(CultureInfo.InvariantCulture));
             // Changes only this process's environment and child processes started afterwards, so
             // it must run before cursors are created.
-            Common.Logger.Info($"LinuxCursorEnv: pinned {XCursorSizeVar}={size} from {XcursorSizeKey} (XWayland cursor-size race fix)", "[SYSTEM]");
+            MELRAVAN.Common.Logger.Info($"LinuxCursorEnv: pinned {XCursorSizeVar}={size} from {XcursorSizeKey} (XWayland cursor-size race fix)", "[SYSTEM]");
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxCursorEnv: failed to resolve cursor size", ex, "[SYSTEM]");
+            MELRAVAN.Common.Logger.Warn("LinuxCursorEnv: failed to resolve cursor size", ex, "[SYSTEM]");
         }
     }
 

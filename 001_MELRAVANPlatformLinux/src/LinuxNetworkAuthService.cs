@@ -68,20 +68,22 @@ namespace MELRAVAN.Platform.Linux
             // is written, so no profile is left pointing at a CA path that does not exist.
             if (caPath == null || !File.Exists(caPath))
             {
-                Logger.Warn("InstallProfile: CA cert not installed at expected path; run cert-install first", LogConstant.PortSecurityLogTag);
+                Logger.Warn("InstallProfile: CA cert not installed at expected path; run cert-install first", Logger.Tag.WIRED_AUTH);
                 return new Result(ResultCode.INTERNAL_ERR, "CA cert not installed", null);
             }
 
             string connectionName = ConnectionName(adapterName);
             // The keyfile is built only after every value has passed the newline and NUL check
-            // above. BuildKeyfileContent itself does no escaping.
-            string keyfileContent = BuildKeyfileContent(connectionName, adapterName, cred, caPath);
+            // above. BuildKeyfileContent itself does no escaping. As on the Wi-Fi path, the keyfile
+            // names the connection's own CA file, which the helper writes from CaCertContent.
+            string keyfileContent = BuildKeyfileContent(connectionName, adapterName, cred, LinuxWifiService.EapCaCertPath(connectionName));
 
             var resp = WiredAuthIpcData.Send(new WiredAuthIpcData
             {
                 Install = true,
                 ConnectionName = connectionName,
-                KeyfileContent = keyfileContent
+                KeyfileContent = keyfileContent,
+                CaCertContent = File.ReadAllText(caPath)
             });
             if (!resp.Item1)
             {
@@ -106,12 +108,12 @@ namespace MELRAVAN.Platform.Linux
                 {
                     // Not fatal: NetworkManager will still autoconnect on the next link event.
                     Logger.Info($"InstallProfile: keyfile installed; immediate bring-up did not activate "
-                                + $"(exit={up.ExitCode}); deferring to NetworkManager autoconnect", LogConstant.PortSecurityLogTag);
+                                + $"(exit={up.ExitCode}); deferring to NetworkManager autoconnect", Logger.Tag.WIRED_AUTH);
                 }
             }
             catch (Exception ex)
             {
-                Logger.Warn("InstallProfile: bring-up after keyfile install threw; deferring to NetworkManager autoconnect", ex, LogConstant.PortSecurityLogTag);
+                Logger.Warn("InstallProfile: bring-up after keyfile install threw; deferring to NetworkManager autoconnect", ex, Logger.Tag.WIRED_AUTH);
             }
         }
 
@@ -162,7 +164,7 @@ namespace MELRAVAN.Platform.Linux
             }
             catch (Exception ex)
             {
-                Logger.Warn("LinuxNetworkAuthService.IsAuthSuccess failed", ex, LogConstant.PortSecurityLogTag);
+                Logger.Warn("LinuxNetworkAuthService.IsAuthSuccess failed", ex, Logger.Tag.WIRED_AUTH);
                 return false;
             }
         }
@@ -179,7 +181,7 @@ namespace MELRAVAN.Platform.Linux
         }
 
         /// <summary>
-        /// Build the absolute path the 802.1x keyfile references for its CA cert.
+        /// Build the absolute path of the installed CA anchor whose PEM the 802.1x profile sends.
         /// Convention: <c>/usr/local/share/ca-certificates/BrariRia-Endpoint-&lt;FP&gt;.crt</c>,
         /// where <paramref name="fingerprint"/> is the uppercase hex SHA-1 without any
         /// separators. Returns null if the fingerprint is empty or malformed.
@@ -380,7 +382,7 @@ namespace MELRAVAN.Platform.Linux
             if (_availability == 0)
             {
                 Logger.Warn("LinuxNetworkAuthService: nmcli not found in PATH; wired 802.1X disabled "
-                            + "(install network-manager / NetworkManager to enable)", LogConstant.PortSecurityLogTag);
+                            + "(install network-manager / NetworkManager to enable)", Logger.Tag.WIRED_AUTH);
             }
             return _availability == 1;
         }
@@ -433,7 +435,7 @@ namespace MELRAVAN.Platform.Linux
             }
             catch (Exception ex)
             {
-                Logger.Warn("LinuxNetworkAuthService: nmcli pipe read failed", ex, LogConstant.PortSecurityLogTag);
+                Logger.Warn("LinuxNetworkAuthService: nmcli pipe read failed", ex, Logger.Tag.WIRED_AUTH);
                 return string.Empty;
             }
         }
@@ -449,7 +451,7 @@ namespace MELRAVAN.Platform.Linux
             catch (InvalidOperationException) { /* already exited */ }
             catch (Exception ex)
             {
-                Logger.Warn("LinuxNetworkAuthService: nmcli kill failed", ex, LogConstant.PortSecurityLogTag);
+                Logger.Warn("LinuxNetworkAuthService: nmcli kill failed", ex, Logger.Tag.WIRED_AUTH);
             }
         }
 

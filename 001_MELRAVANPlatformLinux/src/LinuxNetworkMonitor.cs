@@ -58,7 +58,7 @@ namespace MELRAVAN.Platform.Linux
             }
             catch (Exception ex)
             {
-                Logger.Error("LinuxNetworkMonitor: fetch VPN interface info error", ex, LogConstant.VpnLogTag);
+                Logger.Error("LinuxNetworkMonitor: fetch VPN interface info error", ex, Logger.Tag.VPN);
                 return null;
             }
         }
@@ -89,7 +89,7 @@ namespace MELRAVAN.Platform.Linux
             }
             catch (Exception ex)
             {
-                Logger.Error("LinuxNetworkMonitor: get gateway error", ex, LogConstant.CommonLogTag);
+                Logger.Error("LinuxNetworkMonitor: get gateway error", ex, Logger.Tag.DEFAULT);
                 return null;
             }
         }

@@ -65,12 +65,12 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
             // _started is set only after every subscription succeeded; any failure drops the
             // connection and leaves the instance not started, so a later call can retry.
             _started = true;
-            Common.Logger.Info("LinuxNmDBusEvents: started; subscribed to NetworkManager signals", "[WIFI]");
+            MELRAVAN.Common.Logger.Info("LinuxNmDBusEvents: started; subscribed to NetworkManager signals", "[WIFI]");
             return true;
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: startup failed; events will stay dormant", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: startup failed; events will stay dormant", ex, "[WIFI]");
             // The partly set up connection is dropped so that a retry starts with a new
             // connection.
             DisposeConnection();
@@ -109,7 +109,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
         catch (ObjectDisposedException) { }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: D-Bus connection dispose failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: D-Bus connection dispose failed", ex, "[WIFI]");
         }
         finally
         {
@@ -182,7 +182,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
 
         await _conn!.AddMatchAsync(match, ReadPropertiesChanged, (ex, value, rs, hs) =>
         {
-            if (ex is not null) { Common.Logger.Warn("NM props-changed handler error", ex, "[WIFI]"); return; }
+            if (ex is not null) { MELRAVAN.Common.Logger.Warn("NM props-changed handler error", ex, "[WIFI]"); return; }
             // Signals already queued can still arrive after disposal, so each handler checks the
             // flag before raising events.
             if (_disposed) return;
@@ -192,13 +192,13 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
                 // Each subscriber call is wrapped so that a throwing handler cannot stop the later
                 // events or the signal loop.
                 try { WirelessEnabledChanged?.Invoke(ws.Value); }
-                catch (Exception h) { Common.Logger.Warn("WirelessEnabledChanged handler threw", h, "[WIFI]"); }
+                catch (Exception h) { MELRAVAN.Common.Logger.Warn("WirelessEnabledChanged handler threw", h, "[WIFI]"); }
             }
             var ne = ExtractNetworkingEnabled(value.Interface, value.Changed);
             if (ne is not null)
             {
                 try { NetworkingEnabledChanged?.Invoke(ne.Value); }
-                catch (Exception ex2) { Common.Logger.Warn("NetworkingEnabledChanged handler threw", ex2, "[WIFI]"); }
+                catch (Exception ex2) { MELRAVAN.Common.Logger.Warn("NetworkingEnabledChanged handler threw", ex2, "[WIFI]"); }
             }
         }, null, null, false, true).ConfigureAwait(false);
     }
@@ -216,7 +216,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
 
         await _conn!.AddMatchAsync(match, ReadObjectPath, (ex, path, rs, hs) =>
         {
-            if (ex is not null) { Common.Logger.Warn("NM DeviceAdded handler error", ex, "[WIFI]"); return; }
+            if (ex is not null) { MELRAVAN.Common.Logger.Warn("NM DeviceAdded handler error", ex, "[WIFI]"); return; }
             if (_disposed) return;
             // The device type needs a further bus call, so the lookup runs without being awaited
             // to keep the signal handler from blocking; OnDeviceAddedAsync logs its own failures.
@@ -237,7 +237,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
 
         await _conn!.AddMatchAsync(match, ReadObjectPath, (ex, path, rs, hs) =>
         {
-            if (ex is not null) { Common.Logger.Warn("NM DeviceRemoved handler error", ex, "[WIFI]"); return; }
+            if (ex is not null) { MELRAVAN.Common.Logger.Warn("NM DeviceRemoved handler error", ex, "[WIFI]"); return; }
             if (_disposed) return;
             // TryRemove succeeds only for paths that were recorded as wireless, so removing a
             // wired device raises no event.
@@ -247,11 +247,11 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
                 // adapter is gone.
                 var anyWifiLeft = !_wifiDevicePaths.IsEmpty;
                 try { WifiAdapterChanged?.Invoke(anyWifiLeft); }
-                catch (Exception h) { Common.Logger.Warn("WifiAdapterChanged handler threw", h, "[WIFI]"); }
+                catch (Exception h) { MELRAVAN.Common.Logger.Warn("WifiAdapterChanged handler threw", h, "[WIFI]"); }
                 // A removed adapter cannot stay connected, so a disconnect is reported even though
                 // no StateChanged signal for it is handled here.
                 try { WifiConnectionStateChanged?.Invoke(false); }
-                catch (Exception h) { Common.Logger.Warn("WifiConnectionStateChanged (device-removed) handler threw", h, "[WIFI]"); }
+                catch (Exception h) { MELRAVAN.Common.Logger.Warn("WifiConnectionStateChanged (device-removed) handler threw", h, "[WIFI]"); }
             }
         }, null, null, false, true).ConfigureAwait(false);
     }
@@ -268,7 +268,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
 
         await _conn!.AddMatchAsync(match, ReadDeviceStateChanged, (ex, value, rs, hs) =>
         {
-            if (ex is not null) { Common.Logger.Warn("NM device-state handler error", ex, "[WIFI]"); return; }
+            if (ex is not null) { MELRAVAN.Common.Logger.Warn("NM device-state handler error", ex, "[WIFI]"); return; }
             if (_disposed) return;
             // The StateChanged match has no path filter, so it fires for every NetworkManager
             // device; only devices already recorded as wireless are reported.
@@ -278,7 +278,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
             // both not 100 raises nothing.
             if (!IsConnectedBoundaryCrossing(value.OldState, value.NewState)) return;
             try { WifiConnectionStateChanged?.Invoke(IsConnectedState(value.NewState)); }
-            catch (Exception ex2) { Common.Logger.Warn("WifiConnectionStateChanged handler threw", ex2, "[WIFI]"); }
+            catch (Exception ex2) { MELRAVAN.Common.Logger.Warn("WifiConnectionStateChanged handler threw", ex2, "[WIFI]"); }
         }, null, null, false, true).ConfigureAwait(false);
     }
 
@@ -295,7 +295,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
 
         await _conn!.AddMatchAsync(match, ReadPropertiesChanged, (ex, value, rs, hs) =>
         {
-            if (ex is not null) { Common.Logger.Warn("NM wireless-props-changed handler error", ex, "[WIFI]"); return; }
+            if (ex is not null) { MELRAVAN.Common.Logger.Warn("NM wireless-props-changed handler error", ex, "[WIFI]"); return; }
             if (_disposed) return;
             // Any LastScan value in the change set counts as a finished scan; the timestamp itself
             // is not used.
@@ -303,7 +303,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
             if (lastScan is not null)
             {
                 try { WifiScanCompleted?.Invoke(); }
-                catch (Exception h) { Common.Logger.Warn("WifiScanCompleted handler threw", h, "[WIFI]"); }
+                catch (Exception h) { MELRAVAN.Common.Logger.Warn("WifiScanCompleted handler threw", h, "[WIFI]"); }
             }
         }, null, null, false, true).ConfigureAwait(false);
     }
@@ -333,12 +333,12 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
             }
             if (_wifiDevicePaths.Count > 0)
             {
-                Common.Logger.Info($"LinuxNmDBusEvents: discovered {_wifiDevicePaths.Count} wifi device(s)", "[WIFI]");
+                MELRAVAN.Common.Logger.Info($"LinuxNmDBusEvents: discovered {_wifiDevicePaths.Count} wifi device(s)", "[WIFI]");
             }
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: device discovery failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: device discovery failed", ex, "[WIFI]");
         }
     }
 
@@ -354,12 +354,12 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
             if (_wifiDevicePaths.TryAdd(path, 0))
             {
                 try { WifiAdapterChanged?.Invoke(true); }
-                catch (Exception h) { Common.Logger.Warn("WifiAdapterChanged handler threw", h, "[WIFI]"); }
+                catch (Exception h) { MELRAVAN.Common.Logger.Warn("WifiAdapterChanged handler threw", h, "[WIFI]"); }
             }
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("OnDeviceAddedAsync(" + path + ") failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("OnDeviceAddedAsync(" + path + ") failed", ex, "[WIFI]");
         }
     }
 
@@ -426,7 +426,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: GetActiveWirelessConnections failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: GetActiveWirelessConnections failed", ex, "[WIFI]");
         }
         return result;
     }
@@ -443,7 +443,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: DeactivateConnection failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: DeactivateConnection failed", ex, "[WIFI]");
         }
     }
 
@@ -470,7 +470,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: GetActiveConnectionSettingsPath failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: GetActiveConnectionSettingsPath failed", ex, "[WIFI]");
             return null;
         }
     }
@@ -486,7 +486,7 @@ public sealed class LinuxNmDBusEvents : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            Common.Logger.Warn("LinuxNmDBusEvents: DeleteConnectionProfile failed", ex, "[WIFI]");
+            MELRAVAN.Common.Logger.Warn("LinuxNmDBusEvents: DeleteConnectionProfile failed", ex, "[WIFI]");
         }
     }
 

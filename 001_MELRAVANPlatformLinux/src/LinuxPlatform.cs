@@ -80,9 +80,6 @@ namespace MELRAVAN.Platform.Linux
 
             services.AddSingleton<IUnasService, UnasServiceAdapter>();
             services.AddSingleton<IDriveMountService, LinuxDriveMountService>();
-            services.AddSingleton<IWindowsCredentialVault, LinuxCredentialVault>();
-            // Both vault interfaces are registered separately against the same type, so each
-            // resolves its own LinuxCredentialVault instance.
             services.AddSingleton<ICredentialVault, LinuxCredentialVault>();
             services.AddSingleton<IFileExplorerLauncher, LinuxFileExplorerLauncher>();
             var unasGvfsMountEvents = new LinuxGvfsMountEvents();

@@ -76,7 +76,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
 
     private void OnWebsocketMessage(byte[] data)
     {
-        Logger.Debug(_wsLogger, "split-vpn websocket message: " + System.Text.Encoding.UTF8.GetString(data), LoggerName.Vpn);
+        Logger.Debug(_wsLogger, "split-vpn websocket message: " + System.Text.Encoding.UTF8.GetString(data), Logger.Tag.VPN);
     }
 
     private Dictionary<string, string>? GetWebsocketHeaders()
@@ -112,19 +112,19 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
                 if (_connector.Connected) return;
 
                 var connected = await _connector.Connect(ConnectionWebsocketUrl, GetWebsocketHeaders());
-                Logger.Info(_wsLogger, $"split-vpn websocket connected: {connected}", LoggerName.Vpn);
+                Logger.Info(_wsLogger, $"split-vpn websocket connected: {connected}", Logger.Tag.VPN);
                 // ReceiveMessage holds the semaphore until the socket closes, so later calls queue
                 // behind it and then return early while Connected is still true.
                 if (connected) await _connector.ReceiveMessage();
-                Logger.Info(_wsLogger, "split-vpn websocket connection end", LoggerName.Vpn);
+                Logger.Info(_wsLogger, "split-vpn websocket connection end", Logger.Tag.VPN);
             }
             catch (OperationCanceledException)
             {
-                Logger.Info(_wsLogger, "split-vpn websocket listener cancelled", LoggerName.Vpn);
+                Logger.Info(_wsLogger, "split-vpn websocket listener cancelled", Logger.Tag.VPN);
             }
             catch (Exception e)
             {
-                Logger.Error(_wsLogger, "split-vpn websocket listen error, ", e, LoggerName.Vpn);
+                Logger.Error(_wsLogger, "split-vpn websocket listen error, ", e, Logger.Tag.VPN);
             }
             finally
             {
@@ -154,7 +154,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
     private void WriteConfigPlaintext(SplitAgentConfig config)
     {
         var json = config.SerializeObject();
-        Logger.Info("generate split vpn config: " + json.DesenJsonString(), LoggerName.Vpn);
+        Logger.Info("generate split vpn config: " + json.DesenJsonString(), Logger.Tag.VPN);
 
         // Working directory is restricted to its owner (0700).
         Directory.CreateDirectory(WorkingDirectory);
@@ -167,7 +167,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
         }
         catch (Exception e)
         {
-            Logger.Warn("chmod 0700 split-vpn working dir failed: " + e.Message, LoggerName.Vpn);
+            Logger.Warn("chmod 0700 split-vpn working dir failed: " + e.Message, Logger.Tag.VPN);
         }
 
         // Written to a temp file (0600) first, then moved into place.
@@ -182,7 +182,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
             }
             catch (Exception e)
             {
-                Logger.Warn("failed to chmod 0600 split-vpn config tmp: " + e.Message, LoggerName.Vpn);
+                Logger.Warn("failed to chmod 0600 split-vpn config tmp: " + e.Message, Logger.Tag.VPN);
             }
             File.Move(tmpPath, EncryptedConfigPath, overwrite: true);
             written = true;
@@ -194,7 +194,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
             if (!written)
             {
                 try { File.Delete(tmpPath); }
-                catch (Exception e) { Logger.Warn("split-vpn config tmp cleanup failed: " + e.Message, LoggerName.Vpn); }
+                catch (Exception e) { Logger.Warn("split-vpn config tmp cleanup failed: " + e.Message, Logger.Tag.VPN); }
             }
         }
 
@@ -203,7 +203,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
             FileHelper.PruneRotatedAgentLogs(candidate);
             FileHelper.EnsureUserReadableLogFile(candidate);
         }
-        Logger.Info("split-vpn agent log level=" + config.Log?.Level, LoggerName.Vpn);
+        Logger.Info("split-vpn agent log level=" + config.Log?.Level, Logger.Tag.VPN);
     }
 
     /// <summary>
@@ -265,7 +265,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
         // A network event after which the agent is no longer running means
         // the tunnel is gone. Mark disconnected so the GUI does not stay in
         // a false-green state.
-        Logger.Info("split-vpn shut down (network transition observed no tun interface)", LoggerName.Vpn);
+        Logger.Info("split-vpn shut down (network transition observed no tun interface)", Logger.Tag.VPN);
         HasSetupConnected = false;
         OnSplitVpnShutdown?.Invoke();
     }
@@ -280,21 +280,21 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
 
     public async Task<bool> Connect(string presharedKey, CancellationTokenSource? cts)
     {
-        Logger.Info("connecting split-vpn (linux)...", LoggerName.Vpn);
+        Logger.Info("connecting split-vpn (linux)...", Logger.Tag.VPN);
         FailureReason = null;
         // Picks a free /30 subnet for the tunnel address. It may be null.
-        TunIp = NetworkFinder.FindAvailableSubnet(PrefixLength.Slash_30)?.DefaultIpAddress;
+        TunIp = NetworkFinder.FindAvailableSubnet(PrefixLength.CIDR30)?.DefaultIpAddress;
 
         if (!TryAllocateAvailablePort())
         {
-            Logger.Warn("split-vpn connect aborted: no free local port in 100 iterations from 6068 (all candidate websocket ports are in use)", LoggerName.Vpn);
+            Logger.Warn("split-vpn connect aborted: no free local port in 100 iterations from 6068 (all candidate websocket ports are in use)", Logger.Tag.VPN);
             return false;
         }
 
         var config = await GenerateConfig(true, presharedKey);
         if (!SendCommand(true, config))
         {
-            Logger.Warn("split-vpn helper rejected start", LoggerName.Vpn);
+            Logger.Warn("split-vpn helper rejected start", Logger.Tag.VPN);
             return false;
         }
 
@@ -314,14 +314,14 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
             elapsedMs += 200;
         }
 
-        Logger.Info($"split-vpn nic existed: {HasSetupConnected}", LoggerName.Vpn);
+        Logger.Info($"split-vpn nic existed: {HasSetupConnected}", Logger.Tag.VPN);
         if (HasSetupConnected) ListenWebsocket();
         return HasSetupConnected;
     }
 
     public void Disconnect()
     {
-        Logger.Info("disconnecting split-vpn (linux)...", LoggerName.Vpn);
+        Logger.Info("disconnecting split-vpn (linux)...", Logger.Tag.VPN);
         // The listener is cancelled before the agent is stopped, so the socket closing is not
         // logged as an error.
         _connector.Cancel();
@@ -332,12 +332,12 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
         }
         catch (Exception e)
         {
-            Logger.Warn("split-vpn config cleanup failed: " + e.Message, LoggerName.Vpn);
+            Logger.Warn("split-vpn config cleanup failed: " + e.Message, Logger.Tag.VPN);
         }
         // Re-probed rather than forced to false, so an agent that survives the stop request still
         // reads as connected.
         HasSetupConnected = IsLinuxSplitVpnTunnelSetup();
-        Logger.Info($"split-vpn nic existed: {HasSetupConnected}", LoggerName.Vpn);
+        Logger.Info($"split-vpn nic existed: {HasSetupConnected}", Logger.Tag.VPN);
     }
 
     public bool IsConnected() => IsLinuxSplitVpnTunnelSetup();
@@ -346,6 +346,11 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
     /// Always empty on this platform.
     /// </summary>
     public string FetchConnectedIp() => string.Empty;
+
+    /// <summary>
+    /// Not supported on this platform, as in <see cref="LinuxWgClient"/>.
+    /// </summary>
+    public bool HasInternet() => throw new NotSupportedException();
 
     /// <summary>
     /// Property names are lowercase to match the JSON fields the reload endpoint expects.
@@ -382,7 +387,7 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
         // stops before touching the config file.
         if (VpnSessionMfaFlipDetector.ReadMfaEnforced(ctx?.GlobalCred) && !cacheHit)
         {
-            Logger.Info("split-vpn reload aborted: mfa enforced + no cached session for site=" + standardId.GetDesenValue(), LoggerName.Vpn);
+            Logger.Info("split-vpn reload aborted: mfa enforced + no cached session for site=" + standardId.GetDesenValue(), Logger.Tag.VPN);
             return false;
         }
 
@@ -395,16 +400,16 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
         try { api = PlatformServices.UidApi; }
         catch (Exception ex)
         {
-            Logger.Warn("split-vpn reload skipped: IUidApi resolve threw: " + ex.Message, LoggerName.Vpn);
+            Logger.Warn("split-vpn reload skipped: IUidApi resolve threw: " + ex.Message, Logger.Tag.VPN);
             return false;
         }
         if (api is null)
         {
-            Logger.Warn("split-vpn reload skipped: IUidApi not registered", LoggerName.Vpn);
+            Logger.Warn("split-vpn reload skipped: IUidApi not registered", Logger.Tag.VPN);
             return false;
         }
         var result = await api.PostReloadSplitVpn(Port, Token, new ReloadRequest(this.EncryptedConfigPath));
-        Logger.Info($"split-vpn reload result: {result?.code}, {result?.msg}", LoggerName.Vpn);
+        Logger.Info($"split-vpn reload result: {result?.code}, {result?.msg}", Logger.Tag.VPN);
         // Only a response code of 0 counts as success. A null result means failure.
         return result?.code == 0;
     }
@@ -428,11 +433,11 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
     {
         if (!isAgentRunning())
         {
-            Logger.Info("no utunnel agent running - skipping teardown round trip", LoggerName.Vpn);
+            Logger.Info("no utunnel agent running - skipping teardown round trip", Logger.Tag.VPN);
             return;
         }
 
-        Logger.Info("requesting utunnel agent teardown (idempotent)", LoggerName.Vpn);
+        Logger.Info("requesting utunnel agent teardown (idempotent)", Logger.Tag.VPN);
         var runSplitVpn = new RunSplitVpnData { Run = false };
         _ = runSplitVpn.Send();
     }
@@ -471,7 +476,7 @@ internal static class LinuxSplitVpnPresence
         }
         catch (Exception ex)
         {
-            Logger.Warn("linux split-vpn agent presence check failed: " + ex.Message, LoggerName.Vpn);
+            Logger.Warn("linux split-vpn agent presence check failed: " + ex.Message, Logger.Tag.VPN);
             return null;
         }
     }

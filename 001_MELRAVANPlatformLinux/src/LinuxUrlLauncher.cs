@@ -35,12 +35,12 @@ public sealed class LinuxUrlLauncher : IUrlLauncher
         // places.
         if (string.IsNullOrWhiteSpace(uri))
         {
-            Logger.Warn("LinuxUrlLauncher: refusing to open empty URI", LoggerName.Settings);
+            Logger.Warn("LinuxUrlLauncher: refusing to open empty URI", Logger.Tag.SETTINGS);
             return;
         }
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var parsed))
         {
-            Logger.Warn("LinuxUrlLauncher: refused malformed URI", LoggerName.Settings);
+            Logger.Warn("LinuxUrlLauncher: refused malformed URI", Logger.Tag.SETTINGS);
             // URI never logged — operator host details should not leak via logs
             return;
         }
@@ -48,7 +48,7 @@ public sealed class LinuxUrlLauncher : IUrlLauncher
         // the rest of the URI.
         if (!AllowedSchemes.Contains(parsed.Scheme))
         {
-            Logger.Warn("LinuxUrlLauncher: refused unknown scheme " + "'" + parsed.Scheme + "'", LoggerName.Settings);
+            Logger.Warn("LinuxUrlLauncher: refused unknown scheme " + "'" + parsed.Scheme + "'", Logger.Tag.SETTINGS);
             return;
         }
         try
@@ -58,7 +58,7 @@ public sealed class LinuxUrlLauncher : IUrlLauncher
             using var proc = Process.Start(psi);
             if (proc is null)
             {
-                Logger.Warn("LinuxUrlLauncher: xdg-open Process.Start returned null", LoggerName.Settings);
+                Logger.Warn("LinuxUrlLauncher: xdg-open Process.Start returned null", Logger.Tag.SETTINGS);
                 return;
             }
             // Deliberately do NOT WaitForExit — xdg-open hands the URL to
@@ -68,7 +68,7 @@ public sealed class LinuxUrlLauncher : IUrlLauncher
         {
             // URI intentionally not logged — operator host details should
             // not leak via logs.
-            Logger.Error("LinuxUrlLauncher: xdg-open invocation failed", ex, LoggerName.Common);
+            Logger.Error("LinuxUrlLauncher: xdg-open invocation failed", ex, Logger.Tag.DEFAULT);
         }
     }
 

@@ -618,15 +618,13 @@ namespace MELRAVAN.Platform.Linux
             var skipWgBeforeKillInVerification = WgTeardownAlreadySentBy(_vpnClient);
             _vpnClient?.Disconnect();
 
-            // The poll covers a window of up to 70000 ms, with at most 2 attempts. The first check
-            // comes after 100 ms and later ones every 500 ms. A false result means the tunnel
-            // could not be confirmed down.
+            // The poll covers a window of up to 70000 ms, with at most 2 attempts, checking every
+            // 500 ms. A false result means the tunnel could not be confirmed down.
             var wgTornDown = await WgHelper.CheckAllServiceDisconnectAsync(
-                    teardownWindowMilliseconds: TeardownPollWindowMs,
+                    timeoutMs: TeardownPollWindowMs,
                     maxAttempts: TeardownMaxAttempts,
-                    firstPollDelayMs: 100,
                     pollIntervalMs: 500,
-                    skipWgBeforeKill: skipWgBeforeKillInVerification).ConfigureAwait(false);
+                    teardownAlreadySent: skipWgBeforeKillInVerification).ConfigureAwait(false);
 
             PlatformServices.VpnClientFactory?.CheckSplitCleanup();
 

@@ -375,9 +375,9 @@ public sealed class LinuxWifiService : IWifiService
                 // Capture the settings path before Deactivate: NM tears
                 // Connection.Active down on disconnect and the property read
                 // races to D-Bus error if we re-query after.
-                var settingsPath = await events.GetActiveConnectionSettingsPathAsync(conn.ActivePath).ConfigureAwait(false);
+                var settingsPath = await events.GetActiveConnectionSettingsPathAsync(conn.ActiveConnectionPath).ConfigureAwait(false);
 
-                await events.DeactivateConnectionAsync(conn.ActivePath).ConfigureAwait(false);
+                await events.DeactivateConnectionAsync(conn.ActiveConnectionPath).ConfigureAwait(false);
 
                 // A profile the app installed is removed through the helper by name; any other
                 // matching profile is deleted through its settings path captured above.

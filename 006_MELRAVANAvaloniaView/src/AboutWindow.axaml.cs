@@ -9,7 +9,7 @@ using MELRAVAN.Common;
 
 namespace MELRAVAN.Avalonia.View;
 
-public class AboutWindow : Window
+public partial class AboutWindow : Window
 {
     private static AboutWindow? _active;
 

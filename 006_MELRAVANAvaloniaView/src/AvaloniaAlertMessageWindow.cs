@@ -9,7 +9,7 @@ using MELRAVAN.Common;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.ViewModel;
-using MELRAVAN.ViewModel.DialogParameter;
+using static MELRAVAN.ViewModel.DialogParameter;
 
 namespace MELRAVAN.Avalonia.View
 {
@@ -43,7 +43,7 @@ namespace MELRAVAN.Avalonia.View
             string? negativeButtonText = null,
             Action? onPositiveButtonClicked = null,
             Action? onNegativeButtonClicked = null,
-            DialogType type = DialogType.Default,
+            DialogType type = DialogType.Common,
             string? customIconPath = null)
         {
             // Invoke runs synchronously on the UI thread. A call from a background thread blocks
@@ -137,7 +137,7 @@ namespace MELRAVAN.Avalonia.View
                 negativeButtonText: negativeText,
                 onPositiveButtonClicked: onConfirm,
                 onNegativeButtonClicked: onCancel,
-                type: DialogType.SignOut,
+                type: DialogType.Custom,
                 customIconPath: iconPath);
         }
 

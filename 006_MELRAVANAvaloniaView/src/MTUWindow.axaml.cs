@@ -14,7 +14,7 @@ using MELRAVAN.Common.Vpn.Wireguard;
 
 namespace MELRAVAN.Avalonia.View;
 
-public class MTUWindow : Window
+public partial class MTUWindow : Window
 {
     private TextBox? _tbMtu;
     private TextBlock? _tbHint;

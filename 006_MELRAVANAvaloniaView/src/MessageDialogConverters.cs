@@ -61,7 +61,7 @@ namespace MELRAVAN.Avalonia.View
                 if (p == null) return LoadBitmap(AssetsBase + "ic_alert.png");
                 return p.Type switch
                 {
-                    DialogParameter.DialogType.Error => LoadBitmap(AssetsBase + "ic_alert.png"),
+                    DialogParameter.DialogType.Alert => LoadBitmap(AssetsBase + "ic_alert.png"),
                     DialogParameter.DialogType.Custom when !string.IsNullOrEmpty(p.CustomIconPath)
                         => LoadBitmap(p.CustomIconPath),
                     _ => LoadBitmap(AssetsBase + "ic_msg_tip.png"),

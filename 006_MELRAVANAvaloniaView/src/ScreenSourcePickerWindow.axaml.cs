@@ -33,7 +33,7 @@ namespace MELRAVAN.Avalonia.View
         {
         }
 
-        public ScreenSourcePickerWindow(IScreenSourceEnumerator enumerator)
+        internal ScreenSourcePickerWindow(IScreenSourceEnumerator enumerator)
         {
             InitializeComponent();
 

@@ -5,6 +5,7 @@ using Avalonia.Animation.Easings;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -64,7 +65,7 @@ namespace MELRAVAN.Avalonia.View
                 Source = LoadImage("ic_ssl_cert_installed.png")
             };
             BindResource(sslIcon, ToolTip.TipProperty, "notice.ssl.installed.icon_hover_msg");
-            sslIcon.Bind(Visual.IsVisibleProperty, new Binding("IsSslCertInstalled"));
+            sslIcon.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowSslInstalled"));
 
             var addUserButton = new Button
             {
@@ -132,7 +133,7 @@ namespace MELRAVAN.Avalonia.View
                 FontWeight = FontWeight.SemiBold,
                 Foreground = new ImmutableSolidColorBrush(Colors.White)
             };
-            initialsText.Bind(TextBlock.TextProperty, new Binding("CurrentUser.Initials"));
+            initialsText.Bind(TextBlock.TextProperty, new Binding("PropCurUserAvatar.AvatarText"));
 
             var initialsBadge = new Border
             {
@@ -144,35 +145,35 @@ namespace MELRAVAN.Avalonia.View
                 Margin = new Thickness(1, 1, 0, 0),
                 Child = initialsText
             };
-            initialsBadge.Bind(Border.BackgroundProperty, new Binding("CurrentUser.AvatarBackground") { Converter = StdWindowConverters.AvatarBgToBrush });
-            initialsBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsLocked"));
+            initialsBadge.Bind(Border.BackgroundProperty, new Binding("PropCurUserAvatar.AvatarBg") { Converter = StdWindowConverters.AvatarBgToBrush });
+            initialsBadge.Bind(Visual.IsVisibleProperty, new Binding("!PropCredentialPending"));
 
             var fallbackAvatar = CreateRoundImage(32);
             fallbackAvatar.HorizontalAlignment = HorizontalAlignment.Left;
             fallbackAvatar.VerticalAlignment = VerticalAlignment.Top;
-            fallbackAvatar.Bind(Image.SourceProperty, new Binding("FallbackAvatar") { Converter = StdWindowConverters.ImageStringToBitmap });
+            fallbackAvatar.Bind(Image.SourceProperty, new Binding("PropCurUserBitAvatar") { Converter = StdWindowConverters.ImageStringToBitmap });
             // The fallback image shows only when not locked and the user has no avatar string.
             // When both fail, the initials badge or the default avatar underneath remain visible.
             fallbackAvatar.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("IsLocked") { Converter = StdWindowConverters.Negate },
-                new Binding("CurrentUser.Avatar") { Converter = StringConverters.IsNullOrEmpty }));
+                new Binding("PropCredentialPending") { Converter = StdWindowConverters.Negate },
+                new Binding("PropCurUserAvatar.AvatarUrl") { Converter = StringConverters.IsNullOrEmpty }));
 
             var userAvatar = CreateRoundImage(32);
             userAvatar.HorizontalAlignment = HorizontalAlignment.Left;
             userAvatar.VerticalAlignment = VerticalAlignment.Top;
-            userAvatar.Bind(Image.SourceProperty, new Binding("CurrentUser.Avatar") { Converter = StdWindowConverters.ImageStringToBitmap });
-            userAvatar.Bind(Visual.IsVisibleProperty, new Binding("!IsLocked"));
+            userAvatar.Bind(Image.SourceProperty, new Binding("PropCurUserAvatar.AvatarUrl") { Converter = StdWindowConverters.ImageStringToBitmap });
+            userAvatar.Bind(Visual.IsVisibleProperty, new Binding("!PropCredentialPending"));
 
             var siteDefaultIcon = CreateRoundImage(14);
             siteDefaultIcon.Source = LoadImage("ic_org_default_icon.png");
             // The default site icon shows whenever no site icon string is set, regardless of lock
             // state. The real site icon above it is hidden while locked, so a locked window falls
             // back to the default.
-            siteDefaultIcon.Bind(Visual.IsVisibleProperty, new Binding("SiteIcon") { Converter = StringConverters.IsNullOrEmpty });
+            siteDefaultIcon.Bind(Visual.IsVisibleProperty, new Binding("PropCurSiteIcon") { Converter = StringConverters.IsNullOrEmpty });
 
             var siteIcon = CreateRoundImage(14);
-            siteIcon.Bind(Image.SourceProperty, new Binding("SiteIcon") { Converter = StdWindowConverters.ImageStringToBitmap });
-            siteIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsLocked"));
+            siteIcon.Bind(Image.SourceProperty, new Binding("PropCurSiteIcon") { Converter = StdWindowConverters.ImageStringToBitmap });
+            siteIcon.Bind(Visual.IsVisibleProperty, new Binding("!PropCredentialPending"));
 
             // Negative right and bottom margins push the 16 px badge about 2 px and 1 px past the
             // 36 px avatar grid, so it overlaps the avatar's corner.
@@ -211,9 +212,9 @@ namespace MELRAVAN.Avalonia.View
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             displayName.Classes.Add("heading-medium");
-            displayName.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            displayName.Bind(TextBlock.TextProperty, new Binding("PropCurUserName"));
             BindResource(displayName, TextBlock.ForegroundProperty, "text_body");
-            displayName.Bind(Visual.IsVisibleProperty, new Binding("!IsLocked"));
+            displayName.Bind(Visual.IsVisibleProperty, new Binding("!PropCredentialPending"));
 
             var siteToggle = Named(new CheckBox
             {
@@ -228,8 +229,8 @@ namespace MELRAVAN.Avalonia.View
             }, "cbSite");
             // A user who cannot switch sites sees the toggle but cannot click it. It is also
             // disabled while loading, so both conditions must allow it before the menu can open.
-            siteToggle.Bind(InputElement.IsHitTestVisibleProperty, new Binding("CanSwitchSite"));
-            siteToggle.Bind(InputElement.IsEnabledProperty, new Binding("!IsLoading"));
+            siteToggle.Bind(InputElement.IsHitTestVisibleProperty, new Binding("PropHasMultipleSites"));
+            siteToggle.Bind(InputElement.IsEnabledProperty, new Binding("!PropCredentialLoading"));
 
             var sitePopup = Named(new Popup
             {
@@ -263,8 +264,8 @@ namespace MELRAVAN.Avalonia.View
             // Body: notices, banners, resources and error panels.
             var adminAccess = Named(new AdminAccessBox { Margin = new Thickness(0, 0, 0, 4) }, "ucAdminAccess");
             adminAccess.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("IsLocked") { Converter = StdWindowConverters.Negate },
-                new Binding("IsAdminAccessVisible")));
+                new Binding("PropCredentialPending") { Converter = StdWindowConverters.Negate },
+                new Binding("PropAdminAccessVisible")));
 
             var mdmEnrollNotice = Named(new NoticeItem
             {
@@ -280,28 +281,28 @@ namespace MELRAVAN.Avalonia.View
             // Notices are hidden while a credential error is shown, so the error panel is never
             // competing with notices.
             noticePanel.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("HasNotice"),
-                new Binding("HasCredentialError") { Converter = StdWindowConverters.Negate }));
+                new Binding("PropCanShowNotice"),
+                new Binding("PropCanShowCredentialError") { Converter = StdWindowConverters.Negate }));
 
             var notificationsNotice = Named(new NoticeItem
             {
                 Margin = new Thickness(0, 0, 0, 4),
                 NoticeText = "notice.notifications_unavailable"
             }, "ucNoticeNotificationsUnavailable");
-            notificationsNotice.Bind(Visual.IsVisibleProperty, new Binding("IsNotificationsUnavailable"));
+            notificationsNotice.Bind(Visual.IsVisibleProperty, new Binding("PropShowNotificationsUnavailable"));
 
             var sessionExpiryBanner = Named(new SessionExpiryBannerBox { Margin = new Thickness(0, 0, 0, 4) }, "ucSessionExpiryBanner");
             sessionExpiryBanner.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("IsLocked") { Converter = StdWindowConverters.Negate },
-                new Binding("IsSessionExpiring")));
+                new Binding("PropCredentialPending") { Converter = StdWindowConverters.Negate },
+                new Binding("PropSessionExpiryWarningVisible")));
 
             var sessionTimeoutBanner = Named(new SessionTimeoutBannerBox { Margin = new Thickness(0, 0, 0, 4) }, "ucSessionTimeoutBanner");
             sessionTimeoutBanner.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("IsLocked") { Converter = StdWindowConverters.Negate },
-                new Binding("IsSessionTimedOut")));
+                new Binding("PropCredentialPending") { Converter = StdWindowConverters.Negate },
+                new Binding("PropSessionTimeoutVisible")));
 
             var consoleCertBanner = Named(new ConsoleCertErrorBannerBox { Margin = new Thickness(0, 0, 0, 4) }, "ucConsoleCertErrorBanner");
-            consoleCertBanner.Bind(Visual.IsVisibleProperty, new Binding("HasConsoleCertError"));
+            consoleCertBanner.Bind(Visual.IsVisibleProperty, new Binding("PropConsoleCertErrorVisible"));
 
             var credentialPending = Named(new CredentialPendingBox
             {
@@ -315,15 +316,15 @@ namespace MELRAVAN.Avalonia.View
             var ethernetBox = Named(new EthernetBox { IsVisible = false }, "ucEthernet");
 
             var wifiBox = Named(new WifiBox(), "ucWifi");
-            wifiBox.Bind(DataContextProperty, new Binding("Wifi"));
-            wifiBox.Bind(Visual.IsVisibleProperty, new Binding("IsWifiVisible"));
+            wifiBox.Bind(DataContextProperty, new Binding("WiFiModel"));
+            wifiBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowWifi"));
 
             var vpnBox = Named(new VpnBox(), "ucVpn");
-            vpnBox.Bind(DataContextProperty, new Binding("Vpn"));
-            vpnBox.Bind(Visual.IsVisibleProperty, new Binding("IsVpnVisible"));
+            vpnBox.Bind(DataContextProperty, new Binding("VpnModel"));
+            vpnBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowVpn"));
 
             var unasSmbBox = Named(new UnasSmbBox(), "ucUnasSmb");
-            unasSmbBox.Bind(Visual.IsVisibleProperty, new Binding("IsUnasSmbVisible"));
+            unasSmbBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowUnasSmb"));
 
             // The resource list starts hidden and fully transparent. Opacity changes fade over 200
             // ms through the transition, and IsVisible has to be set separately because opacity 0
@@ -363,7 +364,7 @@ namespace MELRAVAN.Avalonia.View
             // Credential error panel.
             var credErrorIcon = CreateAlertIcon();
             Grid.SetColumn(credErrorIcon, 0);
-            credErrorIcon.Bind(Visual.IsVisibleProperty, new Binding("HasCredentialError"));
+            credErrorIcon.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowCredentialError"));
 
             var credErrorTitle = Named(new TextBlock
             {
@@ -373,15 +374,15 @@ namespace MELRAVAN.Avalonia.View
                 FontWeight = FontWeight.Bold,
                 TextWrapping = TextWrapping.Wrap
             }, "tbCredErrorTitle");
-            credErrorTitle.Bind(TextBlock.TextProperty, new Binding("CredErrorTitle"));
+            credErrorTitle.Bind(TextBlock.TextProperty, new Binding("PropCredentialErrorTitle"));
             BindResource(credErrorTitle, TextBlock.ForegroundProperty, "text_body");
-            credErrorTitle.Bind(Visual.IsVisibleProperty, new Binding("CredErrorTitle") { Converter = StringConverters.IsNotNullOrEmpty });
+            credErrorTitle.Bind(Visual.IsVisibleProperty, new Binding("PropCredentialErrorTitle") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var credErrorMessage = Named(new TextBlock { TextWrapping = TextWrapping.Wrap }, "tbCredErrorMsg");
             credErrorMessage.Classes.Add("caption");
-            credErrorMessage.Bind(TextBlock.TextProperty, new Binding("CredErrorMessage"));
+            credErrorMessage.Bind(TextBlock.TextProperty, new Binding("PropCredentialErrorMsg"));
             BindResource(credErrorMessage, TextBlock.ForegroundProperty, "text_body");
-            credErrorMessage.Bind(Visual.IsVisibleProperty, new Binding("CredErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+            credErrorMessage.Bind(Visual.IsVisibleProperty, new Binding("PropCredentialErrorMsg") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var credErrorAction = Named(new TextBlock
             {
@@ -390,9 +391,9 @@ namespace MELRAVAN.Avalonia.View
                 Cursor = new Cursor(StandardCursorType.Hand)
             }, "tbCredErrorAction");
             credErrorAction.Classes.Add("caption");
-            credErrorAction.Bind(TextBlock.TextProperty, new Binding("CredErrorAction"));
+            credErrorAction.Bind(TextBlock.TextProperty, new Binding("PropCredentialErrorAction"));
             BindResource(credErrorAction, TextBlock.ForegroundProperty, "accent_brand");
-            credErrorAction.Bind(Visual.IsVisibleProperty, new Binding("IsCredErrorActionVisible"));
+            credErrorAction.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowErrorAddNewCred"));
             // The same handler serves both the dynamic credential error action and the fixed
             // add-credential link in the expired panel, so both open the same flow.
             credErrorAction.AddHandler(PointerReleasedEvent, OnAddNewCredentialPointerReleased, HandlerStrategies);
@@ -405,16 +406,16 @@ namespace MELRAVAN.Avalonia.View
                 Children = { credErrorTitle, credErrorMessage, credErrorAction }
             };
             Grid.SetColumn(credErrorText, 1);
-            credErrorText.Bind(Visual.IsVisibleProperty, new Binding("HasCredentialError"));
+            credErrorText.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowCredentialError"));
 
             var noResources = Named(new NoResourcesBox { Padding = new Thickness(4) }, "ucNoResourcesBox");
             Grid.SetColumn(noResources, 1);
-            noResources.Bind(NoResourcesBox.IsUnasDeviceProperty, new Binding("IsUnasDevice"));
+            noResources.Bind(NoResourcesBox.IsUnasDeviceProperty, new Binding("PropIsUnasDevice"));
             // Mutually exclusive with the credential error text in the same column: the
             // no-resources box appears only when there is no credential error.
             noResources.Bind(Visual.IsVisibleProperty, AllOf(BoolConverters.And,
-                new Binding("HasCredentialError") { Converter = StdWindowConverters.Negate },
-                new Binding("HasNoResources")));
+                new Binding("PropCanShowCredentialError") { Converter = StdWindowConverters.Negate },
+                new Binding("PropHasNoResource")));
 
             var errorCondition = Named(new Border
             {
@@ -430,11 +431,11 @@ namespace MELRAVAN.Avalonia.View
             // bindings are passed in a fixed order, and the converter reads them by position, so
             // adding or reordering them changes the result.
             errorCondition.Bind(Visual.IsVisibleProperty, AllOf(StdWindowConverters.ErrorConditionVisible,
-                new Binding("ErrorCondition"),
-                new Binding("IsLocked"),
-                new Binding("HasCredentialError"),
-                new Binding("HasNoResources"),
-                new Binding("IsErrorConditionActive")));
+                new Binding("PropCredentialLoading"),
+                new Binding("PropCredentialPending"),
+                new Binding("PropCanShowCredentialError"),
+                new Binding("PropHasNoResource"),
+                new Binding("PropCanShowResource")));
 
             // Expired credential panel.
             var expiredIcon = CreateAlertIcon();
@@ -490,7 +491,7 @@ namespace MELRAVAN.Avalonia.View
                 }
             }, "bdErrorUsableCondition");
             ApplyPanelStyle(errorUsableCondition);
-            errorUsableCondition.Bind(Visual.IsVisibleProperty, new Binding("IsCredentialExpired"));
+            errorUsableCondition.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowCredenialErrorUsable"));
 
             // Dashboard update warning.
             var updateText = new TextBlock
@@ -539,16 +540,16 @@ namespace MELRAVAN.Avalonia.View
                 }
             }, "bdWarnTip");
             ApplyPanelStyle(warnTip);
-            warnTip.Bind(Visual.IsVisibleProperty, new Binding("IsDashboardUpdateRequired"));
+            warnTip.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowUpdate"));
 
             // Screen share requests.
             var controlRequest = Named(new ControlRequestBox(), "ucControlRequest");
-            controlRequest.Bind(DataContextProperty, new Binding("ControlRequest"));
-            controlRequest.Bind(Visual.IsVisibleProperty, new Binding("IsControlRequestVisible"));
+            controlRequest.Bind(DataContextProperty, new Binding("ControlRequestModel"));
+            controlRequest.Bind(Visual.IsVisibleProperty, new Binding("PropFeatureEnabled"));
 
             var screenShare = Named(new ScreenShareBox(), "ucScreenShare");
-            screenShare.Bind(DataContextProperty, new Binding("ScreenShare"));
-            screenShare.Bind(Visual.IsVisibleProperty, new Binding("IsScreenShareVisible"));
+            screenShare.Bind(DataContextProperty, new Binding("ScreenShareModel"));
+            screenShare.Bind(Visual.IsVisibleProperty, new Binding("PropFeatureEnabled"));
 
             // Both screen-share children carry their own visibility bindings. This wrapper adds
             // one lock check, so neither child shows while locked.
@@ -556,7 +557,7 @@ namespace MELRAVAN.Avalonia.View
             {
                 Children = { new StackPanel { Children = { controlRequest, screenShare } } }
             }, "ucScreenShareGate");
-            screenShareGate.Bind(Visual.IsVisibleProperty, new Binding("!IsLocked"));
+            screenShareGate.Bind(Visual.IsVisibleProperty, new Binding("!PropCredentialPending"));
 
             var contentPanel = new StackPanel
             {
@@ -584,10 +585,10 @@ namespace MELRAVAN.Avalonia.View
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Bottom
             }, "ucConnectingToast");
-            connectingToast.Bind(Visual.IsVisibleProperty, new Binding("IsConnecting"));
+            connectingToast.Bind(Visual.IsVisibleProperty, new Binding("PropShowLoadingToast"));
             // The toast is visible only while connecting, and its visual state follows the loading
             // flag through the converter.
-            connectingToast.Bind(UConnectingToast.StateProperty, new Binding("IsLoading") { Converter = UConnectingToastConverters.LoadingToState });
+            connectingToast.Bind(UConnectingToast.StateProperty, new Binding("PropCredentialLoading") { Converter = UConnectingToastConverters.LoadingToState });
 
             var body = new Border
             {
@@ -693,6 +694,48 @@ namespace MELRAVAN.Avalonia.View
                     RadiusY = radius
                 }
             };
+        }
+
+        /// <summary>The settings toggle: a "more" glyph on a transparent square.</summary>
+        private static IControlTemplate CreateSettingToggleTemplate()
+        {
+            return new FuncControlTemplate<CheckBox>((toggle, _) =>
+            {
+                var glyph = new TextBlock
+                {
+                    Text = "\u22EF",
+                    FontSize = 16,
+                    FontWeight = FontWeight.Bold,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                BindResource(glyph, TextBlock.ForegroundProperty, "text_3");
+                var square = new Border { Child = glyph, CornerRadius = new CornerRadius(4) };
+                square.Bind(Border.BackgroundProperty, toggle.GetObservable(TemplatedControl.BackgroundProperty));
+                return square;
+            });
+        }
+
+        /// <summary>The site selector toggle: current site name and a chevron.</summary>
+        private static IControlTemplate CreateSiteToggleTemplate()
+        {
+            return new FuncControlTemplate<CheckBox>((toggle, _) =>
+            {
+                var name = new TextBlock
+                {
+                    MaxWidth = 170,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                name.Classes.Add("caption");
+                name.Bind(TextBlock.TextProperty, new Binding("PropCurSiteName"));
+                BindResource(name, TextBlock.ForegroundProperty, "text_3");
+                var chevron = new Image { Width = 16, Height = 16, Source = LoadImage("ic_menu_down.png") };
+                chevron.Bind(Visual.IsVisibleProperty, new Binding("PropHasMultipleSites"));
+                var strip = new StackPanel { Orientation = Orientation.Horizontal, Children = { name, chevron } };
+                strip.Bind(Panel.BackgroundProperty, toggle.GetObservable(TemplatedControl.BackgroundProperty));
+                return strip;
+            });
         }
 
         private static Image CreateAlertIcon()

@@ -16,14 +16,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MELRAVAN.Avalonia.View.UserControls;
 using MELRAVAN.ViewModel;
-using MELRAVAN.ViewModel.Base;
-using MELRAVAN.Avalonia.Common.Controls;
-using MELRAVAN.ViewModel.Data;
-using MELRAVAN.ViewModel.Windows;
 using MELRAVAN.Common.Profile;
-using MELRAVAN.Avalonia.View.Common;
 using MELRAVAN.Common.Platform;
-using MELRAVAN.ViewModel.Services;
 
 namespace MELRAVAN.Avalonia.View
 {
@@ -64,7 +58,7 @@ namespace MELRAVAN.Avalonia.View
 
         public StdWindow()
         {
-            AvaloniaXamlLoader.Load(this);
+            InitializeLayout();
             // Position is set both here and again in OnOpened. Screens and size can differ once
             // the window is shown, so the second call uses the final values.
             RestoreOrAnchorPosition();
@@ -77,6 +71,7 @@ namespace MELRAVAN.Avalonia.View
                 _wired = true;
             };
             Deactivated += OnDeactivated;
+            Activated += (_, _) => RestoreCompanions();
             Closing += OnClosing;
         }
 
@@ -564,6 +559,100 @@ namespace MELRAVAN.Avalonia.View
         private void OnAddUserClick(object? sender, RoutedEventArgs e)
         {
             AppModel.GetInstance().ShowWelcomeWindowWithOrgDomain(false);
+        }
+
+        // -- Settings, site menu and notice callbacks ----------------------------
+
+        private void OnSettingContextMenuDismissed() => CloseSettingPopup();
+
+        private void OnSettingPopupOpened() => Logger.Info("StdWindow: settings popup opened", "[SETTINGS]");
+
+        private void OnSettingPopupClosed() => ReevaluateAutoHideAfterPopupClose();
+
+        private void OnSiteMenuPopupOpened() => this.FindControl<SiteMenuPopup>("ucSiteMenuPopup")?.SetSelectedSiteImg();
+
+        private void OnSiteMenuPopupClosed() => ReevaluateAutoHideAfterPopupClose();
+
+        private void OnQuitRequested() => App.RequestQuit();
+
+        /// <summary>
+        /// Minimises the dashboard with every other visible window of the app; they come back
+        /// when the dashboard is activated again.
+        /// </summary>
+        private void OnMinimizeRequested()
+        {
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
+            {
+                foreach (var w in lifetime.Windows)
+                {
+                    if (w == this || !w.IsVisible || w.WindowState == WindowState.Minimized) continue;
+                    _companionsMinimizedWithMe.Add(w);
+                    w.WindowState = WindowState.Minimized;
+                }
+            }
+            WindowState = WindowState.Minimized;
+        }
+
+        private void RestoreCompanions()
+        {
+            foreach (var w in _companionsMinimizedWithMe)
+                if (w.IsVisible && w.WindowState == WindowState.Minimized) w.WindowState = WindowState.Normal;
+            _companionsMinimizedWithMe.Clear();
+        }
+
+        private void OnAboutRequested() => AboutWindow.ShowOrFocus();
+
+        private void OnCheckUpdateRequested() => UpdateLauncher.Launch();
+
+        private void OnFeedbackRequested() => FeedbackWindow.ShowOrFocus();
+
+        private void OnSupportFileRequested() => _ = global::MELRAVAN.Avalonia.Platform.LinuxSupportFileService.GetSupportFileAsync(this);
+
+        private void OnRemoveCurrentCredential()
+        {
+            var siteId = PlatformServices.GlobalContext?.CurSiteId;
+            if (string.IsNullOrEmpty(siteId)) return;
+            ConfirmRemoveCredential(siteId, (DataContext as StdModel)?.PropCurSiteName);
+        }
+
+        private void OnSelectSite(SiteInfo site)
+        {
+            CloseSitePopup();
+            (DataContext as StdModel)?.HandleSwitchSite(site);
+        }
+
+        private void OnRemoveSite(SiteInfo site)
+        {
+            CloseSitePopup();
+            ConfirmRemoveCredential(site.ConsoleId, site.SiteName);
+        }
+
+        private static void ConfirmRemoveCredential(string siteId, string? workspaceName)
+        {
+            AvaloniaAlertMessageWindow.ShowRemoveCredentialConfirm(siteId, workspaceName,
+                () => PlatformServices.GlobalContext?.RemoveCredential(siteId));
+        }
+
+        private void OnMdmEnroll() => (DataContext as StdModel)?.CmdMdmEnroll.Execute(null);
+
+        private void OnLearnMorePointerEntered(object? sender, PointerEventArgs e)
+        {
+            var popup = this.FindControl<Popup>("ppLearnMore");
+            if (popup != null) popup.IsOpen = true;
+        }
+
+        private void OnLearnMoreAction()
+        {
+            var popup = this.FindControl<Popup>("ppLearnMore");
+            if (popup != null) popup.IsOpen = false;
+            UpdateLauncher.Launch();
+        }
+
+        private void OnAddNewCredentialPointerReleased(object? sender, PointerReleasedEventArgs e)
+        {
+            if (e.InitialPressMouseButton != MouseButton.Left) return;
+            var cmd = (DataContext as StdModel)?.CmdAddNewCredential;
+            if (cmd != null && cmd.CanExecute(null)) cmd.Execute(null);
         }
 
         private void CloseSettingPopup()

@@ -1,5 +1,16 @@
 namespace MELRAVAN.PrivilegedHelper.Linux;
 
+/// <summary>
+/// Values other than None and ActivelyManaged mean wg-quick applies DNS itself.
+/// </summary>
+internal enum DnsBackend
+{
+    SystemdResolved,
+    Resolvconf,
+    None,
+    ActivelyManaged,
+}
+
 // Detects the authoritative DNS manager this helper reconciles for.
 // Detection order:
 //   1. /etc/resolv.conf is a symlink resolving under /run/systemd/resolve

@@ -307,7 +307,7 @@ internal sealed class ResolvConfManager
         Restore();
     }
 
-    private void WriteManagedResolvConf(IReadOnlyList<string> nameservers, IReadOnlyList<string> searchDomains)
+    private void WriteManagedResolvConf(IReadOnlyList<string>? nameservers, IReadOnlyList<string>? searchDomains)
     {
         var builder = new StringBuilder();
         builder.Append(ResolvConfMarker).Append('\n');

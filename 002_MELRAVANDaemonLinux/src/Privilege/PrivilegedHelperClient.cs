@@ -183,14 +183,15 @@ internal sealed class PrivilegedHelperClient : IPrivilegedHelper {
         }
 
         /// <summary>
-        /// The helper path is fixed; only the subcommand varies, and it comes from this class's own
-        /// literals.
+        /// The helper path is fixed unless UID_HELPER_DIRECT_PATH names another (a development
+        /// build); only the subcommand varies, and it comes from this class's own literals.
         /// </summary>
         private static (string Executable, string[] Args) BuildInvocation(string subcommand) {
+            string helperPath = Environment.GetEnvironmentVariable(DevOverrideEnvVar);
             // Resolve pkexec to an existing absolute path so it is found even when the
             // service PATH lacks its directory. Falls back to bare "pkexec" PATH
             // resolution only when none of the absolute candidates exist on this host.
-            return (ResolvePkexecPath(), [DefaultHelperPath, subcommand]);
+            return (ResolvePkexecPath(), [string.IsNullOrEmpty(helperPath) ? DefaultHelperPath : helperPath, subcommand]);
         }
 
         // Absolute locations probed for pkexec before falling back to PATH resolution.

@@ -31,7 +31,7 @@ namespace MELRAVAN.Feature
             }
             catch (Exception e)
             {
-                Logger.Error("check if user under resource group error: ", e, TAG.CREDENTIAL);
+                Logger.Error("check if user under resource group error: ", e, Logger.Tag.CRED);
                 return false;
             }
         }

@@ -9,6 +9,7 @@ internal enum VpnExceptionType
     CODE_IDENTITY_VPN_DELETED = 1,
     CODE_IDENTITY_VPN_NO_PUBLIC_IP = 2,
     CODE_VPN_IP_RUN_OUT = 3,
+    BENIGN = 4,
 }
 
 internal enum WifiExceptionType

@@ -122,8 +122,8 @@ internal class AppModel : BaseCommand
         }
 
         var commands = Environment.GetCommandLineArgs();
-        // When launched with /autorun, the chosen window is loaded without being shown.
-        var autorun = commands?.Contains("/autorun") ?? false;
+        // When launched with --autorun, the chosen window is loaded without being shown.
+        var autorun = commands?.Contains("--autorun") ?? false;
         
         // No imported credential means no main window to show, so routing goes to the welcome
         // window instead.

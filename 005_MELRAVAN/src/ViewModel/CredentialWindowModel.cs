@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using MELRAVAN.Common;
 using MELRAVAN.Common.Credential;
 using MELRAVAN.Common.Platform;
-using MELRAVAN.Getway;
 using Identity.Net.Mvvm;
 
 namespace MELRAVAN.ViewModel

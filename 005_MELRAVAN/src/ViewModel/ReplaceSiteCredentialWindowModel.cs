@@ -3,7 +3,6 @@ using System;
 using MELRAVAN.Common;
 using MELRAVAN.Common.Credential;
 using MELRAVAN.Common.Profile;
-using MELRAVAN.Getway;
 
 namespace MELRAVAN.ViewModel
 {

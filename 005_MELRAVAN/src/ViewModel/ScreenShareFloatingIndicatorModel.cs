@@ -166,7 +166,7 @@ namespace MELRAVAN.ViewModel
         {
             // Customer clicked End Session link - they are deliberately ending the share, so
             // mark UserStopped and release the capture session.
-            _manager.Stop(releaseCaptureSession: true, endReason: ScreenShareEndReason.UserStopped);
+            _manager.Stop(endReason: ScreenShareEndReason.UserStopped);
         }
 
         /// <summary>

@@ -1,17 +1,5 @@
 namespace MELRAVAN.ViewModel;
 
-/// <summary>
-/// Which body the drive site panel shows.
-/// </summary>
-internal enum DriveSiteBodyKind
-{
-    Mounting = 0,
-    LanUnreachable = 1,
-    Off = 2,
-    Empty = 3,
-    DependencyMissing = 4,
-}
-
 internal enum DriveSiteHealthState
 {
     Healthy = 0,

@@ -10,8 +10,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using MELRAVAN.Common;
-using MELRAVAN.Common.Api;
-using MELRAVAN.Common.Client;
 using MELRAVAN.Common.ConsoleConnection;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Credential;
@@ -19,7 +17,6 @@ using MELRAVAN.Common.Error;
 using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Json.Credential;
-using MELRAVAN.Common.Json.RequestBody;
 using MELRAVAN.Common.Network;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Profile;
@@ -30,7 +27,6 @@ using MELRAVAN.Feature.Unas;
 using MELRAVAN.Feature.SSLInspection;
 using MELRAVAN.Feature.WiredAuth;
 using MELRAVAN.Feature.Websocket;
-using MELRAVAN.Platform;
 using MELRAVAN.ViewModel.ReportIssue;
 
 namespace MELRAVAN.ViewModel
@@ -641,29 +637,29 @@ namespace MELRAVAN.ViewModel
             _mdmRefreshTimer = new RefreshIntervalTimer(10);
 
             _autoIntegrateNotifier = new DriveSiteAutoIntegrateNotifier(
-                snapshot: () => PropBraririaDriveSites,
-                onChanged: vm => Dispatcher?.Post(vm.NotifyAutoIntegrateChanged));
+                sitesAccessor: () => PropBraririaDriveSites,
+                notifyAction: vm => Dispatcher?.Post(vm.NotifyAutoIntegrateChanged));
             _unasMgr.OnSiteAutoIntegrateChanged += _autoIntegrateNotifier.OnSiteAutoIntegrateChanged;
 
             _lanReachabilityNotifier = new DriveSiteLanReachabilityNotifier(
-                snapshot: () => PropBraririaDriveSites,
-                onChanged: vm => Dispatcher?.Post(vm.NotifyLanReachabilityChanged));
+                sitesAccessor: () => PropBraririaDriveSites,
+                notifyAction: vm => Dispatcher?.Post(vm.NotifyLanReachabilityChanged));
             _unasMgr.OnSiteLanReachabilityChanged += _lanReachabilityNotifier.OnSiteLanReachabilityChanged;
 
             // On a reachability change, resolve the site by id and re-run MountDrives.
             _autoMountTrigger = new DriveSiteAutoMountTrigger(
-                getSite: siteId => _unasMgr.Sites.FirstOrDefault(s => string.Equals(s.SiteId, siteId, StringComparison.Ordinal)),
-                mountDrives: () => { _ = System.Threading.Tasks.Task.Run(_unasMgr.MountDrives); });
+                siteAccessor: siteId => _unasMgr.Sites.FirstOrDefault(s => string.Equals(s.SiteId, siteId, StringComparison.Ordinal)),
+                scheduleMountDrives: () => { _ = System.Threading.Tasks.Task.Run(_unasMgr.MountDrives); });
             _unasMgr.OnSiteLanReachabilityChanged += _autoMountTrigger.OnSiteLanReachabilityChanged;
 
             _mountingNotifier = new DriveSiteMountingNotifier(
-                snapshot: () => PropBraririaDriveSites,
-                onChanged: vm => Dispatcher?.Post(vm.NotifyMountingChanged));
+                sitesAccessor: () => PropBraririaDriveSites,
+                notifyAction: vm => Dispatcher?.Post(vm.NotifyMountingChanged));
             _unasMgr.OnSiteMountingChanged += _mountingNotifier.OnSiteMountingChanged;
 
             _bodyKindNotifier = new SelectedDriveSiteBodyKindNotifier(
-                getSelectedSiteId: () => PropSelectedDriveSite?.SiteId,
-                onChanged: () => Dispatcher?.Post(RecomputeSelectedDriveSiteBodyKind));
+                selectedSiteIdAccessor: () => PropSelectedDriveSite?.SiteId,
+                onSelectedSiteEvent: () => Dispatcher?.Post(RecomputeSelectedDriveSiteBodyKind));
             _unasMgr.OnSiteLanReachabilityChanged += _bodyKindNotifier.OnSiteEvent;
             _unasMgr.OnSiteMountingChanged += (siteId, _) => _bodyKindNotifier.OnSiteEvent(siteId);
             _unasMgr.OnSiteAutoIntegrateChanged += _bodyKindNotifier.OnSiteEvent;
@@ -871,7 +867,7 @@ namespace MELRAVAN.ViewModel
                 }
                 catch (Exception e)
                 {
-                    Logger.Error($"refresh task faulted", e, LogModelType.CREDENTIAL);
+                    Logger.Error($"refresh task faulted", e, Logger.Tag.CRED);
                 }
             });
         }
@@ -894,7 +890,7 @@ namespace MELRAVAN.ViewModel
         {
             if (PlatformServices.GlobalContext?.IsImported == false) return;
             Logger.Debug($"refresh site info {PropCredentialPending}...");
-            Logger.Info($"refresh sites info", LogModelType.SITE);
+            Logger.Info($"refresh sites info", Logger.Tag.SITE);
             // Sites whose console id is no longer in ContextDict are dropped. Sites still present
             // keep their existing SiteInfo objects, so row state such as CredAvailable survives.
             PropSites = [.. PropSites.Where(site => PlatformServices.GlobalContext?.ContextDict?.ContainsKey(site.ConsoleId) ?? false)];
@@ -954,7 +950,7 @@ namespace MELRAVAN.ViewModel
             }
             catch (Exception e)
             {
-                Logger.Error($"refresh current site info error", e, LogModelType.CREDENTIAL);
+                Logger.Error($"refresh current site info error", e, Logger.Tag.CRED);
             }
 
             RefreshAllSiteExpiryStatus();
@@ -1001,7 +997,7 @@ namespace MELRAVAN.ViewModel
 
         private void ClearSignedOutState()
         {
-            Logger.Info("all credentials removed - clearing dashboard state", LogModelType.SITE);
+            Logger.Info("all credentials removed - clearing dashboard state", Logger.Tag.SITE);
             Dispatcher.Invoke(() =>
             {
                 PropSites = new List<SiteInfo>();
@@ -1043,7 +1039,7 @@ namespace MELRAVAN.ViewModel
             // launched.
             _wsMgr.StopListen();
 
-            Logger.Info($"refresh for sites changed {PlatformServices.GlobalContext?.CurSiteId}", LogModelType.SITE);
+            Logger.Info($"refresh for sites changed {PlatformServices.GlobalContext?.CurSiteId}", Logger.Tag.SITE);
 
             Dispatcher.Invoke(() =>
             {
@@ -1105,7 +1101,7 @@ namespace MELRAVAN.ViewModel
             StdModelSessionState.IsSessionTimedOut = false;
             StdModelSessionState.IsSessionExpiring = false;
             StdModelSessionState.CurrentSessionExpiryTime = null;
-            Logger.Warn($"credential not avilable: {errorType}", LogModelType.CREDENTIAL);
+            Logger.Warn($"credential not avilable: {errorType}", Logger.Tag.CRED);
             (string titleTip, string tip) = ErrorHandler.GetErrorTipMessage(errorType);
             // Organisation workspaces offer sign-in as the action. Adding a new credential is
             // offered there only for revoked or deactivated credentials; standard sites always
@@ -1165,7 +1161,7 @@ namespace MELRAVAN.ViewModel
             // flag to 0, even when the pass returns early or throws.
             if (Interlocked.CompareExchange(ref _credRefreshInFlight, 1, 0) != 0)
             {
-                Logger.Info($"credential rotate already in flight - skipping this pass", LogModelType.CREDENTIAL);
+                Logger.Info($"credential rotate already in flight - skipping this pass", Logger.Tag.CRED);
                 return;
             }
             try
@@ -1178,7 +1174,7 @@ namespace MELRAVAN.ViewModel
                 // completed.
                 if (PlatformServices.GlobalContext?.GetContext(siteIdAtStart)?.IsImportPending == true)
                     return;
-                Logger.Info($"try rotate credential data", LogModelType.CREDENTIAL);
+                Logger.Info($"try rotate credential data", Logger.Tag.CRED);
                 var rotateResult = await _credMgr.CheckIfCredentialRotate(siteIdAtStart!);
                 RecordCredentialRotateReachability(rotateResult);
                 // Reachability is recorded before this check, so Unchanged and failed results
@@ -1193,7 +1189,7 @@ namespace MELRAVAN.ViewModel
             }
             catch (Exception e)
             {
-                Logger.Error($"refresh credential error", e, LogModelType.CREDENTIAL);
+                Logger.Error($"refresh credential error", e, Logger.Tag.CRED);
             }
             finally
             {
@@ -1225,7 +1221,7 @@ namespace MELRAVAN.ViewModel
             _credRefreshTimer.RecordOutcome(hit.Value);
             var after = _credRefreshTimer.CurrentIntervalSec;
             if (before != after)
-                Logger.Info($"credential rotate poll interval {before}s -> {after}s (last result {result})", LogModelType.CREDENTIAL);
+                Logger.Info($"credential rotate poll interval {before}s -> {after}s (last result {result})", Logger.Tag.CRED);
         }
         private void RefreshIcon()
         {
@@ -1272,8 +1268,8 @@ namespace MELRAVAN.ViewModel
             // Both the credential error flag and its type come from the current context. A type of
             // null falls back to UcsCredNotFound.
             PropCanShowCredentialError = PlatformServices.GlobalContext?.CurrentContext?.CredUnavailable == true;
-            PropCanShowCredenialErrorUsable = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.ConcurrentSession;
-            PropCanShowUpdate = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Upgradable;
+            PropCanShowCredenialErrorUsable = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Expired_Usable;
+            PropCanShowUpdate = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Update;
 
             // CredentialError
             if (PropCanShowCredentialError)
@@ -1402,7 +1398,7 @@ namespace MELRAVAN.ViewModel
             if (!FileHelper.IsMdmEnable()) return;
             // The MDM interval timer skips calls that arrive before its 10-unit interval has
             // passed.
-            if (_mdmRefreshTimer.CheckIfNotRefresh()) return;
+            if (_mdmRefreshTimer.CheckIfNotRefresh(false)) return;
             await _mdmMgr.CheckEnrollStatus();
             PropCanShowMdmEnroll = _mdmMgr.CanEnrollMdm;
         }
@@ -1438,7 +1434,7 @@ namespace MELRAVAN.ViewModel
         {
             if (!_unasMgr.HasSmbResource())
             {
-                Logger.Info($"RefreshSmbInfo: HasSmbResource=false - no MountDrives scheduled", LogModelType.UNAS);
+                Logger.Info($"RefreshSmbInfo: HasSmbResource=false - no MountDrives scheduled", Logger.Tag.UNAS);
                 return;
             }
 
@@ -1452,17 +1448,17 @@ namespace MELRAVAN.ViewModel
 
             if (PropIsSmbDrivesLimited)
             {
-                Logger.Info($"RefreshSmbInfo: HasSmbReachedLimit=true - no MountDrives scheduled", LogModelType.UNAS);
+                Logger.Info($"RefreshSmbInfo: HasSmbReachedLimit=true - no MountDrives scheduled", Logger.Tag.UNAS);
                 return;
             }
 
             if (!_unasMgr.Sites.Any(s => s.AutoIntegrateEnabled))
             {
-                Logger.Info($"RefreshSmbInfo: no site has AutoIntegrateEnabled - no MountDrives scheduled", LogModelType.UNAS);
+                Logger.Info($"RefreshSmbInfo: no site has AutoIntegrateEnabled - no MountDrives scheduled", Logger.Tag.UNAS);
                 return;
             }
 
-            Logger.Info($"RefreshSmbInfo: scheduling MountDrives", LogModelType.UNAS);
+            Logger.Info($"RefreshSmbInfo: scheduling MountDrives", Logger.Tag.UNAS);
             _ = Task.Run(_unasMgr.MountDrives);
         }
 
@@ -1485,7 +1481,7 @@ namespace MELRAVAN.ViewModel
             // Assigning the selection also stores its id back into the context and recomputes the
             // body kind. An unresolved id therefore persists whatever ResolveSelected returns.
             PropSelectedDriveSite = DriveSiteSelection.ResolveSelected(vms, persistedId);
-            Logger.Info($"RefreshBraririaDriveSites: vmCount={vms.Count} canShowTile={PropCanShowBraririaDrive} hasMultiple={PropHasMultipleDriveSites} persistedId={persistedId} selectedSiteId={PropSelectedDriveSite?.SiteId}", LogModelType.UNAS);
+            Logger.Info($"RefreshBraririaDriveSites: vmCount={vms.Count} canShowTile={PropCanShowBraririaDrive} hasMultiple={PropHasMultipleDriveSites} persistedId={persistedId} selectedSiteId={PropSelectedDriveSite?.SiteId}", Logger.Tag.UNAS);
         }
 
         // Recompute which body the drive tile renders for the currently-selected site.
@@ -1604,7 +1600,7 @@ namespace MELRAVAN.ViewModel
                     }
                     catch (Exception e)
                     {
-                        Logger.Error(Logger.UnasLogger, "post-VPN reachability retry failed: ", e, LogModelType.UNAS);
+                        Logger.Error(Logger.UnasLogger, "post-VPN reachability retry failed: ", e, Logger.Tag.UNAS);
                     }
                 }
             });
@@ -1629,7 +1625,7 @@ namespace MELRAVAN.ViewModel
                 {
                     if (t.IsFaulted)
                     {
-                        Logger.Error("UpdateData: UpdateSmbInfo offload faulted", t.Exception, LogModelType.UNAS);
+                        Logger.Error("UpdateData: UpdateSmbInfo offload faulted", t.Exception, Logger.Tag.UNAS);
                         Dispatcher?.Post(() => PropDriveSiteRefreshPending = false);
                         return;
                     }
@@ -1758,7 +1754,7 @@ namespace MELRAVAN.ViewModel
             // credential error card covers that case.
             if (PlatformServices.GlobalContext?.CurrentContext?.CredUnavailable == true)
             {
-                Logger.Info($"session expiry suppressed - credential already unavailable", LogModelType.CREDENTIAL);
+                Logger.Info($"session expiry suppressed - credential already unavailable", Logger.Tag.CRED);
                 return;
             }
 
@@ -1797,7 +1793,7 @@ namespace MELRAVAN.ViewModel
                 }
                 catch (Exception e)
                 {
-                    Logger.Error("ForceDisconnectAll failed on session expiry: " + e.Message, LogModelType.CREDENTIAL);
+                    Logger.Error("ForceDisconnectAll failed on session expiry: " + e.Message, Logger.Tag.CRED);
                 }
             });
         }
@@ -1859,13 +1855,13 @@ namespace MELRAVAN.ViewModel
 
         private async Task<bool> HandleUnasSmb()
         {
-            Logger.Info($"handle unas smb mount all drives", LogModelType.UNAS);
+            Logger.Info($"handle unas smb mount all drives", Logger.Tag.UNAS);
             StdModelSessionState.OnUnasSmbMounting?.Invoke(true);
             PropIsUnasSmbMounting = true;
 
             var result = await Task.Run(_unasMgr.MountDrives);
 
-            Logger.Info($"mount all drives result: {result}", LogModelType.UNAS);
+            Logger.Info($"mount all drives result: {result}", Logger.Tag.UNAS);
             PropCanShowSmbGuide = false;
             PropIsUnasSmbMounting = false;
             StdModelSessionState.OnUnasSmbMounting?.Invoke(false);
@@ -1900,7 +1896,7 @@ namespace MELRAVAN.ViewModel
             if (resolved == DirectoryType.None)
                 return;
             PlatformServices.GlobalContext?.SetIdpProvider(siteId!, resolved);
-            Logger.Info($"idp provider backfill site={siteId.GetDesenValue()} resolved={resolved}", LogModelType.CREDENTIAL);
+            Logger.Info($"idp provider backfill site={siteId.GetDesenValue()} resolved={resolved}", Logger.Tag.CRED);
             // The provider is always stored for the site it was resolved for. The label updates
             // only if that site is still the current one.
             if (string.Equals(PlatformServices.GlobalContext?.CurSiteId, siteId, StringComparison.Ordinal))
@@ -1917,7 +1913,7 @@ namespace MELRAVAN.ViewModel
         {
             PropCurSiteIdpProvider = FetchCurSiteIdpProvider();
             _ = BackfillCurSiteIdpProviderIfNeeded().ContinueWith(t =>
-                    Logger.Warn("idp provider backfill faulted: " + t.Exception?.GetBaseException().GetType().Name, LogModelType.CREDENTIAL),
+                    Logger.Warn("idp provider backfill faulted: " + t.Exception?.GetBaseException().GetType().Name, Logger.Tag.CRED),
                 TaskContinuationOptions.OnlyOnFaulted);
 
             // Connecting state — ensures the user always sees feedback during async credential fetch.
@@ -1951,7 +1947,7 @@ namespace MELRAVAN.ViewModel
                         Dispatcher?.Invoke(() =>
                         {
                             try { applyOnConnected(); }
-                            catch (Exception e) { Logger.Error("site-switch reveal refresh faulted", e, LogModelType.SITE); }
+                            catch (Exception e) { Logger.Error("site-switch reveal refresh faulted", e, Logger.Tag.SITE); }
                             PropCredentialPending = false;
                         }));
                 });
@@ -1968,7 +1964,7 @@ namespace MELRAVAN.ViewModel
                 Dispatcher?.Invoke(() =>
                 {
                     try { applyOnConnected(); }
-                    catch (Exception e) { Logger.Error("site-switch reveal refresh faulted", e, LogModelType.SITE); }
+                    catch (Exception e) { Logger.Error("site-switch reveal refresh faulted", e, Logger.Tag.SITE); }
                     PropCredentialLoading = false;
                 });
                 _ = Task.Delay(ConnectedDwellMs).ContinueWith(_ =>
@@ -1998,7 +1994,7 @@ namespace MELRAVAN.ViewModel
                 PlatformServices.GlobalContext?.ContextDict?.ContainsKey(credential?.Org?.Id) == true)
             {
                 Logger.Info($"remove identity hub pending import context...");
-                PlatformServices.GlobalContext?.RemoveCredential(credential?.Org?.Id, isReplaced: false);
+                PlatformServices.GlobalContext?.RemoveCredential(credential?.Org?.Id, isReplace: false);
                 DoSwitchSite(credential?.StandardId);
                 return true;
             }
@@ -2011,7 +2007,7 @@ namespace MELRAVAN.ViewModel
         /// </summary>
         private void ShowLoadingCredential()
         {
-            Logger.Info($"loading identity hub credential...", LogModelType.CREDENTIAL);
+            Logger.Info($"loading identity hub credential...", Logger.Tag.CRED);
             var site = new SiteInfo()
             {
                 ConsoleId = PlatformServices.GlobalContext?.CurrentContext.InviteData?.IdpInfo?.OrgId,
@@ -2079,7 +2075,7 @@ namespace MELRAVAN.ViewModel
                 || PlatformServices.GlobalContext?.ContextDict?.TryGetValue(orgId, out var ctx) != true
                 || ctx?.IsImportPending != true)
                 return;
-            Logger.Info($"removing pending import context after {reason} (orgId={orgId.GetDesenValue()})", LogModelType.CREDENTIAL);
+            Logger.Info($"removing pending import context after {reason} (orgId={orgId.GetDesenValue()})", Logger.Tag.CRED);
             PlatformServices.GlobalContext!.RemoveCredential(orgId, false);
         }
 
@@ -2100,7 +2096,7 @@ namespace MELRAVAN.ViewModel
 
             Logger.Info(
                 $"pending import older than the 300s replay " +
-                $"window - retiring it instead of replaying a likely-spent sign-in code", LogModelType.CREDENTIAL);
+                $"window - retiring it instead of replaying a likely-spent sign-in code", Logger.Tag.CRED);
             RemovePendingImportRow(ctx?.InviteData?.IdpInfo?.OrgId, "stale pending import");
 
             PropCredLoginError = true;
@@ -2139,8 +2135,8 @@ namespace MELRAVAN.ViewModel
                 // Restart the sign-in flow so a fresh code is issued.
                 Logger.Info(
                     $"sign-in retry after UcsResign - restarting the sign-in flow for a fresh code",
-                    LogModelType.CREDENTIAL);
-                AppModel.GetInstance().ShowWelcomeWindowWithOrgDomain(isRedirect: false);
+                    Logger.Tag.CRED);
+                AppModel.GetInstance().ShowWelcomeWindowWithOrgDomain();
                 return;
             }
             await LoadCredential();
@@ -2182,7 +2178,7 @@ namespace MELRAVAN.ViewModel
             // A newer import superseded this one: leave the dashboard state to it.
             if (superseded)
             {
-                Logger.Info($"load credential superseded by a newer import - leaving the dashboard state to it", LogModelType.CREDENTIAL);
+                Logger.Info($"load credential superseded by a newer import - leaving the dashboard state to it", Logger.Tag.CRED);
                 // Clear the loading state only when no other load is still running.
                 if (Volatile.Read(ref _loadCredentialInFlight) <= 1)
                 {
@@ -2241,13 +2237,13 @@ namespace MELRAVAN.ViewModel
             if (string.IsNullOrEmpty(url))
             {
                 Logger.Error($"admin console deeplink not built: orgIdPresent={!string.IsNullOrEmpty(orgId)} loginHintPresent={!string.IsNullOrEmpty(loginHint)}",
-                             LogModelType.CREDENTIAL);
+                             Logger.Tag.CRED);
                 return;
             }
             // loginHintPresent is written as true because the URL only exists when the builder
             // received what it needed.
             Logger.Info($"open admin console in browser: orgId={orgId} loginHintPresent=true",
-                        LogModelType.CREDENTIAL);
+                        Logger.Tag.CRED);
             launch(url);
         }
         public System.Windows.Input.ICommand CmdConnectUnas
@@ -2256,7 +2252,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(async () =>
                 {
-                    Logger.Info($"connecting unas", LogModelType.UNAS);
+                    Logger.Info($"connecting unas", Logger.Tag.UNAS);
 
                     if (_unasMgr.CanDirectJump())
                     {
@@ -2278,7 +2274,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(async () =>
                 {
-                    Logger.Info($"cancel connecting unas", LogModelType.UNAS);
+                    Logger.Info($"cancel connecting unas", Logger.Tag.UNAS);
                     _unasMgr.CancelConnect();
                     PropIsUnasConnecting = false;
 
@@ -2298,7 +2294,7 @@ namespace MELRAVAN.ViewModel
                 {
                     var selected = PropSelectedDriveSite;
                     if (selected?.Site == null) return;
-                    Logger.Info($"jump to selected unas site={selected.SiteId}", LogModelType.UNAS);
+                    Logger.Info($"jump to selected unas site={selected.SiteId}", Logger.Tag.UNAS);
 
                     // Each click owns a local token stored in _connectCts, so cancel-then-retry
                     // never uses an already disposed source.
@@ -2337,7 +2333,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    Logger.Info($"cancel jump to selected unas", LogModelType.UNAS);
+                    Logger.Info($"cancel jump to selected unas", Logger.Tag.UNAS);
                     try { _connectCts?.Cancel(); } catch { /* already disposed - jump unwound */ }
                     PropIsConnectingSelectedUnas = false;
                 }, CanExecute);
@@ -2356,16 +2352,16 @@ namespace MELRAVAN.ViewModel
                     var selected = PropSelectedDriveSite;
                     if (selected == null)
                     {
-                        Logger.Warn($"CmdEnableSelectedSiteAutoIntegrate: PropSelectedDriveSite is null - click ignored. PropBraririaDriveSites.Count={PropBraririaDriveSites?.Count ?? -1}", LogModelType.UNAS);
+                        Logger.Warn($"CmdEnableSelectedSiteAutoIntegrate: PropSelectedDriveSite is null - click ignored. PropBraririaDriveSites.Count={PropBraririaDriveSites?.Count ?? -1}", Logger.Tag.UNAS);
                         return;
                     }
                     if (!selected.CanEnableAutoIntegrate)
                     {
-                        Logger.Warn($"CmdEnableSelectedSiteAutoIntegrate: site={selected.SiteId} is unhealthy (HasError or Health.Available=false) - enable refused", LogModelType.UNAS);
+                        Logger.Warn($"CmdEnableSelectedSiteAutoIntegrate: site={selected.SiteId} is unhealthy (HasError or Health.Available=false) - enable refused", Logger.Tag.UNAS);
                         return;
                     }
 
-                    Logger.Info($"CmdEnableSelectedSiteAutoIntegrate: click enable auto-integrate site={selected.SiteId} name={selected.SiteName}", LogModelType.UNAS);
+                    Logger.Info($"CmdEnableSelectedSiteAutoIntegrate: click enable auto-integrate site={selected.SiteId} name={selected.SiteName}", Logger.Tag.UNAS);
                     await _unasMgr.SetSiteAutoIntegrateEnabled(selected.SiteId, true);
                 }, CanExecute);
             }
@@ -2377,8 +2373,8 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    Logger.Warn($"add new credential", LogModelType.CREDENTIAL);
-                    AppModel.GetInstance().ShowWelcomeWindowWithOrgDomain(isRedirect: false);
+                    Logger.Warn($"add new credential", Logger.Tag.CRED);
+                    AppModel.GetInstance().ShowWelcomeWindowWithOrgDomain();
                 }, CanExecute);
             }
         }
@@ -2389,7 +2385,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(async () =>
                 {
-                    Logger.Info($"reauthenticate from session expiry warning", LogModelType.CREDENTIAL);
+                    Logger.Info($"reauthenticate from session expiry warning", Logger.Tag.CRED);
                     // Clear any prior reauth failure before retrying.
                     PropReauthErrorVisible = false;
                     var authed = await ReauthenticateViaIdp();
@@ -2408,7 +2404,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    Logger.Info($"user dismissed session expiry warning", LogModelType.CREDENTIAL);
+                    Logger.Info($"user dismissed session expiry warning", Logger.Tag.CRED);
                     PropSessionExpiryWarningVisible = false;
                     PropReauthErrorVisible = false;
                 }, CanExecute);
@@ -2425,7 +2421,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    Logger.Info($"user dismissed console certificate-changed banner", LogModelType.SSL);
+                    Logger.Info($"user dismissed console certificate-changed banner", Logger.Tag.SSL);
                     PropConsoleCertErrorVisible = false;
                 }, CanExecute);
             }
@@ -2437,7 +2433,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(async () =>
                 {
-                    Logger.Info($"sign in from session timeout banner", LogModelType.CREDENTIAL);
+                    Logger.Info($"sign in from session timeout banner", Logger.Tag.CRED);
                     // Reset the guard so later timeouts for the new sign-in raise the banner again.
                     MELRAVAN.Common.Platform.PlatformServices.UidApi?.ResetSessionTimeoutGuard();
                     PropReauthErrorVisible = false;
@@ -2463,7 +2459,7 @@ namespace MELRAVAN.ViewModel
             {
                 return new RelayCommand(() =>
                 {
-                    Logger.Info($"click to mdm enroll", LogModelType.MDM);
+                    Logger.Info($"click to mdm enroll", Logger.Tag.MDM);
                     _mdmMgr.Enroll();
                 }, CanExecute);
             }

@@ -1,6 +1,5 @@
 using Identity.Net;
 using Identity.Net.Mvvm;
-using Identity.Net.Network.Http;
 using Identity.Net.Security;
 using Identity.Net.Time;
 using System.Windows.Input;
@@ -15,26 +14,12 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using MELRAVAN.Common;
-using MELRAVAN.Common.View;
-using MELRAVAN.Common.Json.User;
 using MELRAVAN.Common.Json;
-using MELRAVAN.Common.Json.Workspace;
 using MELRAVAN.Common.Utils;
 using MELRAVAN.Common.Network;
 using MELRAVAN.Common.Vpn;
 using MELRAVAN.Common.Json.Credential;
-using MELRAVAN.Common.Json.Resource;
-using MELRAVAN.Common.Json.Sta;
-using MELRAVAN.Common.Json.ZeroTrust;
-using MELRAVAN.Common.Json.Workflow;
-using MELRAVAN.Common.CommandLine;
 using MELRAVAN.Common.Security;
-using MELRAVAN.Common.Structure;
-using MELRAVAN.Common.Api.Credential;
-using MELRAVAN.Common.Api.Resource;
-using MELRAVAN.Common.Api.Workspace;
-using MELRAVAN.Common.Api.WebSockets;
-using MELRAVAN.Common.Command;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using Microsoft.Win32;
@@ -689,7 +674,7 @@ namespace MELRAVAN.ViewModel
             // resource agent BEFORE the user clicks connect.
             if (vpnService != null && vpnService.TryGetUnavailableReason(out bool isSplitAgent))
             {
-                PropVpnDependencyKind = isSplitAgent ? VpnDependencyKind.SplitAgent : VpnDependencyKind.ClientTool;
+                PropVpnDependencyKind = isSplitAgent ? VpnDependencyKind.SplitAgent : VpnDependencyKind.WireGuardTooling;
             }
             else
             {

@@ -11,7 +11,6 @@ using MELRAVAN.Common.Error;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Feature.IdpLogin;
-using MELRAVAN.View;
 using Identity.Net;
 using Identity.Net.Json;
 using Identity.Net.Mvvm;
@@ -303,7 +302,7 @@ namespace MELRAVAN.ViewModel
             PropAccountError = !result;
             // The error type comes from the import context even when login succeeded; it is shown
             // only while PropAccountError is true.
-            PropLoginErrorType = (CredentialErrorType)(PlatformServices.ImportContext?.CredErrorType ?? CredentialErrorType.SigninError);
+            PropLoginErrorType = (CredentialErrorType)(PlatformServices.ImportContext?.CredErrorType ?? CredentialErrorType.IdpLoginUnknownError);
         }, CanExecute);
 
         private void ShowIdpError()
@@ -481,7 +480,7 @@ namespace MELRAVAN.ViewModel
                 Logger.Error("OrgEnforcement service unavailable - rejecting resolved-domain check (fail-closed)", "[IDP]");
 
                 context?.Reset();
-                ServiceLocator.TryResolve<IWindowService>()?.ShowCredentialErrorWindow((int)CredentialErrorType.BadOrg);
+                ServiceLocator.TryResolve<IWindowService>()?.ShowCredentialErrorWindow((int)CredentialErrorType.WrongOrganization);
 
                 return false;
             }
@@ -493,7 +492,7 @@ namespace MELRAVAN.ViewModel
             }
 
             context?.Reset();
-            ServiceLocator.TryResolve<IWindowService>()?.ShowCredentialErrorWindow((int)CredentialErrorType.BadOrg);
+            ServiceLocator.TryResolve<IWindowService>()?.ShowCredentialErrorWindow((int)CredentialErrorType.WrongOrganization);
 
             return false;
         }

@@ -5,9 +5,7 @@ using MELRAVAN.Common;
 using MELRAVAN.Common.Network;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Wifi;
-using MELRAVAN.Utility;
 using Identity.Net;
-using Identity.Net.Common;
 using Identity.Net.Mvvm;
 using Identity.Net.Time;
 

@@ -12,7 +12,7 @@ using MELRAVAN.ViewModel;
 
 namespace MELRAVAN.Avalonia.View.Pages;
 
-public class LoadCredentialGuidePage : UserControl
+public partial class LoadCredentialGuidePage : UserControl
 {
     public LoadCredentialGuidePage()
     {

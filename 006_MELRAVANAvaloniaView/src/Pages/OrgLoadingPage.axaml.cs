@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Identity.Net.Utils;
-using MELRAVAN.Avalonia.View.Window;
-using MELRAVAN.View.Pages;
 using MELRAVAN.ViewModel;
 
 namespace MELRAVAN.Avalonia.View.Pages;

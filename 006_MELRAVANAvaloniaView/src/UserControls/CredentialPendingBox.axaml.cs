@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using MELRAVAN.Avalonia.View.UserControls.Service;
 using MELRAVAN.Platform.Linux;
 
 namespace MELRAVAN.Avalonia.View.UserControls;

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace MELRAVAN.Avalonia.View.UserControls
 {
-    public class NoResourcesBox : UserControl
+    public partial class NoResourcesBox : UserControl
     {
         /// <summary>
         /// Styled so XAML can bind to it; the markup shows Wi-Fi and VPN rows when false and only

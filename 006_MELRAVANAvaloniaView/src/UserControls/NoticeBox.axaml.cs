@@ -12,7 +12,7 @@ using System;
 
 namespace MELRAVAN.Avalonia.View.UserControls;
 
-public class NoticeBox : UserControl
+public partial class NoticeBox : UserControl
 {
     public string TitleText
     {

@@ -70,7 +70,7 @@ namespace MELRAVAN.Avalonia.View.UserControls {
                 if (confirmed) {
                     // Sender-initiated end.
                     MELRAVAN.Common.ScreenShare.ScreenShareManager.GetInstance()
-                        .Stop(sender: true, reason: Common.ScreenShare.ScreenShareEndReason.Unknown);
+                        .Stop(endReason: Common.ScreenShare.ScreenShareEndReason.UserStopped);
                 }
             }
             catch (Exception ex) {

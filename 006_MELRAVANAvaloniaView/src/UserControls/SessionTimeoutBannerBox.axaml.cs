@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -8,7 +6,7 @@ using MELRAVAN.ViewModel;
 
 namespace MELRAVAN.Avalonia.View.UserControls;
 
-public class SessionTimeoutBannerBox : UserControl
+public partial class SessionTimeoutBannerBox : UserControl
 {
     public SessionTimeoutBannerBox()
     {
@@ -27,19 +25,4 @@ public class SessionTimeoutBannerBox : UserControl
             model.CmdSessionTimeoutSignIn.Execute(null);
         }
     }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.14.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        tbSignIn = nameScope?.Find<global::Avalonia.Controls.TextBlock>("tbSignIn");
-    }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.14.0")]
-    internal global::Avalonia.Controls.TextBlock? tbSignIn;
 }

@@ -14,7 +14,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using MELRAVAN.Avalonia.View.Tray;
 using MELRAVAN.ViewModel;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 

@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using MELRAVAN.Common;
 using MELRAVAN.Common.Json.Credential;
-using MELRAVAN.Common.Json.VpnConnection;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Feature;
 using MELRAVAN.ViewModel;

@@ -1,4 +1,5 @@
 using System;
+using MELRAVAN.Common.ScreenShare;
 
 namespace MELRAVAN.Platform.Linux.Common.ScreenShare;
 
@@ -13,7 +14,7 @@ internal static class BlockedKeyPolicy
     /// and while the endpoint reports that some client on the seat still holds Meta, so a viewer cannot
     /// press Super first and lock through a bare `L`.
     /// </summary>
-    public static bool IsBlocked(string code, KeyboardModifiersView modifiers, bool metaHeldOnEndpoint)
+    public static bool IsBlocked(string code, KeyboardModifiers modifiers, bool metaHeldOnEndpoint)
     {
         if (string.IsNullOrEmpty(code)) {
             return false;

@@ -1402,11 +1402,11 @@ namespace MELRAVAN.Platform.Linux.Common.ScreenShare
                 Log.Error($"[SCREENSHARE] Encode pull loop failed: {e.Message}", e);
             }
             // A stop the caller asked for raises nothing; only an end the loop did not expect
-            // reports EncoderExited.
+            // reports Failure.
             if (!_stopping)
             {
                 Log.Warn("[SCREENSHARE] Encoded stream ended unexpectedly (source closed or pipeline error)");
-                RaiseStoppedOnce(ScreenCaptureStopCause.EncoderExited);
+                RaiseStoppedOnce(ScreenCaptureStopCause.Failure);
             }
         }
 
@@ -1455,7 +1455,7 @@ namespace MELRAVAN.Platform.Linux.Common.ScreenShare
             }
 
             Log.Warn($"[SCREENSHARE] The capture source reported it is gone - the shared window or display was closed: {errorMessage} ({debugInfo})");
-            RaiseStoppedOnce(ScreenCaptureStopCause.SourceClosed);
+            RaiseStoppedOnce(ScreenCaptureStopCause.SourceGone);
         }
 
         // The bus message's debug string names the element that posted it; the capture source is SourceName.

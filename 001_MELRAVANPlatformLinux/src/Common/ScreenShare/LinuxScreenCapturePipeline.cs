@@ -145,7 +145,7 @@ internal sealed class LinuxScreenCapturePipeline : IScreenCapturePipeline
             // description, so the handle must stay open until Stop releases it.
             string sourceDescription = BuildSourceDescription(_pipeWireFd.DangerousGetHandle().ToInt64(), source.Handle);
 
-            bool isWindowSource = source.Kind == ScreenShareSourceKind.TiledWindow;
+            bool isWindowSource = source.Kind == ScreenShareSourceKind.Window;
             bool useGpuScale = !isWindowSource && GstEncodePipeline.CanUseGpuScale(encoder, GstInterop.HasElementFactory);
             if (isWindowSource || useGpuScale)
             {
@@ -614,7 +614,7 @@ internal sealed class LinuxScreenCapturePipeline : IScreenCapturePipeline
     private void OnSessionClosed(object? sender, EventArgs e)
     {
         Log.Info("[SCREENSHARE] Portal session closed - reporting capture stopped");
-        RaiseCaptureStopped(ScreenCaptureStopCause.Unknown);
+        RaiseCaptureStopped(ScreenCaptureStopCause.SourceGone);
     }
 
     // The encode pipeline stopped on its own; its cause is forwarded.

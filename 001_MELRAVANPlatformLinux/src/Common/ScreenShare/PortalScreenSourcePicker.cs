@@ -45,8 +45,8 @@ internal sealed class PortalScreenSourcePicker : IScreenSourcePicker
 		}
 
 		PortalScreenCastClient portal = new(
-			enableRemoteControl: enableInput,
-			composeCursor: composeCursor);
+			remoteDesktopSupported: enableInput,
+			cursorCompositingSupported: composeCursor);
 		PortalHandshakeResult handshake = await portal.CreateAndStartAsync(System.Threading.CancellationToken.None)
 			.ConfigureAwait(false);
 

@@ -27,8 +27,8 @@ internal static class PortalSourceMapper
 		Func<string, string, string> localize)
 	{
 		ScreenShareSourceKind kind = MapKind(stream.SourceType);
-		// Any kind other than Display, which here means Window, gets the window title.
-		string title = kind == ScreenShareSourceKind.Display
+		// Any kind other than Monitor, which here means Window, gets the window title.
+		string title = kind == ScreenShareSourceKind.Monitor
 			? localize(TitleKeyDisplay, TitleFallbackDisplay)
 			: localize(TitleKeyWindow, TitleFallbackWindow);
 
@@ -37,9 +37,9 @@ internal static class PortalSourceMapper
 			kind: kind,
 			title: title,
 			bounds: new ScreenShareSourceBounds(stream.X, stream.Y, stream.Width, stream.Height),
-			isFocused: false);
+			isMinimized: false);
 	}
 
 	public static ScreenShareSourceKind MapKind(uint sourceType) =>
-		sourceType == 2 ? ScreenShareSourceKind.Window : ScreenShareSourceKind.Display;
+		sourceType == 2 ? ScreenShareSourceKind.Window : ScreenShareSourceKind.Monitor;
 }

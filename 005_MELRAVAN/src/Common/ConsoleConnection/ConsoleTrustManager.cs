@@ -52,7 +52,7 @@ namespace MELRAVAN.Common.ConsoleConnection
 
       if (certificate == null)
       {
-        Logger.Warn("console tls: no certificate presented for a console host", Logger.SslLogger);
+        Logger.Warn("console tls: no certificate presented for a console host", Logger.Tag.SSL);
         return false;
       }
 
@@ -111,7 +111,7 @@ namespace MELRAVAN.Common.ConsoleConnection
         _pinStore.ClearPin(host);
         _notifiedMismatchHosts.Remove(host);
       }
-      Logger.Info("console pin cleared", Logger.SslLogger);
+      Logger.Info("console pin cleared", Logger.Tag.SSL);
     }
 
     private static bool IsConsoleHost(string host, string expectedConsoleHost)
@@ -172,7 +172,7 @@ namespace MELRAVAN.Common.ConsoleConnection
     {
       // The thumbprint is desensitized before it is logged.
       string fingerprint = Identity.Net.Security.Desensitizer.GetDesenValue(certificate.GetCertHashString(), true);
-      Logger.Info($"console pin {eventName}, fingerprint: {fingerprint}", Logger.SslLogger);
+      Logger.Info($"console pin {eventName}, fingerprint: {fingerprint}", Logger.Tag.SSL);
     }
 
     // Process-wide default instance.

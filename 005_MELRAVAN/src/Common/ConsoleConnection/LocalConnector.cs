@@ -114,7 +114,7 @@ namespace MELRAVAN.Common.ConsoleConnection
       }
       catch (Exception ex)
       {
-        Logger.Error("check if can local access console error: ", ex, Logger.CredentialLogger);
+        Logger.Error("check if can local access console error: ", ex, Logger.Tag.CRED);
       }
 
       return false;

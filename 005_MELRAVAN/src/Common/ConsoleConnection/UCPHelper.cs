@@ -68,9 +68,9 @@ namespace MELRAVAN.Common.ConsoleConnection
                 {
                     metadata = new Metadata
                     {
-                        compression = (byte)ConsoleProtocols.ConsoleProtocolCompression.None,
-                        format = (byte)ConsoleProtocols.ConsoleProtocolFormat.JSON,
-                        type = (byte)ConsoleProtocols.ConsoleProtocolMessageType.Request,
+                        compression = (byte)MetaCompression.MetaCompression_NONE,
+                        format = (byte)MetaFormat.MetaFormat_JSON,
+                        type = (byte)MetaType.MetaType_HEADER,
                         length = (uint)System.Net.IPAddress.HostToNetworkOrder(header.Length),
                     },
                     data = header,
@@ -79,9 +79,9 @@ namespace MELRAVAN.Common.ConsoleConnection
                 {
                     metadata = new Metadata
                     {
-                        compression = (byte)ConsoleProtocols.ConsoleProtocolCompression.None,
-                        format = (byte)ConsoleProtocols.ConsoleProtocolFormat.Raw,
-                        type = (byte)ConsoleProtocols.ConsoleProtocolMessageType.Data,
+                        compression = (byte)MetaCompression.MetaCompression_NONE,
+                        format = (byte)MetaFormat.MetaFormat_BINARY,
+                        type = (byte)MetaType.MetaType_BODY,
                         length = (uint)System.Net.IPAddress.HostToNetworkOrder(bodyStr.Length),
                     },
                     data = bodyStr,
@@ -250,7 +250,7 @@ namespace MELRAVAN.Common.ConsoleConnection
         /// </summary>
         private static string DecodeComponent(ReadOnlySpan<byte> data, byte compression, string component)
         {
-            if (compression == (byte)ConsoleProtocols.ConsoleProtocolCompression.None)
+            if (compression == (byte)MetaCompression.MetaCompression_NONE)
             {
                 return Encoding.UTF8.GetString(data);
             }

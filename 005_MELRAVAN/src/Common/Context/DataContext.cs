@@ -1,22 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Identity.Net.Models;
 using Identity.Net.Time;
 using Newtonsoft.Json;
-using MELRAVAN.Common.Config;
 using MELRAVAN.Common.Error;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Json.Credential;
 using MELRAVAN.Common.Json.HttpData;
-using MELRAVAN.Common.Json.Notification;
 using MELRAVAN.Common.Persistence;
-using MELRAVAN.Common.Protocols;
 using MELRAVAN.Common.Security;
 using MELRAVAN.Common.Utils;
 using MELRAVAN.Common.Vpn;
 using MELRAVAN.Feature.WiredAuth;
-using MELRAVAN.UI.Network;
 using Product;
 using MELRAVAN.Common.Json.Context;
 

@@ -1,5 +1,4 @@
 using Identity.Net.Security;
-using Identity.Net.System;
 using Identity.Net.Time;
 using Identity.Net.Utils;
 using Newtonsoft.Json;
@@ -11,15 +10,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MELRAVAN.Common;
-using MELRAVAN.Common.Constant;
 using MELRAVAN.Common.Credential;
 using MELRAVAN.Common.Error;
-using MELRAVAN.Common.Information;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Json.Credential;
 using MELRAVAN.Common.Persistence;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Security;
+using HttpData = MELRAVAN.Common.Json.HttpData;
 
 namespace MELRAVAN.Common.Context;
 
@@ -113,7 +111,6 @@ internal class GlobalContext : IGlobalContext
     /// </summary>
     public bool IsSchemaV2 => CurrentContext?.IsSchemaV2 ?? true;
 
-    public readonly HardwareInfo HWInfo;
 
     public MdmEnrollResponse MdmEnrollInfo
     {

@@ -9,6 +9,8 @@ using MELRAVAN.Common.Platform;
 using System;
 using System.Linq;
 using Identity.Net.Json;
+using Identity.Net.Utils;
+using Product;
 using System.Threading;
 
 namespace MELRAVAN.Common.Context;

@@ -34,7 +34,7 @@ namespace MELRAVAN.Common.Context
         return;
       }
 
-      Logger.Info($"persist selected vpn: workspace={workspaceId} site={vpnSiteId}", Logger.VpnLogger);
+      Logger.Info($"persist selected vpn: workspace={workspaceId} site={vpnSiteId}", Logger.Tag.VPN);
       // Reached only after TryStage reported a real change, so picking the same site again never
       // rewrites normal.dat.
       SaveNormalData();
@@ -62,14 +62,14 @@ namespace MELRAVAN.Common.Context
           // untouched, so a bad run never writes an empty file over it.
           if (encryptData == null)
           {
-            Logger.Error($"save normal dat error: Protect() failed, keeping existing normal.dat", Logger.CommonLogger);
+            Logger.Error($"save normal dat error: Protect() failed, keeping existing normal.dat", Logger.Tag.DEFAULT);
             return;
           }
           AtomicFile.WriteAllBytes(Path.Combine(cacheDir, "normal.dat"), encryptData);
         }
         catch (Exception ex)
         {
-          Logger.Error("save normal dat error: ", ex, Logger.CommonLogger);
+          Logger.Error("save normal dat error: ", ex, Logger.Tag.DEFAULT);
         }
         finally
         {
@@ -86,7 +86,7 @@ namespace MELRAVAN.Common.Context
         return;
       }
 
-      Logger.Info("restore normal dat", Logger.CommonLogger);
+      Logger.Info("restore normal dat", Logger.Tag.DEFAULT);
       bool weakProtected = false;
       try
       {
@@ -104,7 +104,7 @@ namespace MELRAVAN.Common.Context
       }
       catch (Exception ex)
       {
-        Logger.Error("restore normal dat error: ", ex, Logger.CommonLogger);
+        Logger.Error("restore normal dat error: ", ex, Logger.Tag.DEFAULT);
       }
       finally
       {
@@ -115,7 +115,7 @@ namespace MELRAVAN.Common.Context
       // taken only after the read lock has been released, so the locks are never nested.
       if (weakProtected)
       {
-        Logger.Warn("normal.dat decrypted via a legacy/weak fallback - re-encrypting under the modern scheme", Logger.CommonLogger);
+        Logger.Warn("normal.dat decrypted via a legacy/weak fallback - re-encrypting under the modern scheme", Logger.Tag.DEFAULT);
         SaveNormalData();
       }
     }

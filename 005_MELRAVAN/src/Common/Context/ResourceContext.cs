@@ -67,7 +67,7 @@ namespace MELRAVAN.Common.Context
         return;
       }
 
-      Logger.Info("restore previous credential cache", Logger.CommonLogger);
+      Logger.Info("restore previous credential cache", Logger.Tag.DEFAULT);
       // The read lock is taken outside the try and released after the catch without a finally. Any
       // exception is caught first, so the release is still reached.
       ReadWriteDataLock.EnterReadLock();
@@ -84,7 +84,7 @@ namespace MELRAVAN.Common.Context
       }
       catch (Exception ex)
       {
-        Logger.Error("restore ui dat: ", ex, Logger.CommonLogger);
+        Logger.Error("restore ui dat: ", ex, Logger.Tag.DEFAULT);
       }
       ReadWriteDataLock.ExitReadLock();
     }

@@ -37,7 +37,7 @@ namespace MELRAVAN.Common.Context
       if (psk.Length != 0 && psk.Length != PresharedKeyExpectedBase64Length)
       {
         // Only the length is logged, never the key itself.
-        Logger.Warn($"VpnSessionPersisted.FromWire psk-malformed-coerced-empty observedLength={psk.Length}", Logger.VpnLogger);
+        Logger.Warn($"VpnSessionPersisted.FromWire psk-malformed-coerced-empty observedLength={psk.Length}", Logger.Tag.VPN);
         psk = string.Empty;
       }
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using MELRAVAN.Common.ConsoleConnection;
-using MELRAVAN.Common.Log;
 using MELRAVAN.Common.Platform;
 
 namespace MELRAVAN.Common.Credential
@@ -33,9 +32,10 @@ namespace MELRAVAN.Common.Credential
             var lanCheckTask = Task.Run(_lanImporter.CheckIfCanImport);
             var remoteConnectTask = Task.Run(_remoteImporter.ConnectConsole);
             await Task.WhenAny(lanCheckTask, remoteConnectTask);
-            // With forced LAN import, the LAN check is always awaited to completion so the remote
-            // path cannot win the race.
-            if (_lanImporter.IsForceLanImport() && !lanCheckTask.IsCompleted)
+            // With forced LAN import, or when the remote connect ended first without a connection,
+            // the LAN check is awaited to completion so the remote path cannot win the race.
+            if ((_lanImporter.IsForceLanImport() || remoteConnectTask is { IsCompletedSuccessfully: true, Result: false })
+                && !lanCheckTask.IsCompleted)
             {
                 await lanCheckTask;
             }

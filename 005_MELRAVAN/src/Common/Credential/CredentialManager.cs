@@ -2,7 +2,6 @@ using Identity.Net.Mvvm;
 using Identity.Net.Time;
 using Identity.Net.Utils;
 using MELRAVAN.Common.Context;
-using MELRAVAN.Common.Ds;
 using MELRAVAN.Common.Error;
 using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Json;
@@ -438,7 +437,7 @@ internal class CredentialManager : ICredentialCrypto
         // Both key pairs are made before a route is picked, so whichever importer runs uses the
         // same public keys. If either key is empty the import stops before any network call.
         var pubKeys = CredentialKeyPairFactory.GenerateTwoKeyPairs();
-        if (string.IsNullOrEmpty(pubKeys.user) || string.IsNullOrEmpty(pubKeys.console))
+        if (string.IsNullOrEmpty(pubKeys.cloudPubStr) || string.IsNullOrEmpty(pubKeys.consolePubStr))
         {
             Logger.Error("import cred v2: keypair generation failed", "[CREDENTIAL]");
             return false;
@@ -464,9 +463,9 @@ internal class CredentialManager : ICredentialCrypto
         {
             Logger.Info("import cred v2: route=lan-then-remote", "[CREDENTIAL]");
             LanImporter.LanImportResult lanResult = await new LanImporter(code, pubKeys).Import();
-            // "inited" means the LAN attempt reached no result, so control falls through to the
+            // "fail_normal" means the LAN attempt reached no result, so control falls through to the
             // cloud. Any other result, success or failure, ends the import here.
-            if (lanResult != LanImporter.LanImportResult.inited)
+            if (lanResult != LanImporter.LanImportResult.fail_normal)
             {
                 Logger.Info($"import cred v2: lan import result={lanResult}", "[CREDENTIAL]");
                 return lanResult == LanImporter.LanImportResult.success;

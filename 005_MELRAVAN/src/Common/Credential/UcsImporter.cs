@@ -82,7 +82,7 @@ namespace MELRAVAN.Common.Credential
 
             // Select the UCS SSO public-key registration flow based on invite context.
             var hasPassword = inviteData?.Password.IsEmpty() ?? true;
-            var data = hasPassword
+            UcsPostPublickeyData data = hasPassword
                 ? UcsPostPublickeyDataFactory.CreateIdp(_code, _pubkeys.Item1)
                 : UcsPostPublickeyDataFactory.CreateAd(_pubkeys.Item1, inviteData.Username, inviteData.Password);
 

@@ -3,13 +3,9 @@ using Identity.Net;
 using Identity.Net.Utils;
 using System;
 using System.Collections.Generic;
-using MELRAVAN.Common.Feedback;
 using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Json;
-using MELRAVAN.Common.Log;
 using MELRAVAN.Common.Platform;
-using MELRAVAN.Common.UI.Dialog.DiagnosisView;
-using MELRAVAN.Common.Web;
 
 namespace MELRAVAN.Common.Error
 {
@@ -168,7 +164,7 @@ namespace MELRAVAN.Common.Error
         /// <param name="jsonResult"></param>
         /// <param name="isCredResponse"></param>
         /// <returns></returns>
-        public static CredentialErrorType GetCredentialErrorType<T>(JsonResult<T> jsonResult, bool isCredResponse)
+        public static CredentialErrorType GetCredentialErrorType<T>(JsonResult<T> jsonResult, bool isCredResponse = false)
         {
 
             if (isCredResponse)

@@ -25,7 +25,8 @@ using MELRAVAN.Common.Credential;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Json.Credential;
 using MELRAVAN.Common.Platform;
-using log4net;
+using ILog = log4net.ILog;
+using HttpData = MELRAVAN.Common.Json.HttpData;
 
 namespace MELRAVAN.Common.Http;
 
@@ -702,10 +703,10 @@ internal static class UIDHttp
                     code,
                     ts: ts.ToString(),
                     sig,
-                    deviceId: deviceId,
-                    schemaVersion: Product.FeatureControl.DefaultSchemaVersion,
-                    ConsoleConfigVersion: GlobalContext.Instance.CredResponse?.ConsoleConfigVersion,
-                    configVersion: GlobalContext.Instance.CredResponse?.Version
+                    device_id: deviceId,
+                    schema_version: Product.FeatureControl.DefaultSchemaVersion,
+                    console_config_version: GlobalContext.Instance.CredResponse?.ConsoleConfigVersion,
+                    version: GlobalContext.Instance.CredResponse?.Version
                 )
                 .NewRequest("RotateCredentialV1")
                 .GetAsync(CancellationToken, HttpCompletionOption.ResponseContentRead)
@@ -737,8 +738,8 @@ internal static class UIDHttp
                     code,
                     ts: ts.ToString(),
                     sig,
-                    deviceId: deviceId,
-                    schemaVersion: "1.0"
+                    device_id: deviceId,
+                    schema_version: "1.0"
                 )
                 .NewRequest("ImportCredentialV1")
                 .GetAsync(CancellationToken, HttpCompletionOption.ResponseContentRead)

@@ -2,11 +2,8 @@ using Flurl.Http;
 using Identity.Net.Utils;
 using System;
 using MELRAVAN.Common.Http;
-using MELRAVAN.Common.Log;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Switch;
-using MELRAVAN.Common.Text;
-using MELRAVAN.Common.Window;
 
 namespace MELRAVAN.Common.Http
 {

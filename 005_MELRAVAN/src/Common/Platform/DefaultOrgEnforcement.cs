@@ -13,7 +13,7 @@ namespace MELRAVAN.Common.Platform
         /// </summary>
         public bool PassesPreSaveCheck(string idpInfoOrgDomain, string inviteDataOrgDomain) {
             var r = OrgDomainEnforcement.CheckPreSaveOrgDomain(idpInfoOrgDomain, inviteDataOrgDomain);
-            return r == OrgDomainEnforcement.Result.None || r == OrgDomainEnforcement.Result.Match;
+            return r == OrgDomainEnforcement.Result.NotEnforced || r == OrgDomainEnforcement.Result.Match;
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace MELRAVAN.Common.Platform
         /// </summary>
         public bool PassesResolvedCheck(string resolvedOrgDomain) {
             var r = OrgDomainEnforcement.CheckResolvedOrgDomain(resolvedOrgDomain);
-            return r == OrgDomainEnforcement.Result.None || r == OrgDomainEnforcement.Result.Match;
+            return r == OrgDomainEnforcement.Result.NotEnforced || r == OrgDomainEnforcement.Result.Match;
         }
     }
 }

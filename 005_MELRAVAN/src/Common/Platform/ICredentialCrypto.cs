@@ -5,8 +5,8 @@ namespace MELRAVAN.Common.Platform
     /// </summary>
     public interface ICredentialCrypto
     {
-        public bool DecryptUserCredential(bool isImport, string siteId = null);
-        public bool DecryptGlobalCredential(bool isImport, string siteId = null);
+        public bool DecryptUserCredential(bool isImport = true, string siteId = null);
+        public bool DecryptGlobalCredential(bool isImport = true, string siteId = null);
         public bool CheckIfCredUnavailable(string siteId);
     }
 }

@@ -34,7 +34,7 @@ namespace MELRAVAN.Common.Platform
 
         void UpdateWifiData();
 
-        (bool isConnected, bool credentialIsWrong, bool wifiNotConnected, bool isChecking) GetVisibilityState();
+        (bool IsAvailable, bool IsAdapterAvailable, bool IsRadioOn, bool ShouldEnable) GetVisibilityState();
         bool IsWifiConfigProperly();
 
         bool IsWifiBackendUnavailable();

@@ -2,7 +2,6 @@ using Identity.Net.Mvvm;
 using MELRAVAN.Common.ConsoleConnection.Data;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Credential;
-using MELRAVAN.Common.Json.WifiUpdate;
 
 namespace MELRAVAN.Common.Platform;
 

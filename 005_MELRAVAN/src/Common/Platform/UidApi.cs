@@ -121,7 +121,7 @@ namespace MELRAVAN.Common.Platform
         /// <summary>
         /// The tuple carries the old and new public keys in that order.
         /// </summary>
-        public Task<JsonResult<ImportedCredentialDataV2>> PostPublicKeyLocal(string gatewayIp, string code, (string pubKeyOld, string pubKeyNew) pubKeys)
+        public Task<JsonResult<ImportedCredentialDataV2>> PostPublicKeyLocal(string gatewayIp, string code, (string, string) pubKeys)
             => UIDHttp.PostPublicKeyLocal(gatewayIp, code, pubKeys);
 
         public Task<JsonResult<ImportedCredentialDataV2>> PostPublicKeyCloud(string host, PostPublickeyData data, Action<FlurlCall> afterCall = null)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using MELRAVAN.Common.Helpers;
 
 namespace MELRAVAN.Common.Platform
 {

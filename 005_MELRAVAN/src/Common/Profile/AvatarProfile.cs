@@ -1,7 +1,5 @@
-using Identity.Net.Json.User;
 using System;
 using System.Security.Cryptography;
-using MELRAVAN.Common.Json.DataContext;
 using MELRAVAN.Common.Platform;
 
 namespace MELRAVAN.Common.Profile

@@ -1,11 +1,7 @@
 using Identity.Net.Mvvm;
-using Identity.Net.ApiClient.OpenApi.Abstractions.Models;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Credential;
-using MELRAVAN.Common.Helpers;
 using MELRAVAN.Common.Json;
-using MELRAVAN.Common.Log;
-using static MELRAVAN.Common.Log.LogUtils;
 
 namespace MELRAVAN.Common.Profile
 {

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Identity.Net.Time;
 using log4net;
+using MELRAVAN.Common.Json.HttpData;
 
 namespace MELRAVAN.Common.ScreenShare
 {
@@ -24,7 +25,7 @@ namespace MELRAVAN.Common.ScreenShare
         private readonly string _siteId;
         private readonly IEnterpriseCloudUserTokenClient _client;
 
-        private EnterpriseCloudUserToken _cached;
+        private EnterpriseCloudUserTokenData _cached;
         private Task<string> _inFlight;
 
         public EnterpriseCloudUserTokenProvider(string siteId, IEnterpriseCloudUserTokenClient client = null)

@@ -8,6 +8,7 @@ using MELRAVAN.Common.Context;
 using MELRAVAN.Common.ConsoleConnection.Data;
 using Identity.Net.Security;
 using log4net;
+using GlobalContext = MELRAVAN.Common.Context.GlobalContext;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SIPSorcery.Net;
@@ -81,9 +82,9 @@ internal class NcaSignalingTransport : ISignalingTransport
         // and peer before wiping routing, so a viewer_stopped arriving just after a grace teardown
         // can still be matched to the session it belongs to.
         _latch = new SessionEndLatch(
-            logTag: "NCA",
+            logPrefix: "NCA",
             getGraceSeconds: () => DISCONNECT_GRACE_SECONDS,
-            onCleared: () =>
+            clearExtraStateUnderLock: () =>
             {
                 // These three must be captured before the routing fields are nulled below;
                 // reversing the order would leave the late-end correction comparing against nulls

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Identity.Net.Security;
 using log4net;
+using GlobalContext = MELRAVAN.Common.Context.GlobalContext;
 using log4net.Core;
 using Newtonsoft.Json.Linq;
 using MELRAVAN.Common.ConsoleConnection.Data;
@@ -12,7 +13,7 @@ using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Platform;
 using BrariRia.Net.MQTT;
 using BrariRia.Net.MQTT.Data;
-using MQTTnet.Client;
+using MQTTnet;
 using MQTTnet.Internal;
 using MELRAVAN.Common.Json.Credential;
 

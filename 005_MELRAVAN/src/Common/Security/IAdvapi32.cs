@@ -19,4 +19,7 @@ public enum ProtectionTier
 {
     Modern = 0,
     LegacyDpapi = 1,
+    // The scheme Protector writes now; credential.dat uses the same one.
+    Current = Modern,
+    CredentialScoped = Modern,
 }

@@ -38,7 +38,7 @@ namespace MELRAVAN.Common.Switch
             return GetEnv(host) != ENV.GA;
         }
 
-        public static SvcEnv GetSvcEnv(string host)
+        public static SvcEnv GetSvcEnv(string host = null)
         {
             // Blank host falls back to flag files, and staging wins when both flags are set.
             if (host.IsBlank())

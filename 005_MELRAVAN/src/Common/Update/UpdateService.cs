@@ -5,6 +5,7 @@ using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Setting;
+using MELRAVAN.Common.Utils;
 
 namespace MELRAVAN.Common.Update
 {

@@ -64,12 +64,12 @@ namespace MELRAVAN.Common.Utils
             }
             // A missing context maps to enum value 0.
             ChannelEnv channelEnv = (ChannelEnv)(PlatformServices.GlobalContext?.GetChannelEnv() ?? 0);
-            if (channelEnv != ChannelEnv.Prod)
+            if (channelEnv != ChannelEnv.Release)
             {
                 args.Add($"--channel={channelEnv}");
             }
             CloudEnv cloudEnv = FileHelper.GetCloudEnv();
-            if (cloudEnv != CloudEnv.Prod)   // omit (keep updater default) for Prod
+            if (cloudEnv != CloudEnv.prd)   // omit (keep updater default) for Prod
             {
                 args.Add($"--cloud={cloudEnv}");
             }

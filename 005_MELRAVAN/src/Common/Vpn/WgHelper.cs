@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using Identity.Net;
+using Identity.Net.Rpc;
 using MELRAVAN.Common.Network;
 using STDLog = MELRAVAN.Common.Logger;
 

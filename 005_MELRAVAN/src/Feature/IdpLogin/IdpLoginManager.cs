@@ -362,7 +362,7 @@ namespace MELRAVAN.Feature.IdpLogin
                 {
                     case ReauthRoute.DelegatedToWelcomeWindow:
                         Logger.Info($"ReauthenticateViaIdp site={Desensitizer.GetDesenValue(siteId, false)} open-welcome-delegated orgDomain={Desensitizer.GetDesenValue(decision.OrgDomain, false)}", "[IDP]");
-                        ServiceLocator.Resolve<IWindowService>().ShowWelcomeWindow(autoShowMsg: false, delegatedIdp: true, orgDomain: decision.OrgDomain);
+                        ServiceLocator.Resolve<IWindowService>().ShowWelcomeWindow(skipShow: false, requestOrgInfo: true, registryOrgDomain: decision.OrgDomain);
                         // True here means the welcome window took over, not that re-authentication
                         // finished.
                         return true;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MELRAVAN.Common.Unas;
 
 namespace MELRAVAN.Feature.Unas;
 

@@ -12,18 +12,17 @@ using MELRAVAN.Common;
 using MELRAVAN.Common.ConsoleConnection;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Json.Credential;
-using MELRAVAN.Common.Json.Credential.UnasGlobalInfo;
+using static MELRAVAN.Common.Json.Credential.UnasGlobalInfo;
 using MELRAVAN.Common.Json.Context;
-using MELRAVAN.Common.Json.Invite;
 using log4net;
+using GlobalContext = MELRAVAN.Common.Context.GlobalContext;
 
 
 using MELRAVAN.Common.Utils;
 using MELRAVAN.Common.Platform;
-using MELRAVAN.Common.Json.Credential.UnasGlobalInfo.SmbData;
-using MELRAVAN.Common.Json.Credential.UnasUserInfo.SmbUserData.SmbDrivesData;
-using MELRAVAN.Common.Json.Credential.UnasGlobalInfo.UnasDeviceHealth;
-using MELRAVAN.Common.Json.Credential.UnasUserInfo;
+using static MELRAVAN.Common.Json.Credential.UnasGlobalInfo.SmbData;
+using static MELRAVAN.Common.Json.Credential.UnasUserInfo.SmbUserData.SmbDrivesData;
+using static MELRAVAN.Common.Json.Credential.UnasUserInfo;
 
 namespace MELRAVAN.Feature.Unas
 {

@@ -51,6 +51,9 @@ namespace MELRAVAN.Feature.Unas
 
         private string Comment => BuildVaultComment(WorkspaceSid, SiteId);
 
+#if WINDOWS
+        // Windows only ("net use" and the Windows credential vault), and nothing calls these; on
+        // Linux, LinuxDriveMountService mounts the drives from the data above.
         public bool SaveCredential()
         {
             if (TypeExtension.IsBlank(Ip) || TypeExtension.IsBlank(DriveName) || TypeExtension.IsBlank(Username))
@@ -297,5 +300,6 @@ namespace MELRAVAN.Feature.Unas
             const string pattern = @"Status\s+OK";
             return Regex.IsMatch(output, pattern);
         }
+#endif
     }
 }

@@ -8,7 +8,6 @@ using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Json.Credential;
 using MELRAVAN.Common.Json.HttpData;
-using MELRAVAN.Common.Sdk;
 
 namespace MELRAVAN.Feature.VpnSession
 {

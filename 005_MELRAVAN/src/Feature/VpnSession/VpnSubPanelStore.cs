@@ -35,7 +35,7 @@ namespace MELRAVAN.Feature.VpnSession
         public void OnEnsureFailed(string siteId) => SetKind(siteId, VpnSubPanelKind.NetworkError);
 
         public void OnSsoFailed(string siteId, bool isRenew)
-            => SetKind(siteId, isRenew ? VpnSubPanelKind.RenewSsoFailed : VpnSubPanelKind.InitialSsoFailed);
+            => SetKind(siteId, isRenew ? VpnSubPanelKind.RenewFailed : VpnSubPanelKind.SignInFailed);
 
         public void OnUpdated(string siteId) => SetKind(siteId, VpnSubPanelKind.Empty);
 

@@ -5,7 +5,6 @@ using System.Text;
 using MELRAVAN.Common;
 using MELRAVAN.Common.ConsoleConnection;
 using MELRAVAN.Common.Http;
-using MELRAVAN.Common.Http.Remote;
 using MELRAVAN.Common.Json;
 using MELRAVAN.Common.Platform;
 using WebSocketState = System.Net.WebSockets.WebSocketState;
@@ -200,7 +199,7 @@ namespace MELRAVAN.Feature.Websocket
             if (!message!.IsGlobalCredUpdate && !message!.IsUserCredUpdate)
                 return;
 
-            Logger.Info($"ws recv cred update event", TAG.CREDENTIAL);
+            Logger.Info($"ws recv cred update event", Logger.Tag.CRED);
             OnCredUpdate?.Invoke(true);
         }
     }

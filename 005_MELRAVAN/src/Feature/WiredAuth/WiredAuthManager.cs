@@ -108,7 +108,7 @@ namespace MELRAVAN.Feature.WiredAuth
                 if (!_listening)
                     StartListen();
             }
-            catch (Exception e) { Logger.Error($"refresh port security info error: ", e, TAG.PORT_SECURITY); }
+            catch (Exception e) { Logger.Error($"refresh port security info error: ", e, Logger.Tag.WIRED_AUTH); }
             finally { _sem.Release(); }
         }
 
@@ -123,14 +123,14 @@ namespace MELRAVAN.Feature.WiredAuth
             var naSvc = PlatformServices.NetworkAuth;
             if (naSvc is null)
             {
-                Logger.Warn("INetworkAuthService not registered; skipping wired-auth profile install", TAG.PORT_SECURITY);
+                Logger.Warn("INetworkAuthService not registered; skipping wired-auth profile install", Logger.Tag.WIRED_AUTH);
                 return;
             }
 
             // The installed credential is recorded only after success, so a failed install is
             // retried on the next refresh.
             var result = naSvc.InstallProfile(_adpName, _authCred);
-            Logger.Info($"install wired-auth profile result: {result?.IsSuccess}, {result?.Message}", TAG.PORT_SECURITY);
+            Logger.Info($"install wired-auth profile result: {result?.IsSuccess}, {result?.Message}", Logger.Tag.WIRED_AUTH);
             if (result is not { IsSuccess: true })
                 return;
 
@@ -186,7 +186,7 @@ namespace MELRAVAN.Feature.WiredAuth
                     .FirstOrDefault(n => string.Equals(n.Id, _adpId, StringComparison.OrdinalIgnoreCase));
                 return ni?.OperationalStatus == OperationalStatus.Up;
             }
-            catch (Exception e) { Logger.Error("IsConnected check failed: ", e, TAG.PORT_SECURITY); }
+            catch (Exception e) { Logger.Error("IsConnected check failed: ", e, Logger.Tag.WIRED_AUTH); }
 
             return false;
         }
@@ -203,7 +203,7 @@ namespace MELRAVAN.Feature.WiredAuth
             netMon.NetworkAddressChanged += OnNetworkAddressChanged;
             _listening = true;
 
-            Logger.Info($"start listen Ethernet adapter connection", TAG.PORT_SECURITY);
+            Logger.Info($"start listen Ethernet adapter connection", Logger.Tag.WIRED_AUTH);
         }
 
         private void StopListen()
@@ -235,14 +235,14 @@ namespace MELRAVAN.Feature.WiredAuth
                 Logger.Info($"Ethernet status changed: " +
                             $"from {(oriConnected ? "Connected" : "Disconnected")} " +
                             $"to {(Connected ? "Connected" : "Disconnected")}.",
-                    TAG.PORT_SECURITY);
+                    Logger.Tag.WIRED_AUTH);
 
                 AuthSuccess = Connected && IsAuthSuccess();
                 OnEthernetChanged?.Invoke();
             }
             catch (Exception ex)
             {
-                Logger.Error("OnEthernetConnectionChanged error: ", ex, TAG.PORT_SECURITY);
+                Logger.Error("OnEthernetConnectionChanged error: ", ex, Logger.Tag.WIRED_AUTH);
                 // An error leaves the link treated as down, though AuthSuccess keeps its previous
                 // value.
                 Connected = false;

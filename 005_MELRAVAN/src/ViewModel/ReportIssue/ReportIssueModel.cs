@@ -1,5 +1,4 @@
 using Identity.Net;
-using Identity.Net.Http;
 using Identity.Net.Json;
 using Identity.Net.Mvvm;
 using Identity.Net.Time;
@@ -174,7 +173,7 @@ namespace MELRAVAN.ViewModel.ReportIssue
 			{
 				if (!await connector.Connect())
 				{
-					Logger.Info($"report issue via remote result: false (connect failed)", TAG.WEBRTC);
+					Logger.Info($"report issue via remote result: false (connect failed)", Logger.Tag.RTC);
 					return false;
 				}
 
@@ -182,17 +181,17 @@ namespace MELRAVAN.ViewModel.ReportIssue
                 // Waits up to 20000 ms for the send to complete.
                 if (!connector.SendMsg(requestUrl, postData, 20000))
                 {
-					Logger.Info($"report issue via remote result: false (send timed out)", TAG.WEBRTC);
+					Logger.Info($"report issue via remote result: false (send timed out)", Logger.Tag.RTC);
 					return false;
 				}
 
 				var result = IsResponseSuccess(connector.LastRequestResult);
-				Logger.Info($"report issue via remote result: {result}", TAG.WEBRTC);
+				Logger.Info($"report issue via remote result: {result}", Logger.Tag.RTC);
 				return result;
 			}
 			catch (Exception e)
 			{
-				Logger.Error($"report issue via remote error", e, TAG.WEBRTC);
+				Logger.Error($"report issue via remote error", e, Logger.Tag.RTC);
 				return false;
 			}
 			finally
@@ -215,7 +214,7 @@ namespace MELRAVAN.ViewModel.ReportIssue
 			}
 			catch (Exception e)
 			{
-				Logger.Error($"Failed to parse report-issue response body: {e.Message}", TAG.WEBRTC);
+				Logger.Error($"Failed to parse report-issue response body: {e.Message}", Logger.Tag.RTC);
 				return false;
 			}
 		}
@@ -234,7 +233,7 @@ namespace MELRAVAN.ViewModel.ReportIssue
 						var token = _cts.Token;
 						var result = await Task.Run(ReportIssue);
 						token.ThrowIfCancellationRequested();
-						PropReportState = result ? ReportIssueState.Success : ReportIssueState.Failed;
+						PropReportState = result ? ReportIssueState.Success : ReportIssueState.Failure;
 						if (result)
 						{
 							// The success state stays visible for 3 seconds; the dialog closes

@@ -14,7 +14,7 @@ using MELRAVAN.Common;
 
 namespace MELRAVAN.Avalonia.View.UserControls.Common
 {
-    public class TextInputForm : UserControl
+    public partial class TextInputForm : UserControl
     {
         public static readonly StyledProperty<string> PropTextProperty =
             AvaloniaProperty.Register<TextInputForm, string>(nameof(PropText), string.Empty);

@@ -7,6 +7,13 @@ using System;
 
 namespace MELRAVAN.Avalonia.View.UserControls.Common
 {
+    /// <summary>The two looks of a <see cref="UButton"/>.</summary>
+    public enum ButtonStyleType
+    {
+        Primary,
+        Secondary,
+    }
+
     public partial class UButton : UserControl
     {
         // ====================🔹 Cores 动态属性 🔹====================

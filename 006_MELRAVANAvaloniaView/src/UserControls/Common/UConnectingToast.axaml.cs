@@ -16,6 +16,34 @@ using MELRAVAN.Common.Json;
 
 namespace MELRAVAN.Avalonia.View.UserControls.Common;
 
+/// <summary>The two looks of the connecting toast.</summary>
+public enum UConnectingToastState
+{
+    Connecting,
+    Connected,
+}
+
+/// <summary>
+/// Toast shown over the dashboard while a site's credential loads: the directory's icon and
+/// name with a progress bar while connecting, then a check mark and "Connected".
+/// </summary>
+public partial class UConnectingToast : UserControl
+{
+    public static readonly StyledProperty<UConnectingToastState> StateProperty =
+        AvaloniaProperty.Register<UConnectingToast, UConnectingToastState>(nameof(State));
+
+    public UConnectingToastState State
+    {
+        get => GetValue(StateProperty);
+        set => SetValue(StateProperty, value);
+    }
+
+    public UConnectingToast()
+    {
+        InitializeComponent();
+    }
+}
+
 /// <summary>
 /// Shared converters for UConnectingToast. The toast state and the directory type
 /// drive its icon, text, text foreground and progress visibility.
@@ -57,12 +85,12 @@ internal static class UConnectingToastConverters
     /// </summary>
     private static string IdpToIconAsset(DirectoryType idp) => idp switch
     {
-        DirectoryType.ENTRA                  => "ic_ms_entra_id.png",
-        DirectoryType.ENTRAHYBRID            => "ic_ms_entra_id.png",
-        DirectoryType.ACTIVE_DIRECTORY       => "ic_microsoft.png",
-        DirectoryType.GOOGLE                    => "ic_google.png",
+        DirectoryType.MicrosoftEntra         => "ic_ms_entra_id.png",
+        DirectoryType.MicrosoftEntraOneClick => "ic_ms_entra_id.png",
+        DirectoryType.MicrosoftAD            => "ic_microsoft.png",
+        DirectoryType.GoogleWorkspace           => "ic_google.png",
         DirectoryType.LDAP                      => "ic_ldap.png",
-        DirectoryType.JUMPCLOUD_LDAP            => "ic_jumpcloud.png",
+        DirectoryType.JumpCloud                 => "ic_jumpcloud.png",
         _                                       => "ic_fingerprint.png",
     };
 
@@ -71,12 +99,12 @@ internal static class UConnectingToastConverters
     /// </summary>
     private static string IdpToDisplayName(DirectoryType idp) => idp switch
     {
-        DirectoryType.ENTRA                  => "Microsoft Entra",
-        DirectoryType.ENTRAHYBRID            => "Microsoft Entra",
-        DirectoryType.ACTIVE_DIRECTORY       => "Active Directory",
-        DirectoryType.GOOGLE                    => "Google Workspace",
+        DirectoryType.MicrosoftEntra         => "Microsoft Entra",
+        DirectoryType.MicrosoftEntraOneClick => "Microsoft Entra",
+        DirectoryType.MicrosoftAD            => "Active Directory",
+        DirectoryType.GoogleWorkspace           => "Google Workspace",
         DirectoryType.LDAP                      => "LDAP",
-        DirectoryType.JUMPCLOUD_LDAP            => "JumpCloud LDAP",
+        DirectoryType.JumpCloud                 => "JumpCloud LDAP",
         _                                       => "Identity",
     };
 
@@ -97,7 +125,7 @@ internal static class UConnectingToastConverters
             // shows the directory icon.
             string asset = arr.FirstOrDefault() is UConnectingToastState s && s == UConnectingToastState.Connected
                 ? "ic_checkmark.png"
-                : IdpToIconAsset(arr.Skip(1).FirstOrDefault() is DirectoryType d ? d : DirectoryType.NotSet);
+                : IdpToIconAsset(arr.Skip(1).FirstOrDefault() is DirectoryType d ? d : DirectoryType.None);
             return LoadBitmap(AssetsBase + asset);
         });
 
@@ -112,7 +140,7 @@ internal static class UConnectingToastConverters
             }
             // A missing or wrong-typed directory value becomes NotSet, which shows the generic
             // "Identity" name.
-            var idp = arr.Skip(1).FirstOrDefault() is DirectoryType d ? d : DirectoryType.NotSet;
+            var idp = arr.Skip(1).FirstOrDefault() is DirectoryType d ? d : DirectoryType.None;
             return IdpToDisplayName(idp);
         });
 

@@ -13,6 +13,11 @@ internal class EnterpriseCloudUserTokenData
 
     [JsonProperty("expireAtSec")]
     public long ExpireAtSec { get; set; }
+
+    /// <summary>
+    /// True while the token has an id and more than leadSec seconds left before it expires.
+    /// </summary>
+    public bool IsFresh(long nowSec, long leadSec) => !string.IsNullOrEmpty(UserTokenId) && ExpireAtSec - leadSec > nowSec;
 }
 /// <summary>
 /// Envelope around every enterprise service reply. Data is left at its default when the "data" key

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Identity.Net.Mvvm;
+using IDispatcher = Identity.Net.Mvvm.IDispatcher;
 
 namespace MELRAVAN.Avalonia.Platform
 {
