@@ -243,7 +243,7 @@ namespace MELRAVAN.Platform.Linux
                 JsonValueKind.String => element.GetString() ?? string.Empty,
                 JsonValueKind.Number
                     => element.TryGetInt32(out var i) ? (object)i
-                     : element.TryGetInt64(out var l) ? l
+                     : element.TryGetInt64(out var l) ? (object)l
                      : element.GetDouble(),
                 JsonValueKind.Object => UnwrapObject(element),
                 JsonValueKind.Array => UnwrapArray(element),

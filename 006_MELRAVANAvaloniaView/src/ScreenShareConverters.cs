@@ -51,16 +51,16 @@ internal static class ScreenShareConverters
 
     /// <summary>
     /// Banner background brush per variant. Returns transparent for
-    /// HIDDEN so the host panel's own background shows through.
+    /// None so the host panel's own background shows through.
     /// </summary>
     public static readonly IValueConverter BannerVariantToBackground =
         new FuncValueConverter<BannerVariant, IBrush>(v => v switch
         {
-            BannerVariant.INFO => BlueBg,
-            BannerVariant.WARN => BlueBg,
-            BannerVariant.INFO_TENANT => BlueBg,
-            BannerVariant.DEBUG => YellowBg,
-            BannerVariant.WARN_TENANT => YellowBg,
+            BannerVariant.Starting => BlueBg,
+            BannerVariant.Active => BlueBg,
+            BannerVariant.Ended => BlueBg,
+            BannerVariant.Interrupted => YellowBg,
+            BannerVariant.Expired => YellowBg,
             _ => TransparentBg
         });
 
@@ -82,91 +82,91 @@ internal static class ScreenShareConverters
                 return false;
             }
 
-            // A missing or non-BannerVariant first value counts as HIDDEN, so a broken binding
+            // A missing or non-BannerVariant first value counts as None, so a broken binding
             // hides the banner instead of throwing.
-            var v = list[0] is BannerVariant bv ? bv : BannerVariant.HIDDEN;
+            var v = list[0] is BannerVariant bv ? bv : BannerVariant.None;
             // Only a real true hides the banner. A null or non-bool dismissed value counts as not
             // dismissed.
             if (list[1] is bool dismissed && dismissed)
             {
                 return false;
             }
-            return v != BannerVariant.HIDDEN;
+            return v != BannerVariant.None;
         });
 
     /// <summary>
-    /// Yellow variants (DEBUG, WARN_TENANT) get dark title text. Every other variant, HIDDEN
+    /// Yellow variants (Interrupted, Expired) get dark title text. Every other variant, None
     /// included, gets white.
     /// </summary>
     public static readonly IValueConverter BannerVariantToTitleForeground =
         new FuncValueConverter<BannerVariant, IBrush>(v => v switch
         {
-            BannerVariant.DEBUG => DarkFg,
-            BannerVariant.WARN_TENANT => DarkFg,
+            BannerVariant.Interrupted => DarkFg,
+            BannerVariant.Expired => DarkFg,
             _ => WhiteFg
         });
 
     /// <summary>
-    /// This follows the same yellow/blue split as the background. HIDDEN falls to the blue close
+    /// This follows the same yellow/blue split as the background. None falls to the blue close
     /// colour.
     /// </summary>
     public static readonly IValueConverter BannerVariantToCloseForeground =
         new FuncValueConverter<BannerVariant, IBrush>(v => v switch
         {
-            BannerVariant.DEBUG => YellowCloseFg,
-            BannerVariant.WARN_TENANT => YellowCloseFg,
+            BannerVariant.Interrupted => YellowCloseFg,
+            BannerVariant.Expired => YellowCloseFg,
             _ => BlueCloseFg
         });
 
     /// <summary>
     /// These are the blue-background variants. IsWarnGlyph covers the yellow ones, so at most one
-    /// glyph shows and HIDDEN shows neither.
+    /// glyph shows and None shows neither.
     /// </summary>
     public static readonly IValueConverter IsInfoGlyph =
         new FuncValueConverter<BannerVariant, bool>(v => v switch
         {
-            BannerVariant.INFO => true,
-            BannerVariant.WARN => true,
-            BannerVariant.INFO_TENANT => true,
+            BannerVariant.Starting => true,
+            BannerVariant.Active => true,
+            BannerVariant.Ended => true,
             _ => false
         });
 
     public static readonly IValueConverter IsWarnGlyph =
         new FuncValueConverter<BannerVariant, bool>(v => v switch
         {
-            BannerVariant.DEBUG => true,
-            BannerVariant.WARN_TENANT => true,
+            BannerVariant.Interrupted => true,
+            BannerVariant.Expired => true,
             _ => false
         });
 
     /// <summary>
-    /// Only WARN counts as active; INFO does not.
+    /// Only Active counts as active; Starting does not.
     /// </summary>
     public static readonly IValueConverter IsActiveVariant =
-        new FuncValueConverter<BannerVariant, bool>(v => v == BannerVariant.WARN);
+        new FuncValueConverter<BannerVariant, bool>(v => v == BannerVariant.Active);
 
     /// <summary>
-    /// True when the banner is in a terminal variant (INFO_TENANT /
-    /// DEBUG / WARN_TENANT).
+    /// True when the banner is in a terminal variant (Ended /
+    /// Interrupted / Expired).
     /// </summary>
     public static readonly IValueConverter IsTerminalVariant =
         new FuncValueConverter<BannerVariant, bool>(v => v switch
         {
-            BannerVariant.INFO_TENANT => true,
-            BannerVariant.DEBUG => true,
-            BannerVariant.WARN_TENANT => true,
+            BannerVariant.Ended => true,
+            BannerVariant.Interrupted => true,
+            BannerVariant.Expired => true,
             _ => false
         });
 
     /// <summary>
     /// These are the two non-terminal variants, the complement of IsTerminalVariant apart from
-    /// HIDDEN.
+    /// None.
     /// </summary>
     public static readonly IValueConverter IsActionLinkVariant =
         new FuncValueConverter<BannerVariant, bool>(v => v switch
         {
-            BannerVariant.INFO => true,
-            BannerVariant.WARN => true,
+            BannerVariant.Starting => true,
+            BannerVariant.Active => true,
             _ => false
         });
 

@@ -37,6 +37,11 @@ public partial class ScreenShareFloatingIndicator : Window
     private readonly ScreenShareSourceBounds? _sourceBounds;
     private bool _programmaticClose;
 
+    /// <summary>Parameterless form the XAML loader requires; an indicator with no admin name.</summary>
+    public ScreenShareFloatingIndicator() : this(string.Empty, 0, null)
+    {
+    }
+
     public ScreenShareFloatingIndicator(
         string adminName,
         int totalDurationMinutes,

@@ -24,8 +24,8 @@ public partial class SplitVpnRulesWindow : Window
 		DataContext = viewModel;
 		var titleKey = viewModel.PropIsTunnelMode ? "vpn.split.rules_windows.title.tunnel" : "vpn.split.rules_windows.title.bypass";
 		var contentKey = viewModel.PropIsTunnelMode ? "vpn.split.rules_windows.content.tunnel" : "vpn.split.rules_windows.content.bypass";
-		FindControl<TextBlock>("tbTitle")?.SetValue(TextBlock.TextProperty, Identity.Net.Resource.GetString(titleKey) ?? string.Empty);
-		FindControl<TextBlock>("tbContent")?.SetValue(TextBlock.TextProperty, Identity.Net.Resource.GetString(contentKey) ?? string.Empty);
+		this.FindControl<TextBlock>("tbTitle")?.SetValue(TextBlock.TextProperty, Identity.Net.Resource.GetString(titleKey) ?? string.Empty);
+		this.FindControl<TextBlock>("tbContent")?.SetValue(TextBlock.TextProperty, Identity.Net.Resource.GetString(contentKey) ?? string.Empty);
 		IGlobalContext? context = PlatformServices.GlobalContext;
 		if (context != null)
 		{

@@ -36,13 +36,13 @@ internal static class StdWindowConverters
         new FuncValueConverter<RowConnectionState, bool>(s =>
             s is RowConnectionState.WifiConnected
               or RowConnectionState.VpnConnected
-              or RowConnectionState.WifiVpnConnected
+              or RowConnectionState.WifiAndVpnConnected
               or RowConnectionState.SessionExpired);
 
     public static readonly IValueConverter BadgeBackground =
         new FuncValueConverter<RowConnectionState, IBrush>(s => s switch
         {
-            RowConnectionState.WifiConnected or RowConnectionState.VpnConnected or RowConnectionState.WifiVpnConnected => BadgeConnectedBg,
+            RowConnectionState.WifiConnected or RowConnectionState.VpnConnected or RowConnectionState.WifiAndVpnConnected => BadgeConnectedBg,
             RowConnectionState.SessionExpired => BadgeExpiredBg,
             _ => null,
         });
@@ -50,7 +50,7 @@ internal static class StdWindowConverters
     public static readonly IValueConverter BadgeForeground =
         new FuncValueConverter<RowConnectionState, IBrush>(s => s switch
         {
-            RowConnectionState.WifiConnected or RowConnectionState.VpnConnected or RowConnectionState.WifiVpnConnected => BadgeConnectedFg,
+            RowConnectionState.WifiConnected or RowConnectionState.VpnConnected or RowConnectionState.WifiAndVpnConnected => BadgeConnectedFg,
             RowConnectionState.SessionExpired => BadgeExpiredFg,
             _ => null,
         });
@@ -63,7 +63,7 @@ internal static class StdWindowConverters
                 RowConnectionState.SessionExpired => "dashboard.sites.session.expired",
                 RowConnectionState.WifiConnected => "dashboard.sites.wifi.connected",
                 RowConnectionState.VpnConnected => "dashboard.sites.vpn.connected",
-                RowConnectionState.WifiVpnConnected => "dashboard.sites.wifi_vpn.connected",
+                RowConnectionState.WifiAndVpnConnected => "dashboard.sites.wifi_vpn.connected",
                 _ => null,
             };
             // States without a key give null instead of a lookup.

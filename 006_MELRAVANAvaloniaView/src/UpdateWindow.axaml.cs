@@ -121,7 +121,7 @@ public partial class UpdateWindow : Window
 
         switch (result.Status)
         {
-            case UpdateStatus.Available:
+            case UpdateStatus.UpdateAvailable:
                 _downloadUrl = result.DownloadUrl;
                 // A missing version formats as an empty string rather than failing.
                 _tbStatus.Text = string.Format(Resource.GetString("update.version_available"), result.LatestVersion ?? string.Empty);

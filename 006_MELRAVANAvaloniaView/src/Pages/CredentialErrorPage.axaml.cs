@@ -71,7 +71,7 @@ public partial class CredentialErrorPage : UserControl
 
         switch (_errorType)
         {
-            case CredentialErrorType.Err_Need_Update:
+            case CredentialErrorType.Update:
                 if (positive != null)
                 {
                     positive.IsVisible = true;
@@ -81,7 +81,7 @@ public partial class CredentialErrorPage : UserControl
                     negative.Content = Resource.GetString("common.button.cancel");
                 break;
 
-            case CredentialErrorType.Err_SymbolUnfixable:
+            case CredentialErrorType.NetworkTimeout:
                 if (positive != null)
                 {
                     positive.IsVisible = true;
@@ -92,14 +92,14 @@ public partial class CredentialErrorPage : UserControl
                 break;
 
             // These types get only the dismiss button, keeping the "OK" label set above.
-            case CredentialErrorType.Err_CheckingFail:
-            case CredentialErrorType.Err_ChecksumBad:
-            case CredentialErrorType.Err_Fuckit:
+            case CredentialErrorType.Deactivated:
+            case CredentialErrorType.Revoked:
+            case CredentialErrorType.Deactivated_Revoked:
                 if (positive != null) positive.IsVisible = false;
                 if (negative != null) negative.IsVisible = true;
                 break;
 
-            case CredentialErrorType.Err_CantPlayUID:
+            case CredentialErrorType.ServiceDeactivated:
                 if (positive != null) positive.IsVisible = false;
                 if (negative != null)
                 {
@@ -110,7 +110,7 @@ public partial class CredentialErrorPage : UserControl
 
             // This case puts "Close" on the positive button and hides the negative one.
             // OnPositiveClick therefore cancels for this type rather than retrying.
-            case CredentialErrorType.Err_CheckingHelp:
+            case CredentialErrorType.EnforcementRemoval:
                 if (positive != null)
                 {
                     positive.IsVisible = true;
@@ -150,11 +150,11 @@ public partial class CredentialErrorPage : UserControl
     /// </summary>
     private void OnPositiveClick(object? sender, RoutedEventArgs e)
     {
-        if (_errorType == CredentialErrorType.Err_Need_Update)
+        if (_errorType == CredentialErrorType.Update)
         {
             UpdateLauncher.Launch(false);
         }
-        else if (_errorType == CredentialErrorType.Err_CheckingHelp)
+        else if (_errorType == CredentialErrorType.EnforcementRemoval)
         {
             if (TopLevel.GetTopLevel(this) is CredentialWindow window)
                 window.OnVerifyCancel?.Invoke();

@@ -213,15 +213,15 @@ public partial class CredentialVerifyPage : UserControl
         // Token and binding mismatches keep the user on this page with inline text; every other
         // error type replaces the page.
         CredentialErrorType errType = ImportContext.Instance.CredErrorType;
-        if (errType == CredentialErrorType.TokenMismatch ||
-            errType == CredentialErrorType.BindingMismatch)
+        if (errType == CredentialErrorType.VerifyCodeError ||
+            errType == CredentialErrorType.CODE_CREDENTIAL_LINK_CODE_NOT_MATCH)
         {
             model.PropCanShowErrorText = true; // shown as an inline text error on this page
             return;
         }
 
         if (TopLevel.GetTopLevel(this) is not CredentialWindow topWindow) return;
-        if (errType == CredentialErrorType.NoWiFiCredential)
+        if (errType == CredentialErrorType.SpecificWifiRequired)
         {
             model.PropCanShowErrorText = false;
             topWindow.TurnPage(new CredentialWiFiPage { DataContext = DataContext });
@@ -281,6 +281,24 @@ public partial class CredentialVerifyPage : UserControl
 
         normalised = c.ToString();
         return true;
+    }
+
+    /// <summary>
+    /// Turns pasted text into a code of exactly <paramref name="length"/> characters, with the
+    /// rule a typed cell follows (0-9 and A-Z, letters upper-cased). Spaces, tabs, line breaks
+    /// and dashes between the characters are dropped; anything else, or another length, gives null.
+    /// </summary>
+    internal static string? NormalizePastedCode(string? raw, int length)
+    {
+        if (string.IsNullOrEmpty(raw)) return null;
+        var code = new System.Text.StringBuilder(length);
+        foreach (char ch in raw)
+        {
+            if (char.IsWhiteSpace(ch) || ch == '-') continue;
+            if (!IsValidCodeChar(ch.ToString(), out string normalised)) return null;
+            code.Append(normalised);
+        }
+        return code.Length == length ? code.ToString() : null;
     }
 
     private void OnCodeBoxTextChanged(object? sender, TextChangedEventArgs e)

@@ -138,7 +138,7 @@ public partial class CredentialWiFiPage : UserControl
                     return;
                 }
 
-                cw.TurnPage(new CredentialVerifyPage(vm, verified: true, autofill: true));
+                cw.TurnPage(new CredentialVerifyPage(vm, needCode: true, autoLoadWhenNeedCode: true));
             }
             catch (Exception ex)
             {

@@ -27,7 +27,7 @@ public partial class WelcomePage : UserControl
 
         var tb = this.FindControl<TextBlock>("tbGuideMore2");
         if (tb != null)
-            TextBlockPortionBold.Bold(tb, "setup.welcome.guide.more.2");
+            TextBlockPortionBold.Bold(tb, "setup.welcome.guide.more.2", false);
 
         // A rejection raised before this page loaded is kept as a pending flag and turned into the
         // visible error here, after ResetProperties, so the reset cannot clear it.

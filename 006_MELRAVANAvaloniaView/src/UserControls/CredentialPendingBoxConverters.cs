@@ -14,7 +14,7 @@ internal static class CredentialPendingBoxConverters
     /// <summary>エラー種別から詳細テキストのリソースキーを選択する</summary>
     internal static string DetailTextKey(CredentialErrorType t) => t switch
     {
-        CredentialErrorType.ReSign => "error.ucs.re_sign",
+        CredentialErrorType.UcsResign => "error.ucs.re_sign",
         CredentialErrorType.ServiceUnavailable => "error.ucs.service_unavailable",
         _ => "error.network_error",
     };

@@ -104,10 +104,10 @@ public partial class ReportIssueBox : UserControl
         // Anything not Wi-Fi or VPN falls back to Other, including when the radio buttons cannot
         // be found.
         var type = rbwifi?.IsChecked == true
-            ? ReportIssueType.WifiConnectionIssue
+            ? ReportIssueType.WiFi
             : rbvpn?.IsChecked == true
-                ? ReportIssueType.VpnConnectionIssue
-                : ReportIssueType.OtherTypeIssue;
+                ? ReportIssueType.VPN
+                : ReportIssueType.Other;
 
         vm.Issue = new Issue { type = type, description = tb?.Text ?? string.Empty};
         vm.CmdSubmit?.Execute(null);

@@ -70,7 +70,7 @@ namespace MELRAVAN.Avalonia.View.UserControls {
                 if (confirmed) {
                     // Sender-initiated end.
                     MELRAVAN.Common.ScreenShare.ScreenShareManager.GetInstance()
-                        .Stop(endReason: Common.ScreenShare.ScreenShareEndReason.UserStopped);
+                        .Stop(endReason: global::MELRAVAN.Common.ScreenShare.ScreenShareEndReason.UserStopped);
                 }
             }
             catch (Exception ex) {
@@ -79,7 +79,7 @@ namespace MELRAVAN.Avalonia.View.UserControls {
         }
 
         /// <summary>
-        /// Action link click. Only for the AwaitingMatch / Setup variants the
+        /// Action link click. Only for the Starting / Active variants the
         /// click is routed to the bound VM's CmdStopSharing; for any other
         /// variant it is a no-op.
         /// </summary>
@@ -91,9 +91,9 @@ namespace MELRAVAN.Avalonia.View.UserControls {
             if (!(DataContext is ScreenShareBoxModel vm))
                 return;
 
-            // AwaitingMatch / Setup -> stop sharing.
-            if (vm.PropBannerVariant == BannerVariant.AwaitingMatch
-                || vm.PropBannerVariant == BannerVariant.Setup) {
+            // Starting / Active -> stop sharing.
+            if (vm.PropBannerVariant == BannerVariant.Starting
+                || vm.PropBannerVariant == BannerVariant.Active) {
                 var cmd = vm.CmdStopSharing;
                 // CanExecute is checked first so a command the VM has disabled is never run.
                 if (cmd != null && cmd.CanExecute(null))

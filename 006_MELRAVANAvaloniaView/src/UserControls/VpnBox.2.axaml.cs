@@ -338,7 +338,7 @@ internal static class VpnBoxConverters
             var list = (values ?? System.Linq.Enumerable.Empty<object?>()).ToList();
             if (list.Count < 3) return false;
             // A mode value that is not a VpnSubPanelKind, such as null, does not count as None.
-            bool isNone = list[0] is VpnSubPanelKind k && k == VpnSubPanelKind.None;
+            bool isNone = list[0] is VpnSubPanelKind k && k == VpnSubPanelKind.Empty;
             // Only a boxed true counts as busy or all-ok. Null or an unset value counts as false,
             // which leaves the body visible.
             bool busy = list[1] is true;

@@ -53,7 +53,7 @@ public class InviteLinkTests
         Assert.True(ctx.InviteData.IsCredentialV3);
         Assert.True(ctx.InviteData.IsNonIdpImport);
         // the share-link layout is not read for an org link
-        Assert.Null(ctx.InviteData.Host);
+        Assert.Equal("", ctx.InviteData.Host);
     }
 
     [Fact]

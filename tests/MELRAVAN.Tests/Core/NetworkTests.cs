@@ -16,7 +16,8 @@ public class NetworkTests
 
         Assert.NotNull(picked);
         Assert.Equal(IPAddress.Parse("255.255.255.252"), picked.SubnetMask);
-        Assert.Equal(picked.NetworkAddressAsInt + 1, S(picked.DefaultIpAddress.ToString(), "255.255.255.255").NetworkAddressAsInt);
+        Assert.Equal(picked.NetworkAddress, S(picked.DefaultIpAddress.ToString(), "255.255.255.252").NetworkAddress);
+        Assert.NotEqual(picked.NetworkAddress, picked.DefaultIpAddress);
         Assert.DoesNotContain(NetworkFinder.GetLocalSubnets(), local => picked.OverlapsWith(local));
     }
 

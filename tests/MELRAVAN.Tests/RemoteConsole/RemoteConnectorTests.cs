@@ -1,13 +1,10 @@
 using System;
 using System.Buffers.Binary;
-using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using Flurl.Http.Testing;
-using Identity.Net.Log;
 using Identity.Net.Mvvm;
 using Ionic.Zlib;
-using MELRAVAN.Common;
 using MELRAVAN.Common.ConsoleConnection;
 using MELRAVAN.Common.ConsoleConnection.Data.UCPv4;
 using MELRAVAN.Common.Http;
@@ -20,13 +17,6 @@ namespace MELRAVAN.Tests.RemoteConsole
 {
     public class RemoteConnectorTests
     {
-        static RemoteConnectorTests()
-        {
-            var logDir = Path.Combine(Path.GetTempPath(), "melravan-tests-log");
-            foreach (var repo in Logger.Repositories)
-                LogConfigurator.Configure(repo, logDir, false);
-        }
-
         [Fact]
         public void RequestFrame_CarriesRoutingHeaderAndBody_BigEndianLengths()
         {

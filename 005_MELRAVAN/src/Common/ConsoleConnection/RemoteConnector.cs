@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Identity.Net.Security;
 using Newtonsoft.Json;
 using SIPSorcery.Net;
 
@@ -193,7 +194,7 @@ namespace MELRAVAN.Common.ConsoleConnection
                     return;
 
                 var msg = UCPHelper.ParseMessage(frame);
-                Logger.Debug($"reply header: {msg.header.data}", TAG);
+                Logger.Debug($"reply header: {Desensitizer.DesenJsonString(msg.header.data)}", TAG);
                 LastRequestResult = msg.body.data;
                 HasReceivedMsg = true;
                 _recvBuffer.SetLength(0);

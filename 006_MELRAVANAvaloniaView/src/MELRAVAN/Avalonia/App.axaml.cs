@@ -99,7 +99,7 @@ public class App : Application
         };
         IdpLoginManager.OnShowCredentialWindow = () =>
         {
-            AppModel.GetInstance().ShowCredentialWindow(show: true);
+            AppModel.GetInstance().ShowCredentialWindow(needCode: true);
         };
         // A removed credential disconnects the site's Wi-Fi and VPN and stops screen sharing for
         // that site. Null platform services are skipped.
@@ -124,7 +124,7 @@ public class App : Application
         {
             Dispatcher.UIThread.Post(() =>
             {
-                var win = new CredentialWindow(CredentialErrorType.RemovedByEnforcement, removedWorkspaceNames);
+                var win = new CredentialWindow(CredentialErrorType.EnforcementRemoval, removedWorkspaceNames);
                 win.Show();
                 win.Activate();
             });
@@ -166,7 +166,7 @@ public class App : Application
                 {
                     var updateService = PlatformServices.Update;
                     if (updateService != null)
-                        await updateService.CheckAsync(interactive: true);
+                        await updateService.CheckAsync(isAuto: true);
                 }
                 catch (Exception ex) { Logger.Error("Startup auto update-check failed", ex, "[UPDATE]"); }
             });

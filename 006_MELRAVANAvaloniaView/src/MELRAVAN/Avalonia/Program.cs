@@ -109,7 +109,7 @@ internal static class Program
         var hasDeepLink = AvaloniaArgvUri.TryExtractDeepLinkUri(args, out var deepLink);
         Logger.Info(
             $"second-instance hand-off: {args?.Length ?? 0} arg(s), deep-link={AvaloniaArgvUri.DescribeForLog(hasDeepLink ? deepLink : null)}",
-            Logger.TagCredential);
+            Logger.Tag.CRED);
         // The event may arrive off the UI thread, so view-model work is marshalled onto the
         // dispatcher.
         Dispatcher.UIThread.Post(() =>

@@ -16,19 +16,19 @@ internal static class CredentialErrorConverters
     /// </summary>
     internal static string OrgLoadingTitleKey(CredentialErrorType t) => t switch
     {
-        CredentialErrorType.NetworkUnavailable => "error.network",
-        CredentialErrorType.Session => "error.credential.title.expired",
-        CredentialErrorType.Tenant => "error.credential.title.not_available",
-        CredentialErrorType.Account => "error.credential.title.not_available",
+        CredentialErrorType.NetworkError => "error.network",
+        CredentialErrorType.Expired => "error.credential.title.expired",
+        CredentialErrorType.organization_not_found => "error.credential.title.not_available",
+        CredentialErrorType.identity_hub_not_found => "error.credential.title.not_available",
         _ => "dashboard.sign_in.fail.title",
     };
 
     // Close replaces Cancel on the dead-ends: there is nothing to try again.
     internal static string OrgLoadingCancelTextKey(CredentialErrorType t) => t switch
     {
-        CredentialErrorType.Session => "common.button.close",
-        CredentialErrorType.Tenant => "common.button.close",
-        CredentialErrorType.Account => "common.button.close",
+        CredentialErrorType.Expired => "common.button.close",
+        CredentialErrorType.organization_not_found => "common.button.close",
+        CredentialErrorType.identity_hub_not_found => "common.button.close",
         _ => "common.button.cancel",
     };
 
@@ -36,28 +36,27 @@ internal static class CredentialErrorConverters
     // session, tenant and account dead-ends.
     internal static bool ShouldShowTryAgain(bool domainError, CredentialErrorType t) => domainError && t switch
     {
-        CredentialErrorType.Session => false,
-        CredentialErrorType.Tenant => false,
-        CredentialErrorType.Account => false,
+        CredentialErrorType.Expired => false,
+        CredentialErrorType.organization_not_found => false,
+        CredentialErrorType.identity_hub_not_found => false,
         _ => true,
     };
 
     /// <summary>
-    /// Network here is a different member from NetworkUnavailable in the org-loading table. Any
-    /// unlisted type, including NetworkUnavailable, shows the same message as Username.
+    /// Any unlisted type shows the same message as an unknown account.
     /// </summary>
     internal static string ADLoginMessageKey(CredentialErrorType t) => t switch
     {
-        CredentialErrorType.Network => "error.network.check",
-        CredentialErrorType.Username => "error.ucs.login.account_not_exit",
-        CredentialErrorType.Password => "error.ucs.login.invalid_password",
-        CredentialErrorType.MultipleAccounts => "error.ucs.delegate.CODE_DIRECTORY_U_TOO_MANY_RETURNED",
-        CredentialErrorType.ChangePwdAtNextLogon => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_MUST_CHANDE_PWD",
-        CredentialErrorType.AccountLocked => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_LOCKED",
-        CredentialErrorType.AccountExpired => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_EXPIRED",
-        CredentialErrorType.AccountDisabled => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_DISABLED",
-        CredentialErrorType.PasswordExpired => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_PWD_EXPIRED",
-        CredentialErrorType.UserNotAllowed => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_NOT_ALLOW_LOGIN",
+        CredentialErrorType.NetworkError => "error.network.check",
+        CredentialErrorType.UcsAccountNotExist => "error.ucs.login.account_not_exit",
+        CredentialErrorType.UcsInvalidPassword => "error.ucs.login.invalid_password",
+        CredentialErrorType.CODE_DIRECTORY_U_TOO_MANY_RETURNED => "error.ucs.delegate.CODE_DIRECTORY_U_TOO_MANY_RETURNED",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_MUST_CHANDE_PWD => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_MUST_CHANDE_PWD",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_LOCKED => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_LOCKED",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_EXPIRED => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_EXPIRED",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_DISABLED => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_ACCOUNT_DISABLED",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_PWD_EXPIRED => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_PWD_EXPIRED",
+        CredentialErrorType.CODE_DIRECTORY_INVALID_CREDENTIALS_NOT_ALLOW_LOGIN => "error.ucs.delegate.CODE_DIRECTORY_INVALID_CREDENTIALS_NOT_ALLOW_LOGIN",
         _ => "error.ucs.login.account_not_exit",
     };
 
