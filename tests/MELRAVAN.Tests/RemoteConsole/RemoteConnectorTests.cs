@@ -15,8 +15,13 @@ using Xunit;
 
 namespace MELRAVAN.Tests.RemoteConsole
 {
-    public class RemoteConnectorTests
+    // Connect reaches the API through the process-wide ServiceLocator, so these run in the
+    // collection that has it alone.
+    [Collection("Core service locator")]
+    public class RemoteConnectorTests : IDisposable
     {
+        public void Dispose() => ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
+
         [Fact]
         public void RequestFrame_CarriesRoutingHeaderAndBody_BigEndianLengths()
         {
@@ -97,8 +102,7 @@ namespace MELRAVAN.Tests.RemoteConsole
         private static void UseRealUidApi()
         {
             UIDHttp.Enable();
-            if (PlatformServices.UidApi is not UidApi)
-                ServiceLocator.Initialize(new ServiceCollection().AddSingleton<IUidApi, UidApi>().BuildServiceProvider());
+            ServiceLocator.Initialize(new ServiceCollection().AddSingleton<IUidApi, UidApi>().BuildServiceProvider());
         }
 
         /// <summary>A console reply frame: JSON header block, then a zlib-compressed body block.</summary>
