@@ -324,7 +324,7 @@ namespace MELRAVAN.Avalonia.View
             vpnBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowVpn"));
 
             var unasSmbBox = Named(new UnasSmbBox(), "ucUnasSmb");
-            unasSmbBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowUnasSmb"));
+            unasSmbBox.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowBraririaDrive"));
 
             // The resource list starts hidden and fully transparent. Opacity changes fade over 200
             // ms through the transition, and IsVisible has to be set separately because opacity 0

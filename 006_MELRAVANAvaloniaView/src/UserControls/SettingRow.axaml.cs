@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
-using MELRAVAN.Avalonia.ViewModel.Menu;
 
 namespace MELRAVAN.Avalonia.View.UserControls
 {

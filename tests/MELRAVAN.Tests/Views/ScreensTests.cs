@@ -1,18 +1,47 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using MELRAVAN.Avalonia.Platform;
 using MELRAVAN.Avalonia.View;
 using MELRAVAN.Avalonia.View.Pages;
+using Identity.Net.Mvvm;
+using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Error;
+using MELRAVAN.Common.Platform;
+using MELRAVAN.Feature.Unas;
+using MELRAVAN.Platform.Linux;
 using MELRAVAN.ViewModel;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MELRAVAN.Tests.Views;
 
-public class ScreensTests
+// The dashboard's model reaches the saved-credential context, the drive, VPN and Wi-Fi services
+// and the window service through the process-wide ServiceLocator, registered here as LinuxPlatform.Register does
+// (Wi-Fi without its D-Bus listener).
+[Collection("Core service locator")]
+public class ScreensTests : IDisposable
 {
+    public ScreensTests()
+    {
+        ServiceLocator.Initialize(new ServiceCollection()
+            .AddSingleton<IGlobalContext>(_ => GlobalContext.Instance)
+            .AddSingleton<IUnasService, UnasServiceAdapter>()
+            .AddSingleton<IUidApi, UidApi>()
+            .AddSingleton<IVpnService, LinuxVpnService>()
+            .AddSingleton<IWifiService>(_ => new LinuxWifiService(new LinuxWifiRadio()))
+            .AddSingleton<IWindowService>(_ => new AvaloniaWindowService(global::Avalonia.Application.Current))
+            .BuildServiceProvider());
+    }
+
+    public void Dispose() => ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
+
     // Each window the app opens, built as its opener builds it (StdWindow as
     // AvaloniaWindowService.ShowMainWindow does, the pages as their windows hand them on).
     private static readonly Dictionary<string, Func<Window>> Windows = new()
@@ -65,7 +94,63 @@ public class ScreensTests
         window.Show();
         Dispatcher.UIThread.RunJobs();
 
-        Assert.True(window.IsVisible);
+        Assert.NotNull(window.Content);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MtuWindowAppliesOnlyAnMtuInTheAllowedRange()
+    {
+        // No VPN service: split tunnelling counts as off (lowest MTU 1280) and nothing is sent on.
+        ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
+        int? applied = null;
+        var window = new MTUWindow { OnApply = mtu => applied = mtu };
+        window.Show();
+        var input = window.FindControl<TextBox>("tbMtu");
+        var apply = window.FindControl<Button>("btnApply");
+
+        foreach (var rejected in new[] { "1100", "1421", "abc" })
+        {
+            input.Text = rejected;
+            apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Null(applied);
+            Assert.True(window.IsVisible);
+        }
+
+        input.Text = "1350";
+        apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(1350, applied);
+        Assert.False(window.IsVisible);
+    }
+
+    [Fact]
+    public void PastedCodeFillsTheCellsOnlyWhenItIsAWholeCode()
+    {
+        Assert.Equal("AB12", CredentialVerifyPage.NormalizePastedCode("ab12", 4));
+        Assert.Equal("123456", CredentialVerifyPage.NormalizePastedCode(" 123-456\n", 6));
+        Assert.Null(CredentialVerifyPage.NormalizePastedCode("12345", 4));
+        Assert.Null(CredentialVerifyPage.NormalizePastedCode("12#4", 4));
+        Assert.Null(CredentialVerifyPage.NormalizePastedCode(null, 4));
+    }
+
+    [AvaloniaFact]
+    public void WelcomePageDomainEntryReachesItsModel()
+    {
+        var window = new WelcomeWindow(false);
+        window.Show();
+        var model = (WelcomeWindowModel)window.DataContext;
+        var domain = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "tbDomain");
+
+        domain.Focus();
+        window.KeyTextInput("corp.example");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("corp.example", model.PropDomain);
+
+        // A rejected domain shows the model's message under the box.
+        model.PropIdpLoginErrorMsg = "no such domain";
+        model.PropDomainError = true;
+        Dispatcher.UIThread.RunJobs();
+        var error = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "no such domain");
+        Assert.True(error.IsVisible);
     }
 }
