@@ -53,11 +53,11 @@ internal sealed class FakeHelper : IPrivilegedHelper
 
     public Task<HelperResult> InstallCertAsync(string certPem, string fingerprint) => Done($"cert-install {fingerprint} {certPem}");
     public Task<HelperResult> UninstallCertAsync(string fingerprint) => Done("cert-uninstall " + fingerprint);
-    public Task<HelperResult> WireGuardUpAsync(string interfaceName, string configText, string siteName) => Done("wg-up " + interfaceName);
+    public Task<HelperResult> WireGuardUpAsync(string interfaceName, string configText, string siteName) => Done($"wg-up {interfaceName} {siteName} {configText}");
     public Task<HelperResult> WireGuardDownAsync(string interfaceName) => Done("wg-down " + interfaceName);
     public Task<HelperResult> SplitVpnUpAsync(string utunnelConfigJson) => Done("split-up " + utunnelConfigJson);
     public Task<HelperResult> SplitVpnDownAsync() => Done("split-down");
-    public Task<HelperResult> InstallWiredAuthAsync(string connectionName, string keyfileContent, string caCertContent) => Done($"wired-auth-install {connectionName} {keyfileContent}");
+    public Task<HelperResult> InstallWiredAuthAsync(string connectionName, string keyfileContent, string caCertContent) => Done($"wired-auth-install {connectionName} {keyfileContent}{caCertContent}");
     public Task<HelperResult> UninstallWiredAuthAsync(string connectionName) => Done("wired-auth-uninstall " + connectionName);
     public Task<HelperResult> ReconcileVpnDnsAsync() => Done("dns-reconcile");
 }

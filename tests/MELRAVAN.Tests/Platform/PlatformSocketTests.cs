@@ -80,10 +80,15 @@ public class PlatformSocketTests(DaemonSocketFixture fixture)
         var received = new TaskCompletionSource<string[]>();
         first.SecondInstanceArgs += args => received.TrySetResult(args);
 
+        // argv as Program hands it on: the program itself, then the deep link the desktop passed
+        string[] argv = ["/usr/lib/BrariRia-Endpoint/MELRAVAN.Avalonia", "identity-standard://identity-standard/?url=https%3A%2F%2Flink.cloud.example%2F%3Fid%3DL1"];
         Assert.True(first.TryAcquire("platform-test", []));
-        Assert.False(second.TryAcquire("platform-test", ["--autorun", "brariria://invite?code=1"]));
+        Assert.False(second.TryAcquire("platform-test", argv));
 
         Assert.True(received.Task.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(["--autorun", "brariria://invite?code=1"], received.Task.Result);
+        Assert.Equal(argv, received.Task.Result);
+        // what the first copy's Program takes from them for AppModel.HandleCommandLine
+        Assert.True(MELRAVAN.Avalonia.AvaloniaArgvUri.TryExtractDeepLinkUri(received.Task.Result, out var link));
+        Assert.Equal(argv[1], link);
     }
 }
