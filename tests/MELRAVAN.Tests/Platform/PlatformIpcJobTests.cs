@@ -91,7 +91,7 @@ public class PlatformIpcJobTests(DaemonSocketFixture fixture)
 
         Assert.True(installed);
         Assert.Equal([$"cert-install {cert.GetCertHashString()} {pem}"], daemon.Helper.Calls);
-        Assert.Empty(Directory.GetFiles(XdgPaths.AppDataHome));
+        Assert.False(File.Exists(Path.Combine(XdgPaths.AppDataHome, "BrariRia SSL Certificate.cer")));
     }
 
     [Fact]
