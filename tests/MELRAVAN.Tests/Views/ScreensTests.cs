@@ -153,4 +153,37 @@ public class ScreensTests : IDisposable
         var error = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "no such domain");
         Assert.True(error.IsVisible);
     }
+
+    [AvaloniaFact]
+    public void FramedDomainBoxDrawsNoBorderOfItsOwnWhenFocused()
+    {
+        // The frame around the domain box draws the border (red on a rejected domain); the box
+        // itself, class input-noborder, stays borderless and clear when focused.
+        var window = new WelcomeWindow(false);
+        window.Show();
+        var domain = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "tbDomain");
+
+        domain.Focus();
+        Dispatcher.UIThread.RunJobs();
+        var border = domain.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PART_BorderElement");
+        Assert.True(domain.IsFocused);
+        Assert.Equal(new global::Avalonia.Thickness(0), border.BorderThickness);
+    }
+
+    [AvaloniaFact]
+    public void CredentialErrorMessageStaysClearOfTheButtonsBelowIt()
+    {
+        // The credential window sizes to its page; a message of several lines still ends well
+        // above the page's buttons instead of running into them.
+        var window = new CredentialWindow(CredentialErrorType.Revoked);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var message = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "tbErrorMessage");
+        var button = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "bdNegative");
+
+        var messageBottom = global::Avalonia.VisualExtensions.TranslatePoint(message, new global::Avalonia.Point(0, message.Bounds.Height), window)!.Value.Y;
+        var buttonTop = global::Avalonia.VisualExtensions.TranslatePoint(button, new global::Avalonia.Point(0, 0), window)!.Value.Y;
+        Assert.False(string.IsNullOrEmpty(message.Text));
+        Assert.True(buttonTop - messageBottom >= 8, $"message ends at {messageBottom}, button starts at {buttonTop}");
+    }
 }
