@@ -348,11 +348,6 @@ internal sealed class LinuxSplitVpnClient : IVpnClient
     public string FetchConnectedIp() => string.Empty;
 
     /// <summary>
-    /// Not supported on this platform, as in <see cref="LinuxWgClient"/>.
-    /// </summary>
-    public bool HasInternet() => throw new NotSupportedException();
-
-    /// <summary>
     /// Property names are lowercase to match the JSON fields the reload endpoint expects.
     /// </summary>
     private sealed class ReloadRequest

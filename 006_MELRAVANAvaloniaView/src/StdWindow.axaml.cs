@@ -645,7 +645,7 @@ namespace MELRAVAN.Avalonia.View
         {
             var popup = this.FindControl<Popup>("ppLearnMore");
             if (popup != null) popup.IsOpen = false;
-            UpdateLauncher.Launch();
+            OnCheckUpdateRequested();
         }
 
         private void OnAddNewCredentialPointerReleased(object? sender, PointerReleasedEventArgs e)

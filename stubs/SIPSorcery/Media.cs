@@ -1,11 +1,11 @@
 // Stand-in for the WebRTC library's media types, written from their callers in this repository
-// (005 ScreenShare/SipSorcerySessionDescription.cs). A track only describes what the SDP offers;
-// VideoStream accepts frames and drops them: this stand-in sends no media.
+// (005 ScreenShare/SipSorcerySessionDescription.cs). A track only describes what the SDP offers
+// (a send-only video track, the one kind the callers add); VideoStream accepts frames and drops
+// them: this stand-in sends no media.
 namespace SIPSorceryMedia.Abstractions
 {
     public enum VideoCodecsEnum
     {
-        VP8,
         H264
     }
 
@@ -33,41 +33,25 @@ namespace SIPSorcery.Net
 
     public enum MediaStreamStatusEnum
     {
-        SendRecv,
-        SendOnly,
-        RecvOnly,
-        Inactive
+        SendOnly
     }
 
     public class MediaStreamTrack
     {
         public SDPMediaTypesEnum Kind { get; }
         public VideoFormat Format { get; }
-        public MediaStreamStatusEnum StreamStatus { get; }
 
         public MediaStreamTrack(VideoFormat format, MediaStreamStatusEnum streamStatus)
         {
             Kind = SDPMediaTypesEnum.video;
             Format = format;
-            StreamStatus = streamStatus;
         }
-
-        internal string SdpDirection => StreamStatus switch
-        {
-            MediaStreamStatusEnum.SendOnly => "sendonly",
-            MediaStreamStatusEnum.RecvOnly => "recvonly",
-            MediaStreamStatusEnum.Inactive => "inactive",
-            _ => "sendrecv"
-        };
     }
 
     public class VideoStream
     {
-        public MediaStreamTrack LocalTrack { get; }
-
-        internal VideoStream(MediaStreamTrack track)
+        internal VideoStream()
         {
-            LocalTrack = track;
         }
 
         /// <summary>Drops the frame: there is no RTP transport behind this stand-in.</summary>

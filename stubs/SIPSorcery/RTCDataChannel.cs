@@ -8,18 +8,13 @@ namespace SIPSorcery.Net
     {
         connecting,
         open,
-        closing,
         closed
     }
 
-    /// <summary>SCTP payload protocol identifiers of a data channel message (RFC 8831).</summary>
+    /// <summary>SCTP payload protocol of a data channel message (RFC 8831); no message arrives
+    /// through this stand-in, so it names none.</summary>
     public enum DataChannelPayloadProtocols
     {
-        WebRTC_DCEP = 50,
-        WebRTC_String = 51,
-        WebRTC_Binary = 53,
-        WebRTC_String_Empty = 56,
-        WebRTC_Binary_Empty = 57
     }
 
     public class RTCDataChannelInit
@@ -31,8 +26,6 @@ namespace SIPSorcery.Net
     public class RTCDataChannel
     {
         public string label { get; }
-        public bool ordered { get; }
-        public bool negotiated { get; }
         public RTCDataChannelState readyState { get; private set; } = RTCDataChannelState.connecting;
 
         public event Action onopen;
@@ -40,11 +33,9 @@ namespace SIPSorcery.Net
         public event Action<RTCDataChannel, DataChannelPayloadProtocols, byte[]> onmessage;
         public event Action<string> onerror;
 
-        internal RTCDataChannel(string label, RTCDataChannelInit init)
+        internal RTCDataChannel(string label)
         {
             this.label = label;
-            ordered = init?.ordered ?? true;
-            negotiated = init?.negotiated ?? false;
         }
 
         public void send(string message) => send(System.Text.Encoding.UTF8.GetBytes(message ?? string.Empty));

@@ -3,24 +3,15 @@
 // peer connection receives no RTCP, so these only carry what a report holds.
 namespace SIPSorcery.Net
 {
-    /// <summary>RTCP packet types (RFC 3550, RFC 4585).</summary>
+    /// <summary>RTCP packet types (RFC 3550, RFC 4585); the callers compare the number.</summary>
     public enum RTCPReportTypesEnum
     {
-        SR = 200,
-        RR = 201,
-        SDES = 202,
-        BYE = 203,
-        APP = 204,
-        RTPFB = 205,
-        PSFB = 206
     }
 
     /// <summary>Payload-specific feedback message types (RFC 4585, RFC 5104).</summary>
     public enum PSFBFeedbackTypesEnum
     {
         PictureLossIndication = 1,
-        SliceLossIndication = 2,
-        ReferencePictureSelectionIndication = 3,
         FullIntraRequest = 4
     }
 

@@ -16,9 +16,7 @@ namespace SIPSorcery.Net
 {
     public enum SDPMediaTypesEnum
     {
-        audio,
-        video,
-        application
+        video
     }
 
     public class SDP

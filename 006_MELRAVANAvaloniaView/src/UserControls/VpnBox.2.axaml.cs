@@ -329,7 +329,7 @@ internal static class VpnBoxConverters
         });
 
     /// <summary>Panel body visibility.
-    /// Args: (mode, busy, allOk). Hidden when the mode is None, while busy,
+    /// Args: (mode, busy, allOk). Hidden when the mode is Empty, while busy,
     /// or once everything is fine.</summary>
     public static readonly IMultiValueConverter SubPanelBodyVisible =
         new FuncMultiValueConverter<object?, bool>(values =>
@@ -337,7 +337,7 @@ internal static class VpnBoxConverters
             // A null values sequence is treated as empty, which then hides the body.
             var list = (values ?? System.Linq.Enumerable.Empty<object?>()).ToList();
             if (list.Count < 3) return false;
-            // A mode value that is not a VpnSubPanelKind, such as null, does not count as None.
+            // A mode value that is not a VpnSubPanelKind, such as null, does not count as Empty.
             bool isNone = list[0] is VpnSubPanelKind k && k == VpnSubPanelKind.Empty;
             // Only a boxed true counts as busy or all-ok. Null or an unset value counts as false,
             // which leaves the body visible.

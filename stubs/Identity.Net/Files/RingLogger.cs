@@ -13,6 +13,7 @@ namespace Identity.Net.Files
         public static readonly long CursorAll = 0;
 
         private readonly string _path;
+        private readonly string _prefix;
 
         /// <param name="tag">Name of the log source (for example "VPN"); each returned line carries it as a prefix.</param>
         public RingLogger(string path, string tag)
@@ -20,8 +21,6 @@ namespace Identity.Net.Files
             _path = path ?? throw new ArgumentNullException(nameof(path));
             _prefix = string.IsNullOrEmpty(tag) ? string.Empty : $"[{tag}] ";
         }
-
-        private readonly string _prefix;
 
         /// <summary>
         /// The complete lines written after <paramref name="cursor"/>, which moves past them; a

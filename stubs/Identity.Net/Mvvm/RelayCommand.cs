@@ -4,11 +4,8 @@ using System.Windows.Input;
 namespace Identity.Net.Mvvm
 {
     /// <summary>ICommand over a delegate, with an optional gate.</summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action _execute;
-        private readonly Func<object, bool> _canExecute;
-
         public RelayCommand(Action execute)
             : this(execute, (Func<object, bool>)null)
         {
@@ -25,22 +22,8 @@ namespace Identity.Net.Mvvm
         }
 
         public RelayCommand(Action execute, Func<object, bool> canExecute)
+            : base(execute == null ? null : _ => execute(), canExecute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
-        }
-
-        // The gate is read each time the command runs; nothing announces changes to it.
-        public event EventHandler CanExecuteChanged { add { } remove { } }
-
-        public bool CanExecute(object parameter)
-        {
-            return _canExecute?.Invoke(parameter) ?? true;
-        }
-
-        public void Execute(object parameter)
-        {
-            if (CanExecute(parameter)) _execute();
         }
     }
 

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Identity.Net.Json;
-using Identity.Net.Mvvm;
 using Identity.Net.Rpc;
 using MELRAVAN.Common.Pipes;
 using MELRAVAN.Common.Platform;
@@ -11,7 +10,6 @@ using MELRAVAN.Feature.SSLInspection;
 using MELRAVAN.Feature.WiredAuth;
 using MELRAVAN.Platform.Linux;
 using MELRAVAN.Tests.Daemon;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MELRAVAN.Tests.Platform;
@@ -22,17 +20,10 @@ namespace MELRAVAN.Tests.Platform;
 [Collection("Daemon socket")]
 public class PlatformIpcJobTests(DaemonSocketFixture fixture)
 {
-    private static void RegisterPlatform()
-    {
-        var services = new ServiceCollection();
-        LinuxPlatform.Register(services);
-        ServiceLocator.Initialize(services.BuildServiceProvider());
-    }
-
     [Fact]
     public void VpnUp_ConfigAndSiteReachWgUpOnTheFixedInterface()
     {
-        RegisterPlatform();
+        PlatformSocketTests.RegisterPlatform();
         using var daemon = new DaemonUnderTest(fixture);
         const string body = "[Interface]\nPrivateKey = k\n";
 
@@ -55,7 +46,7 @@ public class PlatformIpcJobTests(DaemonSocketFixture fixture)
     [Fact]
     public void SplitVpn_ConfigTheClientWritesIsReadByTheDaemonAndTornDown()
     {
-        RegisterPlatform();
+        PlatformSocketTests.RegisterPlatform();
         using var daemon = new DaemonUnderTest(fixture);
         var client = new LinuxSplitVpnClient();
         var paths = PlatformServices.SplitVpnAgentPaths;
@@ -76,7 +67,7 @@ public class PlatformIpcJobTests(DaemonSocketFixture fixture)
     [Fact]
     public void CertInstall_FileTheAppWritesIsInsideTheDaemonDataDir()
     {
-        RegisterPlatform();
+        PlatformSocketTests.RegisterPlatform();
         using var daemon = new DaemonUnderTest(fixture);
         using var key = ECDsa.Create();
         using var cert = new CertificateRequest("CN=inspection", key, HashAlgorithmName.SHA256)
@@ -97,7 +88,7 @@ public class PlatformIpcJobTests(DaemonSocketFixture fixture)
     [Fact]
     public void WiredAuth_KeyfileAndCaReachTheHelperAndRemoveProfileUninstalls()
     {
-        RegisterPlatform();
+        PlatformSocketTests.RegisterPlatform();
         using var daemon = new DaemonUnderTest(fixture);
         var name = LinuxNetworkAuthService.ConnectionName("enp0s31f6");
         var cred = new WiredAuthCred { CertFingerPrint = new string('A', 40), Username = "alice", Password = "pw" };
@@ -122,7 +113,7 @@ public class PlatformIpcJobTests(DaemonSocketFixture fixture)
     [Fact]
     public void AppPresence_TheAppsPidIsRegisteredAndSaysGoodbye()
     {
-        RegisterPlatform();
+        PlatformSocketTests.RegisterPlatform();
         using var daemon = new DaemonUnderTest(fixture);
 
         // What App sends at start and at exit, fire-and-forget.

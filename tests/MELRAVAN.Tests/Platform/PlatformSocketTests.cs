@@ -19,7 +19,7 @@ namespace MELRAVAN.Tests.Platform;
 [Collection("Daemon socket")]
 public class PlatformSocketTests(DaemonSocketFixture fixture)
 {
-    private static IServiceProvider RegisterPlatform()
+    internal static IServiceProvider RegisterPlatform()
     {
         var services = new ServiceCollection();
         LinuxPlatform.Register(services);

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Identity.Net.Log;
-using MELRAVAN.Common;
 using MELRAVAN.Common.ScreenShare;
 using Microsoft.Extensions.DependencyInjection;
 using SIPSorcery.Net;
@@ -28,13 +25,6 @@ namespace MELRAVAN.Tests.ScreenShare
         private readonly FakeMonitorFactory _monitors = new();
         private readonly RecordingAuditTransport _audit = new();
         private readonly ScreenShareManager _manager;
-
-        static ScreenShareManagerTests()
-        {
-            var logDir = Path.Combine(Path.GetTempPath(), "melravan-tests-log");
-            foreach (var repo in Logger.Repositories)
-                LogConfigurator.Configure(repo, logDir, false);
-        }
 
         public ScreenShareManagerTests()
         {

@@ -17,7 +17,6 @@ namespace MELRAVAN.Common.Vpn
         Task<bool> Connect(string presharedKey, CancellationTokenSource cts);
         void Disconnect();
         bool IsConnected();
-        bool HasInternet();
         string FetchConnectedIp();
 
         Task<bool> Reload(string standardId, DataContext ctx);

@@ -138,7 +138,7 @@ internal static class UConnectingToastConverters
                 // Falls back to English text when the resource key has no string.
                 return Resource.GetString("common.connected") ?? "Connected";
             }
-            // A missing or wrong-typed directory value becomes NotSet, which shows the generic
+            // A missing or wrong-typed directory value becomes None, which shows the generic
             // "Identity" name.
             var idp = arr.Skip(1).FirstOrDefault() is DirectoryType d ? d : DirectoryType.None;
             return IdpToDisplayName(idp);
