@@ -186,8 +186,13 @@ public partial class CredentialVerifyPage : UserControl
                 // disabled them and a disabled cell cannot take focus.
                 ClearAndEnable();
                 FocusFirstCell();
-                SetCodeBorderError(true);
-                ShowErrorUX();
+                // The cleared cells raise TextChanged on a later dispatcher pass, and that clears
+                // the error state, so the error is shown after it.
+                Dispatcher.UIThread.Post(() =>
+                {
+                    SetCodeBorderError(true);
+                    ShowErrorUX();
+                });
             }
         });
     }
