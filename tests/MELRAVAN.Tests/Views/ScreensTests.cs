@@ -186,4 +186,32 @@ public class ScreensTests : IDisposable
         Assert.False(string.IsNullOrEmpty(message.Text));
         Assert.True(buttonTop - messageBottom >= 8, $"message ends at {messageBottom}, button starts at {buttonTop}");
     }
+
+    [AvaloniaFact]
+    public void WrongCodeLeavesTheInlineErrorOnTheCodePage()
+    {
+        // No import context here: the verify ends at once, as a refused code does, with the
+        // code-mismatch error recorded.
+        ImportContext.Instance.CredErrorType = CredentialErrorType.VerifyCodeError;
+        var window = new CredentialWindow(true);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var model = (CredentialWindowModel)window.DataContext;
+        var verified = false;
+        model.OnVerifyResult += _ => verified = true;
+        foreach (var c in "ZZ99")
+        {
+            window.KeyTextInput(c.ToString());
+            Dispatcher.UIThread.RunJobs();
+        }
+        // the verify runs on the thread pool and posts its result back
+        for (var i = 0; i < 100 && !verified; i++) Thread.Sleep(20);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(verified);
+        Assert.True(model.PropCanShowErrorText);
+        Assert.All(window.GetVisualDescendants().OfType<TextBox>(), cell => Assert.True(string.IsNullOrEmpty(cell.Text)));
+        ImportContext.Instance.CredErrorType = CredentialErrorType.Default;
+        window.Close();
+    }
 }
