@@ -1862,6 +1862,12 @@ namespace MELRAVAN.Feature.Unas
                 if (curSite == null)
                 {
                     UnmountAndDeleteAllSiteDrives(preSite, mountService, vault, mountedUncs);
+                    // The site is forgotten too, so the mount pass that gvfs's unmount signal
+                    // starts does not mount the removed credential's drives again.
+                    lock (_sitesLock)
+                    {
+                        _sites.Remove((ResolveWorkspaceKey(preContext), preSite.SiteId));
+                    }
                     changedSiteIds.Add(siteId);
                     continue;
                 }
