@@ -221,6 +221,14 @@ public partial class SettingBox : UserControl
         await row.ToggleEnabledAsync(!row.Enabled);
     }
 
+    /// <summary>The drive row's >_ (shown while the drive is enabled) opens it in the file manager.</summary>
+    private void btnUnasDriveOpen_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as StyledElement)?.DataContext is not TrayUnasDriveRowVm row) return;
+        DismissMenu();
+        row.OpenInExplorer();
+    }
+
     private void btnLegal_Click(object sender, RoutedEventArgs e)
     {
         OnLegalSubmenuRequested?.Invoke();
