@@ -666,7 +666,8 @@ internal static class UIDHttp
             var url = UrlController.GetPrivateKeyUrl(
                 ImportContext.Instance.InviteData.LinkId,
                 ImportContext.Instance.InviteData.VerifyCode,
-                "1.0"
+                "1.0",
+                ImportContext.Instance.InviteData.Host
             );
 
             return await url
@@ -739,7 +740,8 @@ internal static class UIDHttp
                     ts: ts.ToString(),
                     sig,
                     device_id: deviceId,
-                    schema_version: "1.0"
+                    schema_version: "1.0",
+                    host: ImportContext.Instance.InviteData.Host
                 )
                 .NewRequest("ImportCredentialV1")
                 .GetAsync(CancellationToken, HttpCompletionOption.ResponseContentRead)

@@ -34,11 +34,12 @@ namespace MELRAVAN.Common.Http
     internal class UrlController
     {
         /// <summary>
-        /// Host comes from the current invite, so it is empty until an invite has been loaded.
+        /// Host comes from the current invite, so it is empty until an invite has been loaded; an
+        /// import passes its own invite's host.
         /// </summary>
-        public static string GetApiHost()
+        public static string GetApiHost(string host = null)
         {
-            string host = PlatformServices.GlobalContext?.InviteData?.Host;
+            host ??= PlatformServices.GlobalContext?.InviteData?.Host;
             // An empty result here makes every invite-based URL below start with a bare path such
             // as "/api/v1/...", not an absolute address.
             if (string.IsNullOrWhiteSpace(host))
@@ -72,18 +73,18 @@ namespace MELRAVAN.Common.Http
         /// Query values are inserted without escaping, so callers must pass values that are already
         /// URL-safe.
         /// </summary>
-        public static string GetPrivateKeyUrl(string credentialId, string code, string schema_version)
+        public static string GetPrivateKeyUrl(string credentialId, string code, string schema_version, string host = null)
         {
-            return $"{GetApiHost()}/api/v1/credential/private-key?id={credentialId}&code={code}&schema_version={schema_version}";
+            return $"{GetApiHost(host)}/api/v1/credential/private-key?id={credentialId}&code={code}&schema_version={schema_version}";
         }
 
         /// <summary>
         /// The optional versions are appended only when supplied, so the server sees them as absent
         /// rather than empty.
         /// </summary>
-        public static string GetCredentialsUrlV1(string credentialId, string code, string ts, string sig, string device_id, string schema_version, long? console_config_version = null, long? version = null)
+        public static string GetCredentialsUrlV1(string credentialId, string code, string ts, string sig, string device_id, string schema_version, long? console_config_version = null, long? version = null, string host = null)
         {
-            string url = $"{GetApiHost()}/api/v1/credential/download?id={credentialId}&code={code}&ts={ts}&sig={sig}&device_id={device_id}&schema_version={schema_version}";
+            string url = $"{GetApiHost(host)}/api/v1/credential/download?id={credentialId}&code={code}&ts={ts}&sig={sig}&device_id={device_id}&schema_version={schema_version}";
             if (console_config_version != null)
             {
                 url += $"&console_config_version={console_config_version}";
