@@ -145,6 +145,8 @@ public class OrgSignInTests : IDisposable
             Assert.False(expired.Task.IsCompleted);
 
             await expired.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            // the timer counts whole milliseconds on the monotonic clock; the status reads the wall clock
+            await Task.Delay(50);
             Assert.Equal(SiteExpiryStatus.Expired, UcsCredentialManager.GetSiteExpiryStatus(Site));
         }
         finally
