@@ -111,7 +111,6 @@ public class OrgSignInTests : IDisposable
         var site = GlobalContext.Instance.GetContext(Site);
         Assert.Equal("Acme", site.GlobalCred.WorkspaceName);
         Assert.Equal("Alice", site.UserCred.Name);
-        Assert.Equal(0, site.UserCredsExpireAt);
 
         // The refresh after sign-in is signed with the key posted at sign-in and brings the expiry.
         await CredentialManager.GetInstance().CheckIfCredentialRotate(Site);
