@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using Flurl.Http.Testing;
@@ -10,6 +9,7 @@ using MELRAVAN.Common.Http;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Common.Utils;
 using MELRAVAN.Feature.Unas;
+using MELRAVAN.Tests.Core;
 using MELRAVAN.Tests.Daemon;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -60,7 +60,7 @@ public class CloudCredentialTests : IDisposable
             data = new
             {
                 id = "cred-L3", device_id = "dev-L3", is_enterprise = false, schema_version = "2.0", version = 1, console_config_version = 1,
-                encrypted_credential = EncryptTo(keys.consolePubStr, User.Replace("{0}", "Test User")), encrypted_global = EncryptGlobal(Global),
+                encrypted_credential = ConsoleSide.EncryptTo(keys.consolePubStr, User.Replace("{0}", "Test User")), encrypted_global = ConsoleSide.EncryptGlobal(Global, "2PoHJpMY9aJ6jv2GlSsm/hvkxkkhDKMLxExYMP8fFOQ="),
             },
         });
         Assert.True(await new RemoteCloudImporter("EF56", keys).Import());
@@ -79,7 +79,7 @@ public class CloudCredentialTests : IDisposable
         Assert.Equal("Test User", site.UserCred.Name);
 
         // The refresh signs with the cloud key; a newer version carries the credential again.
-        http.RespondWithJson(new { code = 1, data = new { version = 2, console_config_version = 1, credential = EncryptTo(keys.consolePubStr, User.Replace("{0}", "Renamed")) } });
+        http.RespondWithJson(new { code = 1, data = new { version = 2, console_config_version = 1, credential = ConsoleSide.EncryptTo(keys.consolePubStr, User.Replace("{0}", "Renamed")) } });
         Assert.Equal(CredentialManager.CredentialRotateResult.Changed, await CredentialManager.GetInstance().CheckIfCredentialRotate("SITE-C"));
         http.ShouldHaveCalled("https://api.cloud.example/api/v2/credential/download").WithRequestBody("*\"id\":\"cred-L3\",\"code\":\"EF56\",\"version\":1,*");
         Assert.Equal("Renamed", site.UserCred.Name);
@@ -116,7 +116,7 @@ public class CloudCredentialTests : IDisposable
         using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         using var http = new HttpTest();
         http.RespondWithJson(new { code = 1, data = new { device_id = "dev-L3", private_key = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) } });
-        http.RespondWithJson(new { code = 1, data = new { version = 1, console_config_version = 1, credential = EncryptTo(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), User.Replace("{0}", "V1 User")), console_config = EncryptGlobal(Global) } });
+        http.RespondWithJson(new { code = 1, data = new { version = 1, console_config_version = 1, credential = ConsoleSide.EncryptTo(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), User.Replace("{0}", "V1 User")), console_config = ConsoleSide.EncryptGlobal(Global, "2PoHJpMY9aJ6jv2GlSsm/hvkxkkhDKMLxExYMP8fFOQ=") } });
 
         Assert.True(await CredentialManager.GetInstance().ImportCredV1());
         http.ShouldHaveCalled("https://api.cloud.example/api/v1/credential/private-key?id=L3&code=EF56*");
@@ -127,32 +127,5 @@ public class CloudCredentialTests : IDisposable
     private sealed class Browser(List<string> opened) : IProcessLauncher
     {
         public void Launch(string url) => opened.Add(url);
-    }
-
-    /// <summary>The cloud's encryption to the app's key: ECDH P-256, HKDF-SHA256, then AES.</summary>
-    private static string EncryptTo(string publicKey, string json)
-    {
-        using var app = ECDiffieHellman.Create();
-        app.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
-        using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var secret = eph.DeriveRawSecretAgreement(app.PublicKey).SkipWhile(b => b == 0).ToArray();
-        var q = eph.ExportParameters(false).Q;
-        return Convert.ToBase64String([0x04, .. q.X, .. q.Y, .. Aes(Encoding.UTF8.GetBytes(json), HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, secret.Length, [], []))]);
-    }
-
-    private static string EncryptGlobal(string json)
-    {
-        using var zipped = new MemoryStream();
-        using (var gz = new GZipStream(zipped, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(Encoding.UTF8.GetBytes(json));
-        return Convert.ToBase64String(Aes(zipped.ToArray(), Convert.FromBase64String("2PoHJpMY9aJ6jv2GlSsm/hvkxkkhDKMLxExYMP8fFOQ=")));
-    }
-
-    private static byte[] Aes(byte[] plain, byte[] key)
-    {
-        using var aes = System.Security.Cryptography.Aes.Create();
-        aes.Key = SHA256.HashData(key);
-        var iv = RandomNumberGenerator.GetBytes(16);
-        return [.. iv, .. aes.EncryptCbc(plain, iv, PaddingMode.PKCS7)];
     }
 }

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -7,12 +6,8 @@ using Identity.Net.Mvvm;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Credential;
 using MELRAVAN.Common.Error;
-using MELRAVAN.Common.Http;
-using MELRAVAN.Common.Platform;
-using MELRAVAN.Platform.Linux;
 using MELRAVAN.Tests.Daemon;
 using MELRAVAN.ViewModel;
-using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -24,59 +19,28 @@ namespace MELRAVAN.Tests.Core;
 [Collection("Daemon socket")]
 public class LanImportTests(DaemonSocketFixture fixture)
 {
-    private static byte[] Aes(byte[] plain, byte[] key)
-    {
-        using var aes = System.Security.Cryptography.Aes.Create();
-        aes.Key = SHA256.HashData(key);
-        var iv = RandomNumberGenerator.GetBytes(16);
-        return [.. iv, .. aes.EncryptCbc(plain, iv, PaddingMode.PKCS7)];
-    }
-
     // What the console sends back: the user credential to the posted key, the global one under aes_key.
-    private static string Answer(string publicKey, string user, string global, string aesKey)
+    private static string Answer(string publicKey, string user, string global, string aesKey) => new JObject
     {
-        using var app = ECDiffieHellman.Create();
-        app.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
-        using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var secret = eph.DeriveRawSecretAgreement(app.PublicKey).SkipWhile(b => b == 0).ToArray();
-        var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, secret.Length, [], []);
-        var q = eph.ExportParameters(false).Q;
-        using var zipped = new MemoryStream();
-        using (var gz = new GZipStream(zipped, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(Encoding.UTF8.GetBytes(global));
-        return new JObject
+        ["code"] = 1,
+        ["data"] = new JObject
         {
-            ["code"] = 1,
-            ["data"] = new JObject
-            {
-                ["id"] = "cred-L1", ["device_id"] = "dev-L1", ["is_enterprise"] = false, ["schema_version"] = "2.0",
-                ["version"] = 1, ["console_config_version"] = 1,
-                ["encrypted_credential"] = Convert.ToBase64String([0x04, .. q.X, .. q.Y, .. Aes(Encoding.UTF8.GetBytes(user), key)]),
-                ["encrypted_global"] = Convert.ToBase64String(Aes(zipped.ToArray(), Convert.FromBase64String(aesKey))),
-            },
-        }.ToString();
-    }
+            ["id"] = "cred-L1", ["device_id"] = "dev-L1", ["is_enterprise"] = false, ["schema_version"] = "2.0",
+            ["version"] = 1, ["console_config_version"] = 1,
+            ["encrypted_credential"] = ConsoleSide.EncryptTo(publicKey, user), ["encrypted_global"] = ConsoleSide.EncryptGlobal(global, aesKey),
+        },
+    }.ToString();
 
     [Fact]
     public async Task InviteAndCode_ImportTheConsolesSiteOverTheLan()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton<IUidApi, UidApi>();
-        services.AddSingleton<IGlobalContext>(_ => GlobalContext.Instance);
-        services.AddSingleton<IImportContext>(_ => ImportContext.Instance);
-        services.AddSingleton<ICredentialCrypto>(_ => CredentialManager.GetInstance());
-        services.AddSingleton<IOrgEnforcement, DefaultOrgEnforcement>();
-        services.AddSingleton<IConfigStore, LinuxConfigStore>();
-        services.AddSingleton<IAppConfig, LinuxAppConfig>();
-        services.AddDataProtection().UseEphemeralDataProtectionProvider();
-        ServiceLocator.Initialize(services.BuildServiceProvider());
-        UIDHttp.Enable();
+        ConsoleSide.RegisterCore();
         try
         {
             var aesKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
             var user = new JObject { ["user_id"] = "u-1", ["name"] = "Test User", ["user_status"] = "ACTIVE", ["aes_key"] = aesKey, ["token"] = "radius-secret" }.ToString();
             var global = new JObject { ["console"] = "Office", ["console_id"] = "SITE-A", ["standard_id"] = "SITE-A", ["console_lan_ip"] = "127.0.0.1" }.ToString();
-            var t = Convert.ToBase64String(Aes(Encoding.UTF8.GetBytes("share-L1"), Encoding.UTF8.GetBytes("L1"))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var t = Convert.ToBase64String(ConsoleSide.Aes(Encoding.UTF8.GetBytes("share-L1"), Encoding.UTF8.GetBytes("L1"))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             var link = "identity-standard://identity-standard/?url=" + HttpUtility.UrlEncode(
                 $"https://link.cloud.example/?id=L1&t={t}&ip=127.0.0.1&sid=SITE-A&ft=1&a=api.cloud.example");
 

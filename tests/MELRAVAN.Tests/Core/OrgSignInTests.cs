@@ -1,14 +1,10 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using Flurl.Http.Testing;
 using Identity.Net.Mvvm;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Credential;
-using MELRAVAN.Common.Http;
-using MELRAVAN.Common.Platform;
 using MELRAVAN.Feature.IdpLogin;
-using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -34,48 +30,13 @@ public class OrgSignInTests : IDisposable
         ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
     }
 
-    private static void RegisterCore()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<IUidApi, UidApi>();
-        services.AddSingleton<IGlobalContext>(_ => GlobalContext.Instance);
-        services.AddSingleton<IImportContext>(_ => ImportContext.Instance);
-        services.AddSingleton<ICredentialCrypto>(_ => CredentialManager.GetInstance());
-        services.AddSingleton<IOrgEnforcement, DefaultOrgEnforcement>();
-        services.AddDataProtection().UseEphemeralDataProtectionProvider();
-        ServiceLocator.Initialize(services.BuildServiceProvider());
-        UIDHttp.Enable();
-    }
-
-    /// <summary>The service's side: ECIES to the posted key, as on the LAN route.</summary>
-    private static string EncryptTo(string publicKeyB64, string json)
-    {
-        using var app = ECDiffieHellman.Create();
-        app.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyB64), out _);
-        using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var secret = eph.DeriveRawSecretAgreement(app.PublicKey).SkipWhile(b => b == 0).ToArray();
-        var q = eph.ExportParameters(false).Q;
-        return Convert.ToBase64String([0x04, .. q.X!, .. q.Y!, .. Aes(Encoding.UTF8.GetBytes(json), HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, secret.Length, [], []))]);
-    }
-
-    private static byte[] Aes(byte[] plain, byte[] key)
-    {
-        using var aes = System.Security.Cryptography.Aes.Create();
-        aes.Key = SHA256.HashData(key);
-        var iv = RandomNumberGenerator.GetBytes(16);
-        return [.. iv, .. aes.EncryptCbc(plain, iv, PaddingMode.PKCS7)];
-    }
-
     [Fact]
     public async Task AdSignIn_StoresTheOrgSiteWithItsExpiry()
     {
-        RegisterCore();
+        ConsoleSide.RegisterCore();
         var aesKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         var user = "{\"user_id\":\"u-1\",\"name\":\"Alice\",\"user_status\":\"ACTIVE\",\"aes_key\":\"" + aesKey + "\"}";
         var global = "{\"console\":{\"id\":\"" + Site + "\",\"name\":\"Acme Gateway\"},\"org\":{\"id\":\"org-1\",\"name\":\"Acme\"}}";
-        using var zipped = new MemoryStream();
-        using (var gz = new GZipStream(zipped, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(Encoding.UTF8.GetBytes(global));
         var expireAt = DateTimeOffset.UtcNow.AddHours(8).ToUnixTimeMilliseconds();
 
         using var http = new HttpTest();
@@ -96,7 +57,7 @@ public class OrgSignInTests : IDisposable
                 ["data"] = new JObject
                 {
                     ["credential_id"] = "cred-1", ["device_id"] = "dev-1", ["user_creds_version"] = 1, ["global_creds_version"] = 1,
-                    ["user_creds"] = EncryptTo(postedKey, user), ["global_creds"] = Convert.ToBase64String(Aes(zipped.ToArray(), Convert.FromBase64String(aesKey))),
+                    ["user_creds"] = ConsoleSide.EncryptTo(postedKey, user), ["global_creds"] = ConsoleSide.EncryptGlobal(global, aesKey),
                 },
             }.ToString());
         });
@@ -128,7 +89,7 @@ public class OrgSignInTests : IDisposable
     [Fact]
     public async Task Expiry_TimesTheSessionOutAtItsTime()
     {
-        RegisterCore();
+        ConsoleSide.RegisterCore();
         var site = new DataContext { IsSessionTimedOut = true };
         GlobalContext.Instance.ContextDict[Site] = site;
         GlobalContext.Instance.CurSiteId = Site;
