@@ -23,7 +23,6 @@ public static partial class CloudRoutes
 
     static IResult Envelope(JsonNode data) => Results.Json(new JsonObject { ["code"] = 1, ["data"] = data });
     static IResult Error(string code) => Results.Json(new JsonObject { ["code"] = code });
-    static string Str(JsonNode o, string name) => o is JsonObject j && j[name] is JsonValue v && v.TryGetValue(out string s) ? s : "";
     static long Num(JsonNode o, string name) => o is JsonObject j && j[name] is JsonValue v && long.TryParse(v.ToString(), out var n) ? n : 0;
     static string NewId(int bytes = 16) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 
@@ -36,7 +35,7 @@ public static partial class CloudRoutes
         foreach (var site in Sites())
             Console.WriteLine($"cloud import link of {site.StandardId} (its ip reaches no console): {site.InviteLink("127.0.0.9")}");
         Site ByLink(string linkId, string code) =>
-            Sites().FirstOrDefault(s => s.Str(s.Invite, "link_id") == linkId && s.Str(s.Invite, "code") == code);
+            Sites().FirstOrDefault(s => Site.Str(s.Invite, "link_id") == linkId && Site.Str(s.Invite, "code") == code);
         JsonObject Issued()
         {
             lock (IssuedLock) return File.Exists(issuedFile) ? JsonNode.Parse(File.ReadAllText(issuedFile)).AsObject() : [];
@@ -57,11 +56,11 @@ public static partial class CloudRoutes
         {
             var entry = Issued()[id ?? ""]?.AsObject();
             if (entry == null) { Console.WriteLine($"credential {id}: not issued here, 404"); return (null, null, Results.NotFound()); }
-            var site = new Site(Path.Combine(cloud.Folder, Str(entry, "site")));
+            var site = new Site(Path.Combine(cloud.Folder, Site.Str(entry, "site")));
             using var key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(Str(entry, "cloud_key")), out _);
+            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(Site.Str(entry, "cloud_key")), out _);
             var raw = (sig ?? "").Replace('-', '+').Replace('_', '/');
-            var ok = site.Str(site.Invite, "code") == code && raw.Length > 0
+            var ok = Site.Str(site.Invite, "code") == code && raw.Length > 0
                 && key.VerifyData(Encoding.UTF8.GetBytes($"{id}/{code}/{ts}"), Convert.FromBase64String(raw.PadRight((raw.Length + 3) / 4 * 4, '=')),
                     HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
             Console.WriteLine($"credential {id}: signature {(ok ? "verified" : "REJECTED")}");
@@ -77,7 +76,7 @@ public static partial class CloudRoutes
             }
             long have = Num(site.Invite, "version"), haveConfig = Num(site.Invite, "console_config_version");
             var data = new JsonObject { ["version"] = have, ["console_config_version"] = haveConfig };
-            if (version < have) data["credential"] = Site.EncryptTo(Str(entry, "console_key"), site.UserJson);
+            if (version < have) data["credential"] = Site.EncryptTo(Site.Str(entry, "console_key"), site.UserJson);
             if (configVersion < haveConfig) data["console_config"] = site.EncryptGlobal();
             Console.WriteLine($"download: app has {version}/{configVersion}, folder {have}/{haveConfig}: " +
                 (data.Count > 2 ? "sending the newer credential" : "unchanged"));
@@ -93,7 +92,7 @@ public static partial class CloudRoutes
             var spki = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
             Issue(id, site, spki, spki);
             Console.WriteLine($"private-key: key pair issued for link {id}");
-            return Envelope(new JsonObject { ["device_id"] = site.Str(site.Invite, "device_id"), ["private_key"] = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
+            return Envelope(new JsonObject { ["device_id"] = Site.Str(site.Invite, "device_id"), ["private_key"] = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
         });
         app.MapGet("/api/v1/credential/download", (string id, string code, string ts, string sig, long? version, long? console_config_version) =>
         {
@@ -105,39 +104,39 @@ public static partial class CloudRoutes
         app.MapPost("/standard/api/v2/public/credential/import", async (HttpRequest req) =>
         {
             var body = await JsonNode.ParseAsync(req.Body);
-            var site = ByLink(Str(body, "link_id"), Str(body, "code"));
-            if (site == null || Str(body, "token") != site.Str(site.Invite, "token"))
+            var site = ByLink(Site.Str(body, "link_id"), Site.Str(body, "code"));
+            if (site == null || Site.Str(body, "token") != Site.Str(site.Invite, "token"))
             {
-                Console.WriteLine($"import: link {Str(body, "link_id")} code {Str(body, "code")}: no match");
+                Console.WriteLine($"import: link {Site.Str(body, "link_id")} code {Site.Str(body, "code")}: no match");
                 return Error("E_U_STANDARD_LINK_CODE_NOT_MATCH");
             }
-            var id = site.Str(site.Invite, "credential_id");
-            Issue(id, site, Str(body, "public_key"), Str(body, "cloud_public_key"));
-            var schema = site.Str(site.Invite, "schema_version") is { Length: > 0 } s ? s : "2.0";
+            var id = Site.Str(site.Invite, "credential_id");
+            Issue(id, site, Site.Str(body, "public_key"), Site.Str(body, "cloud_public_key"));
+            var schema = Site.Str(site.Invite, "schema_version") is { Length: > 0 } s ? s : "2.0";
             Console.WriteLine($"import: credential {id} of {site.StandardId} (schema {schema}) issued to device '{body["device"]?["name"]}'");
             return Envelope(new JsonObject
             {
                 ["id"] = id,
-                ["device_id"] = site.Str(site.Invite, "device_id"),
+                ["device_id"] = Site.Str(site.Invite, "device_id"),
                 ["is_enterprise"] = false,
                 ["schema_version"] = schema,
                 ["version"] = Num(site.Invite, "version"),
                 ["console_config_version"] = Num(site.Invite, "console_config_version"),
-                ["encrypted_credential"] = Site.EncryptTo(Str(body, "public_key"), site.UserJson),
+                ["encrypted_credential"] = Site.EncryptTo(Site.Str(body, "public_key"), site.UserJson),
                 ["encrypted_global"] = site.EncryptGlobal(),
             });
         });
         app.MapPost("/api/v2/credential/confirm", async (HttpRequest req) =>
         {
             var body = await JsonNode.ParseAsync(req.Body);
-            var (_, _, failed) = Signed(Str(body, "id"), Str(body, "code"), body?["ts"]?.ToString(), Str(body, "sig"));
-            if (failed == null) Console.WriteLine($"confirm: credential {Str(body, "id")} confirmed by device {Str(body, "deviceId")}");
+            var (_, _, failed) = Signed(Site.Str(body, "id"), Site.Str(body, "code"), body?["ts"]?.ToString(), Site.Str(body, "sig"));
+            if (failed == null) Console.WriteLine($"confirm: credential {Site.Str(body, "id")} confirmed by device {Site.Str(body, "deviceId")}");
             return failed ?? Envelope(null);
         });
         app.MapPost("/api/v2/credential/download", async (HttpRequest req) =>
         {
             var body = await JsonNode.ParseAsync(req.Body);
-            var (site, entry, failed) = Signed(Str(body, "id"), Str(body, "code"), body?["ts"]?.ToString(), Str(body, "sig"));
+            var (site, entry, failed) = Signed(Site.Str(body, "id"), Site.Str(body, "code"), body?["ts"]?.ToString(), Site.Str(body, "sig"));
             return failed ?? Download(site, entry, Num(body, "version"), Num(body, "ConsoleConfigVersion"));
         });
 
@@ -145,7 +144,7 @@ public static partial class CloudRoutes
         app.MapGet("/api/v2/firmware-latest", (HttpRequest req) =>
         {
             var filter = req.Query["filters"].Select(f => f.Split("~~")).Where(p => p.Length == 3).ToDictionary(p => p[1], p => p[2]);
-            var latest = Str(Services(), "latest");
+            var latest = Site.Str(Services(), "latest");
             Console.WriteLine($"firmware-latest: {string.Join(", ", filter.Select(p => p.Key + "=" + p.Value))}: {latest}");
             var file = $"{filter.GetValueOrDefault("product")}_{latest.TrimStart('v')}_{filter.GetValueOrDefault("platform")}.deb";
             return Results.Json(new JsonObject
@@ -174,25 +173,25 @@ public static partial class CloudRoutes
         IEnumerable<(JsonObject User, JsonObject Global)> Credentials()
         {
             foreach (var s in Sites()) yield return (s.User, s.Global);
-            if (cloud.Config["signin"] is JsonObject signin && Str(signin, "user_creds") is { Length: > 0 } u)
-                yield return (Load(u), Load(Str(signin, "global_creds")));
+            if (cloud.Config["signin"] is JsonObject signin && Site.Str(signin, "user_creds") is { Length: > 0 } u)
+                yield return (Load(u), Load(Site.Str(signin, "global_creds")));
         }
         JsonObject Load(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(cloud.Folder, file))).AsObject();
         (JsonObject User, JsonObject Global) Holder(string consoleId, string exchangeKey) => Credentials().FirstOrDefault(c =>
             All(c.User, "exchange_key").Contains(exchangeKey)
-            && (Str(c.Global, "standard_id") == consoleId || Str(c.Global, "console_id") == consoleId || Str(c.Global["console"], "id") == consoleId
-                || (c.Global["consoles"]?.AsArray() ?? []).Any(k => Str(k, "id") == consoleId)));
+            && (Site.Str(c.Global, "standard_id") == consoleId || Site.Str(c.Global, "console_id") == consoleId || Site.Str(c.Global["console"], "id") == consoleId
+                || (c.Global["consoles"]?.AsArray() ?? []).Any(k => Site.Str(k, "id") == consoleId)));
         string Mint(JsonObject user, string what)
         {
             var token = NewId();
-            lock (UserTokens) UserTokens[token] = Str(user, "user_id");
-            Console.WriteLine($"{what}: token {token} for user {Str(user, "user_id")}");
+            lock (UserTokens) UserTokens[token] = Site.Str(user, "user_id");
+            Console.WriteLine($"{what}: token {token} for user {Site.Str(user, "user_id")}");
             return token;
         }
         app.MapPost("/user-token/{consoleId}", (string consoleId, HttpRequest req) =>
         {
             var (user, _) = Holder(consoleId, Bearer(req));
-            if (user == null || Str(user, "user_id") != req.Headers["x-user-id"])
+            if (user == null || Site.Str(user, "user_id") != req.Headers["x-user-id"])
             {
                 Console.WriteLine($"user-token: {consoleId}: exchange key or user not known, 403");
                 return Results.StatusCode(403);
@@ -202,7 +201,7 @@ public static partial class CloudRoutes
         app.MapPost("/api/v1/organizations/{orgId}/user-token/hosts/{hostId}", (string orgId, string hostId, HttpRequest req) =>
         {
             var (user, global) = Holder(hostId, Bearer(req));
-            if (user == null || Str(global["org"], "id") != orgId)
+            if (user == null || Site.Str(global["org"], "id") != orgId)
             {
                 Console.WriteLine($"org user-token: {orgId}/{hostId}: exchange key or organisation not known, 403");
                 return Results.StatusCode(403);
@@ -222,7 +221,7 @@ public static partial class CloudRoutes
             string userId = null;
             lock (UserTokens) if (auth.StartsWith("TEMP ")) UserTokens.TryGetValue(auth[5..], out userId);
             if (userId == null) return Results.StatusCode(401);
-            var region = Str(Services(), "region");
+            var region = Site.Str(Services(), "region");
             var identityId = $"{region}:{new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(userId))[..16])}";
             Console.WriteLine($"remote-credentials: user {userId}: identity {identityId}; a viewer publishes to client/{identityId}/peer/<peer>/screenshare/<request>/forwarded");
             return Results.Json(new JsonObject
@@ -233,7 +232,7 @@ public static partial class CloudRoutes
         }).RequireHost("cloudaccess.svc.vendor.example");
         app.MapGet("/cloudAccessConfig.json", () => Results.Json(new JsonObject
         {
-            ["braririaCloudAccess"] = new JsonObject { ["region"] = Str(Services(), "region"), ["iot"] = new JsonObject { ["mqttHost"] = Str(Services(), "mqttHost") } },
+            ["braririaCloudAccess"] = new JsonObject { ["region"] = Site.Str(Services(), "region"), ["iot"] = new JsonObject { ["mqttHost"] = Site.Str(Services(), "mqttHost") } },
         })).RequireHost("config.vendor.example");
     }
 

@@ -19,21 +19,21 @@ public static class LanRoutes
         app.MapPost("/api/v2/identity/public_key", async (HttpRequest req) =>
         {
             var body = (await JsonNode.ParseAsync(req.Body)).AsObject();
-            if (site.Str(body, "link_id") != site.Str(site.Invite, "link_id") || site.Str(body, "code") != site.Str(site.Invite, "code"))
+            if (Site.Str(body, "link_id") != Site.Str(site.Invite, "link_id") || Site.Str(body, "code") != Site.Str(site.Invite, "code"))
             {
-                Console.WriteLine($"public_key: link {site.Str(body, "link_id")} code {site.Str(body, "code")}: no match");
+                Console.WriteLine($"public_key: link {Site.Str(body, "link_id")} code {Site.Str(body, "code")}: no match");
                 return Results.Json(new JsonObject { ["code"] = "E_U_STANDARD_LINK_CODE_NOT_MATCH" });
             }
             Console.WriteLine($"public_key: credential issued to device '{body["device"]?["name"]}'");
             return Ok(new JsonObject
             {
-                ["id"] = site.Str(site.Invite, "credential_id"),
-                ["device_id"] = site.Str(site.Invite, "device_id"),
+                ["id"] = Site.Str(site.Invite, "credential_id"),
+                ["device_id"] = Site.Str(site.Invite, "device_id"),
                 ["is_enterprise"] = false,
                 ["schema_version"] = "2.0",
                 ["version"] = site.Invite["version"]?.DeepClone(),
                 ["console_config_version"] = site.Invite["console_config_version"]?.DeepClone(),
-                ["encrypted_credential"] = Site.EncryptTo(site.Str(body, "public_key"), site.UserJson),
+                ["encrypted_credential"] = Site.EncryptTo(Site.Str(body, "public_key"), site.UserJson),
                 ["encrypted_global"] = site.EncryptGlobal(),
             });
         });
@@ -42,8 +42,8 @@ public static class LanRoutes
         bool Authorized(HttpRequest req)
         {
             var token = site.User["user_token"]?.AsObject();
-            return token != null && req.Headers["X-CSRF-Token"] == site.Str(token, "csrf_token")
-                && req.Cookies[site.Str(token, "cookie_name")] == site.Str(token, "cookie_value");
+            return token != null && req.Headers["X-CSRF-Token"] == Site.Str(token, "csrf_token")
+                && req.Cookies[Site.Str(token, "cookie_name")] == Site.Str(token, "cookie_value");
         }
 
         app.Map("/proxy/users/api/v2/ws/notification", async (HttpContext ctx) =>

@@ -64,7 +64,7 @@ if (cloud != null)
     Console.WriteLine($"cloud hosts on 127.0.0.1:443, CA {Path.GetFullPath(Path.Combine(cloud.Folder, "ca.pem"))}; hosts lines:\n" + string.Join("\n", cloud.HostsLines()));
 if (site != null)
 {
-    Console.WriteLine($"console {site.StandardId} on {address}:9443 and :443; code {site.Str(site.Invite, "code")}; invite link:");
+    Console.WriteLine($"console {site.StandardId} on {address}:9443 and :443; code {Site.Str(site.Invite, "code")}; invite link:");
     Console.WriteLine(site.InviteLink(address));
 }
 _ = Task.Run(LanRoutes.SendInputLines);

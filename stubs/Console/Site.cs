@@ -32,7 +32,8 @@ public class Site
         Invite = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "invite.json"))).AsObject();
     }
 
-    public string Str(JsonObject o, string name) => o[name]?.GetValue<string>() ?? "";
+    /// <summary>A string field of a JSON object; "" when it is missing or not a string.</summary>
+    public static string Str(JsonNode o, string name) => o is JsonObject j && j[name] is JsonValue v && v.TryGetValue(out string s) ? s : "";
     public string StandardId => Str(Global, "standard_id") is { Length: > 0 } s ? s : Str(Global, "console_id");
 
     /// <summary>16-byte IV followed by AES-256-CBC (PKCS#7) under SHA-256 of the key bytes.</summary>
