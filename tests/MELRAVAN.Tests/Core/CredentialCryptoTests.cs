@@ -1,22 +1,20 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using MELRAVAN.Common.Credential;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace MELRAVAN.Tests.Core;
 
 /// <summary>
-/// The console's side of the import, written here: it encrypts the user credential to the app's
-/// public key (ECDH P-256 + HKDF-SHA256, then the AES scheme of stubs/Identity.Net) and the
-/// global credential (gzip, then AES) under the user credential's AES key.
+/// The app's decryption of what the console sends (ConsoleSide): the user credential to the app's
+/// public key, the global credential under the user credential's AES key.
 /// </summary>
 public class CredentialCryptoTests
 {
@@ -30,27 +28,9 @@ public class CredentialCryptoTests
     private static string Pkcs8(AsymmetricCipherKeyPair pair)
         => Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetDerEncoded());
 
-    private static byte[] Aes(byte[] plain, byte[] key)
-    {
-        using var aes = System.Security.Cryptography.Aes.Create();
-        aes.Key = SHA256.HashData(key);
-        var iv = RandomNumberGenerator.GetBytes(16);
-        return iv.Concat(aes.EncryptCbc(plain, iv, PaddingMode.PKCS7)).ToArray();
-    }
-
+    // The console's side, from ConsoleSide, to a key pair made here.
     private static string EncryptUserCredential(string json, AsymmetricCipherKeyPair recipient)
-    {
-        var sender = NewKeyPair();
-        var agreement = AgreementUtilities.GetBasicAgreement("ECDH");
-        agreement.Init(sender.Private);
-        var secret = agreement.CalculateAgreement(recipient.Public).ToByteArrayUnsigned();
-        var key = new byte[secret.Length];
-        var hkdf = new HkdfBytesGenerator(new Sha256Digest());
-        hkdf.Init(new HkdfParameters(secret, null, null));
-        hkdf.GenerateBytes(key, 0, key.Length);
-        var point = ((ECPublicKeyParameters)sender.Public).Q.GetEncoded(false);
-        return Convert.ToBase64String(point.Concat(Aes(Encoding.UTF8.GetBytes(json), key)).ToArray());
-    }
+        => ConsoleSide.EncryptTo(Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(recipient.Public).GetDerEncoded()), json);
 
     [Fact]
     public void ImportedCredentials_DecryptWithTheAppsKeys()
@@ -61,10 +41,7 @@ public class CredentialCryptoTests
         Assert.Equal(userJson, CredentialHelper.DecryptUserCredential(EncryptUserCredential(userJson, app), Pkcs8(app)));
 
         var globalJson = "{\"workspace_name\":\"Acme\",\"sites\":[\"a\",\"b\"]}";
-        using var zipped = new MemoryStream();
-        using (var gz = new GZipStream(zipped, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(Encoding.UTF8.GetBytes(globalJson));
-        var globalCipher = Convert.ToBase64String(Aes(zipped.ToArray(), Convert.FromBase64String(aesKey)));
+        var globalCipher = ConsoleSide.EncryptGlobal(globalJson, aesKey);
         Assert.Equal(globalJson, CredentialHelper.DescryptGlobalCredential(globalCipher, aesKey));
     }
 
