@@ -1,9 +1,13 @@
 using System.Reflection;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Identity.Net.Mvvm;
 using MELRAVAN.Avalonia;
 using MELRAVAN.Avalonia.View;
+using MELRAVAN.Avalonia.View.UserControls;
+using MELRAVAN.Common.Platform;
 using MELRAVAN.Platform.Linux;
 using MELRAVAN.Tests.Daemon;
 using Microsoft.Extensions.DependencyInjection;
@@ -49,18 +53,30 @@ public class AppStartTests(DaemonSocketFixture fixture)
         }
     }
 
-    [Fact]
-    public void LaunchAtLogin_EntryStartsTheAppWithTheAutorunFlag()
+    [AvaloniaFact]
+    public void LaunchAtLoginRow_WritesAndRemovesTheAutostartEntryWithTheAutorunFlag()
     {
-        var config = new LinuxAppConfig(new LinuxConfigStore()) { LaunchAtStartup = true };
+        ServiceLocator.Initialize(new ServiceCollection()
+            .AddSingleton<IAppConfig>(_ => new LinuxAppConfig(new LinuxConfigStore())).BuildServiceProvider());
+        try
+        {
+            var window = new Window { Content = new SettingBox() };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var row = window.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Launch at login"));
+            var path = Path.Combine(fixture.Dir("XDG_CONFIG_HOME"), "autostart", "brariria-endpoint.desktop");
 
-        var entry = File.ReadAllLines(Path.Combine(fixture.Dir("XDG_CONFIG_HOME"), "autostart", "brariria-endpoint.desktop"));
-        var exec = entry.Single(l => l.StartsWith("Exec="));
-        // App (tray delay) and AppModel (window kept hidden) both look for this argument
-        Assert.EndsWith(" --autorun", exec);
-        Assert.True(config.LaunchAtStartup);
+            row.IsChecked = true;
+            // App (tray delay) and AppModel (window kept hidden) both look for this argument
+            Assert.EndsWith(" --autorun", File.ReadAllLines(path).Single(l => l.StartsWith("Exec=")));
 
-        config.LaunchAtStartup = false;
-        Assert.False(config.LaunchAtStartup);
+            row.IsChecked = false;
+            Assert.False(File.Exists(path));
+            window.Close();
+        }
+        finally
+        {
+            ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
+        }
     }
 }

@@ -214,4 +214,18 @@ public class ScreensTests : IDisposable
         ImportContext.Instance.CredErrorType = CredentialErrorType.Default;
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ChangingToALanguageWithNoStringsFileKeepsEnglishAndLetsTheNextChangeRun()
+    {
+        // Only en.axaml ships: the Switch window's de, then en, then de again.
+        var app = global::Avalonia.Application.Current;
+        var before = app.Resources.MergedDictionaries.Count;
+        foreach (var stem in new[] { "de", "en", "de" })
+            MELRAVAN.Avalonia.Resources.Strings.LanguageHelper.ApplyLocaleResource(app, stem);
+
+        Assert.Equal(before, app.Resources.MergedDictionaries.Count);
+        Assert.True(app.TryGetResource("about.version", null, out var text));
+        Assert.Equal("Version {0}", text);
+    }
 }

@@ -75,8 +75,9 @@ namespace MELRAVAN.Avalonia.Resources.Strings
                 return;
             }
 
-            // A stem with no matching .axaml file fails inside ResourceInclude; the failure is
-            // logged and the base English strings stay in effect.
+            // A stem with no matching .axaml file fails inside ResourceInclude; it is loaded before
+            // it is merged, so the failure is logged, nothing stays merged and the base English
+            // strings stay in effect.
             try
             {
                 var uri = new Uri($"avares://MELRAVAN.Avalonia/Resources/Strings/{stem}.axaml");
@@ -84,6 +85,7 @@ namespace MELRAVAN.Avalonia.Resources.Strings
                 {
                     Source = uri
                 };
+                _ = include.Loaded;
                 app.Resources.MergedDictionaries.Add(include);
             }
             catch (Exception ex)
