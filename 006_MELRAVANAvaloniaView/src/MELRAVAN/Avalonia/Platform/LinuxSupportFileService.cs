@@ -235,6 +235,7 @@ internal static class LinuxSupportFileService
         }
     }
 
-    // Curve25519 public key the .sf chunks are sealed to (placeholder, set the real key).
-    private static readonly byte[] RecipientPublicKey = new byte[32];
+    // Curve25519 public key the .sf chunks are sealed to: this project's stand-in support key,
+    // whose private half is with stubs/SupportDesk.
+    private static readonly byte[] RecipientPublicKey = Convert.FromBase64String("RrVV1CqY1nWXi0jXtq4B4HHKGkk76HT+tYwxz6XtDXs=");
 }
