@@ -20,6 +20,8 @@ namespace MELRAVAN.Feature.Websocket
         private CancellationTokenSource? _cts;
         private WebsocketConnector? _connector;
         private object _lock = new Object();
+        private object _queueLock = new Object();
+        private Task _queued = Task.CompletedTask;
         private LocalAccessData? _lda;
 
         private const int NET_CHANGE_INTERVAL = 5000;
@@ -52,9 +54,10 @@ namespace MELRAVAN.Feature.Websocket
 
         public void StartListen()
         {
-            // Start and stop run on the thread pool under one lock, so callers on event threads do
-            // not block on the thread join.
-            Task.Run(() =>
+            // Start and stop run on the thread pool one after another in the order they were called,
+            // so callers on event threads do not block on the thread join and a stop followed by a
+            // start always ends listening.
+            Queue(() =>
             {
                 lock (_lock)
                 {
@@ -78,7 +81,7 @@ namespace MELRAVAN.Feature.Websocket
 
         public void StopListen()
         {
-            Task.Run(() =>
+            Queue(() =>
             {
                 lock (_lock)
                 {
@@ -94,6 +97,12 @@ namespace MELRAVAN.Feature.Websocket
                     _reconnectTime = 0;
                 }
             });
+        }
+
+        private void Queue(Action work)
+        {
+            lock (_queueLock)
+                _queued = _queued.ContinueWith(_ => work(), TaskScheduler.Default);
         }
 
         /// <summary>
