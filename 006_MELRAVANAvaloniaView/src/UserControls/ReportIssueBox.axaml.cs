@@ -15,13 +15,14 @@ public partial class ReportIssueBox : UserControl
     {
         InitializeComponent();
         // Cleared here so the control does not inherit a parent's DataContext by default;
-        // OnAttached then only wires callbacks if a ReportIssueModel has been assigned by the time
-        // it joins the visual tree.
+        // OnAttached wires the callbacks when a ReportIssueModel is given, before or after the
+        // control joins the visual tree.
         DataContext = null;
         AttachedToVisualTree += OnAttached;
+        DataContextChanged += OnAttached;
     }
 
-    private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    private void OnAttached(object? sender, EventArgs e)
     {
         if (DataContext is ReportIssueModel vm)
         {

@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using MELRAVAN.Avalonia.Platform;
 using MELRAVAN.Avalonia.View;
 using MELRAVAN.Avalonia.View.Pages;
+using MELRAVAN.Avalonia.View.UserControls;
 using Identity.Net.Mvvm;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Error;
@@ -17,6 +18,7 @@ using MELRAVAN.Common.Platform;
 using MELRAVAN.Feature.Unas;
 using MELRAVAN.Platform.Linux;
 using MELRAVAN.ViewModel;
+using MELRAVAN.ViewModel.ReportIssue;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -95,6 +97,28 @@ public class ScreensTests : IDisposable
         Dispatcher.UIThread.RunJobs();
 
         Assert.NotNull(window.Content);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ReportCardGivenItsModelWhenTheWindowOpensClosesWhenTheModelSaysSo()
+    {
+        // StdWindow hands the card its model in Opened, after the card is attached.
+        var model = new ReportIssueModel();
+        var card = new ReportIssueBox();
+        var window = Host(card, model);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var unfold = card.FindControl<CheckBox>("cbUnfold");
+        unfold.IsChecked = true;
+        model.PropReportState = ReportIssueState.Success;
+
+        // what the model calls when a sent report's 3 s are up, or on a site switch
+        model.NotifyCanceled?.Invoke();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(ReportIssueState.None, model.PropReportState);
+        Assert.False(unfold.IsChecked);
         window.Close();
     }
 
