@@ -100,6 +100,19 @@ namespace MELRAVAN.Tests.ScreenShare
         }
 
         [Fact]
+        public void FirstEncodedFrame_StartsTheSession()
+        {
+            // The Linux capture raises FrameFlowChanged only on a stall and its recovery.
+            _transport.RaiseRequest("req-1", "site-a");
+            _manager.AllowCurrentRequest();
+
+            _captures.Created.Single().RaiseFrame(new byte[] { 1 });
+
+            Assert.True(_manager.IsVideoFlowing);
+            Assert.Contains("sessionStart req-1", _transport.Calls);
+        }
+
+        [Fact]
         public void PickerDeclined_DeclinesTheRequest_AndStartsNothing()
         {
             _picker.Outcome = ScreenSourcePickOutcome.Declined;

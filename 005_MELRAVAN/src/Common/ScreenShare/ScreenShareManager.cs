@@ -333,6 +333,9 @@ internal sealed class ScreenShareManager
         var capture = captureFactory.Create();
         capture.FrameEncoded += frame =>
         {
+            // The capture raises FrameFlowChanged only on a stall and its recovery: the first
+            // encoded frame is what starts the session.
+            if (!IsVideoFlowing) OnFrameFlowChanged(session, flowing: true);
             quality.NoteFrameProduced();
             _peer?.SendVideoFrame(frame, RtpClockRate / (uint)Math.Max(1, _fps));
         };
