@@ -11,7 +11,8 @@ namespace ConsoleStandIn;
 /// <summary>
 /// cloud.json "services": {"sites": [site folders relative to the cloud folder], "latest": the
 /// published app version, "mqttHost": the broker screen share is sent to, "region"}. A site's
-/// invite.json may add "schema_version" (2.1 asks the app to confirm) and "revoked": true; its
+/// invite.json may add "schema_version" (2.1 asks the app to confirm; one newer than the app sends
+/// is refused as a schema mismatch) and "revoked": true; its
 /// "version" and "console_config_version" are the credential's. User tokens are minted for the
 /// exchange keys of those sites and of the organisation's credential ("signin"). The keys the app
 /// registers (or, for V1, the key issued to it) are kept in issued.json.
@@ -25,6 +26,17 @@ public static partial class CloudRoutes
     static IResult Error(string code) => Results.Json(new JsonObject { ["code"] = code });
     static long Num(JsonNode o, string name) => o is JsonObject j && j[name] is JsonValue v && long.TryParse(v.ToString(), out var n) ? n : 0;
     static string NewId(int bytes = 16) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
+
+    /// <summary>
+    /// The cloud's answer to an app whose schema version is older than the credential's: null when
+    /// the app's is as new or either is missing.
+    /// </summary>
+    internal static IResult SchemaMismatch(string what, string credential, string app)
+    {
+        if (!Version.TryParse(credential, out var need) || !Version.TryParse(app, out var have) || need <= have) return null;
+        Console.WriteLine($"{what}: the credential's schema {credential} is newer than the app's {app}");
+        return Error("E_U_STANDARD_CREDENTIAL_SCHEMA_VERSION_MISMATCH");
+    }
 
     static partial void MapServices(WebApplication app, Cloud cloud)
     {
@@ -67,13 +79,14 @@ public static partial class CloudRoutes
             return ok ? (site, entry, null) : (null, null, Results.StatusCode(403));
         }
         // The credential download answer: each part only when the app's version is older.
-        IResult Download(Site site, JsonObject entry, long version, long configVersion)
+        IResult Download(Site site, JsonObject entry, long version, long configVersion, string schema)
         {
             if (site.Invite["revoked"]?.GetValue<bool>() == true)
             {
                 Console.WriteLine($"download: {site.StandardId}'s credential is revoked");
                 return Error("E_U_STANDARD_CREDENTIAL_REVOKED");
             }
+            if (SchemaMismatch("download", Site.Str(site.Invite, "schema_version"), schema) is { } mismatch) return mismatch;
             long have = Num(site.Invite, "version"), haveConfig = Num(site.Invite, "console_config_version");
             var data = new JsonObject { ["version"] = have, ["console_config_version"] = haveConfig };
             if (version < have) data["credential"] = Site.EncryptTo(Site.Str(entry, "console_key"), site.UserJson);
@@ -94,10 +107,10 @@ public static partial class CloudRoutes
             Console.WriteLine($"private-key: key pair issued for link {id}");
             return Envelope(new JsonObject { ["device_id"] = Site.Str(site.Invite, "device_id"), ["private_key"] = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
         });
-        app.MapGet("/api/v1/credential/download", (string id, string code, string ts, string sig, long? version, long? console_config_version) =>
+        app.MapGet("/api/v1/credential/download", (string id, string code, string ts, string sig, long? version, long? console_config_version, string schema_version) =>
         {
             var (site, entry, failed) = Signed(id, code, ts, sig);
-            return failed ?? Download(site, entry, version ?? 0, console_config_version ?? 0);
+            return failed ?? Download(site, entry, version ?? 0, console_config_version ?? 0, schema_version);
         });
 
         // V2: the app posts its two public keys, as on the LAN, and gets the credential back.
@@ -110,6 +123,7 @@ public static partial class CloudRoutes
                 Console.WriteLine($"import: link {Site.Str(body, "link_id")} code {Site.Str(body, "code")}: no match");
                 return Error("E_U_STANDARD_LINK_CODE_NOT_MATCH");
             }
+            if (SchemaMismatch("import", Site.Str(site.Invite, "schema_version"), Site.Str(body, "device_schema_version")) is { } mismatch) return mismatch;
             var id = Site.Str(site.Invite, "credential_id");
             Issue(id, site, Site.Str(body, "public_key"), Site.Str(body, "cloud_public_key"));
             var schema = Site.Str(site.Invite, "schema_version") is { Length: > 0 } s ? s : "2.0";
@@ -137,7 +151,7 @@ public static partial class CloudRoutes
         {
             var body = await JsonNode.ParseAsync(req.Body);
             var (site, entry, failed) = Signed(Site.Str(body, "id"), Site.Str(body, "code"), body?["ts"]?.ToString(), Site.Str(body, "sig"));
-            return failed ?? Download(site, entry, Num(body, "version"), Num(body, "ConsoleConfigVersion"));
+            return failed ?? Download(site, entry, Num(body, "version"), Num(body, "ConsoleConfigVersion"), Site.Str(body, "schemaVersion"));
         });
 
         // The update check: the folder's latest version, for the product and platform asked for.

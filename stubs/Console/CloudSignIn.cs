@@ -21,7 +21,8 @@ public static partial class CloudRoutes
 /// <summary>
 /// "signin": {"org": {id, name, domain}, "idp": {protocol, domain}, "users": {name: password},
 /// "invites": {link id: code}, "user_creds"/"global_creds": the V3 plaintext files,
-/// "expiry_minutes": the credential's life from sign-in, "vpn_session_minutes"}.
+/// "expiry_minutes": the credential's life from sign-in, "vpn_session_minutes"}. A V3 file's
+/// "schema_version" newer than the device sends is refused as a schema mismatch.
 /// </summary>
 class OrgSignIn(string folder, JsonObject config)
 {
@@ -86,6 +87,8 @@ class OrgSignIn(string folder, JsonObject config)
         app.MapPost(Ucs + "/auth/login", async (HttpRequest req) =>
         {
             var body = (await JsonNode.ParseAsync(req.Body)).AsObject();
+            // Checked first, so that a sign-in code is not spent on a credential that cannot be served.
+            if (Unservable("auth/login", S(body["device_schema_version"])) is { } failed) return failed;
             string user = S(body["username"]), id = S(body["id"]), code = S(body["code"]), who;
             if (user != "")
             {
@@ -117,6 +120,7 @@ class OrgSignIn(string folder, JsonObject config)
             if (Signed(req, id) is not Issued issued) return Fail("CODE_UNAUTHORIZED", 401);
             // The expiry stays in force: past it the credential is no longer refreshed.
             if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() >= issued.ExpireAtMs) return Fail("CODE_APP_SESSION_TIMEOUT");
+            if (Unservable($"credential {id}", req.Query["sv"]) is { } failed) return failed;
             long.TryParse(req.Query["v"], out var v);
             long.TryParse(req.Query["gv"], out var gv);
             var answer = Creds(issued, v, gv);
@@ -181,6 +185,27 @@ class OrgSignIn(string folder, JsonObject config)
             answer["global_creds"] = Convert.ToBase64String(Site.Aes256(zipped.ToArray(), aesKey));
         }
         return answer;
+    }
+
+    /// <summary>
+    /// What the V3 files make of a request from a device of schema <paramref name="sent"/>: a
+    /// service error while a file is missing, a schema mismatch when a file's "schema_version" is
+    /// newer; null when the credential can be served.
+    /// </summary>
+    IResult Unservable(string what, string sent)
+    {
+        foreach (var key in new[] { "user_creds", "global_creds" })
+        {
+            var path = Path.Combine(folder, S(config[key]));
+            if (!File.Exists(path))
+            {
+                Console.WriteLine($"{what}: {path} is missing");
+                return Fail("CODE_UCS_ERROR", 500);
+            }
+            if (CloudRoutes.SchemaMismatch(what, Site.Str(JsonNode.Parse(File.ReadAllText(path)), "schema_version"), sent) is { } mismatch)
+                return mismatch;
+        }
+        return null;
     }
 
     (string Json, long Version) Read(string key)
