@@ -45,12 +45,13 @@ public class OrgSignInTests : IDisposable
             httpStatusCode = "200",
             data = new { orgId = "org-1", name = "Acme", subdomain = "acme", idps = new[] { new { protocol = "delegated", domain = "acme.relay.example" } } },
         });
-        string postedKey = null;
+        string postedKey = null, postedSchema = null;
         http.ForCallsTo("https://acme.relay.example/proxy/ucs/public/user/api/v1/auth/login").RespondWith(() =>
         {
             var body = JObject.Parse(http.CallLog.Last().RequestBody);
             Assert.Equal("alice", (string)body["username"]);
             postedKey = (string)body["public_key"];
+            postedSchema = (string)body["device_schema_version"];
             return new StringContent(new JObject
             {
                 ["code"] = 1,
@@ -82,6 +83,8 @@ public class OrgSignInTests : IDisposable
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(postedKey), out _);
         Assert.True(key.VerifyData(Encoding.UTF8.GetBytes("dev-1/cred-1"), Convert.FromBase64String(sig.PadRight((sig.Length + 3) / 4 * 4, '=')),
             HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+        // The sign-in names the schema the refresh names, so a service holding the org's credential answers both alike.
+        Assert.Equal(refresh.Request.Url.QueryParams.FirstOrDefault("sv"), postedSchema);
         Assert.Equal(expireAt, site.UserCredsExpireAt);
         Assert.Equal(SiteExpiryStatus.None, UcsCredentialManager.GetSiteExpiryStatus(Site));
     }

@@ -115,6 +115,7 @@ internal class ImportContext : IImportContext
         InviteData.Username = username;
         InviteData.Password = password;
         InviteData.Src = "ucs";
+        SchemaVersion = FeatureControl.FabricSchemaVersion;
     }
     /// <summary>
     /// Unlike the other loaders this does not Reset, so it adds to the current import state.
