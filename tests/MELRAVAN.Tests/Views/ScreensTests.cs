@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using MELRAVAN.Avalonia.Platform;
 using MELRAVAN.Avalonia.View;
 using MELRAVAN.Avalonia.View.Pages;
+using MELRAVAN.Avalonia.View.UserControls;
 using Identity.Net.Mvvm;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Error;
@@ -185,6 +186,24 @@ public class ScreensTests : IDisposable
         var buttonTop = global::Avalonia.VisualExtensions.TranslatePoint(button, new global::Avalonia.Point(0, 0), window)!.Value.Y;
         Assert.False(string.IsNullOrEmpty(message.Text));
         Assert.True(buttonTop - messageBottom >= 8, $"message ends at {messageBottom}, button starts at {buttonTop}");
+    }
+
+    [AvaloniaFact]
+    public void SignInFailureNoticeWrapsInsideItsCard()
+    {
+        // The dashboard's pending box after a failed organisation import: the notice's text and
+        // Retry stay inside the card's padding instead of running past its right edge.
+        var model = new StdModel { PropCredLoginError = true, PropCredLoginErrorType = CredentialErrorType.ServiceUnavailable };
+        var window = new Window { Content = new CredentialPendingBox { DataContext = model } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var notice = window.GetVisualDescendants().OfType<NoticeBox>().Single();
+        var card = (Border)notice.GetVisualParent();
+
+        var right = global::Avalonia.VisualExtensions.TranslatePoint(notice, new global::Avalonia.Point(notice.Bounds.Width, 0), card)!.Value.X;
+        Assert.True(notice.IsVisible);
+        Assert.True(right <= card.Bounds.Width - card.Padding.Right, $"notice ends at {right} in a card {card.Bounds.Width} wide");
+        window.Close();
     }
 
     [AvaloniaFact]
