@@ -212,6 +212,24 @@ public class ScreensTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void SignInFailureNoticeWrapsInsideItsCard()
+    {
+        // The dashboard's pending box after a failed organisation import: the notice's text and
+        // Retry stay inside the card's padding instead of running past its right edge.
+        var model = new StdModel { PropCredLoginError = true, PropCredLoginErrorType = CredentialErrorType.ServiceUnavailable };
+        var window = new Window { Content = new CredentialPendingBox { DataContext = model } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var notice = window.GetVisualDescendants().OfType<NoticeBox>().Single();
+        var card = (Border)notice.GetVisualParent();
+
+        var right = global::Avalonia.VisualExtensions.TranslatePoint(notice, new global::Avalonia.Point(notice.Bounds.Width, 0), card)!.Value.X;
+        Assert.True(notice.IsVisible);
+        Assert.True(right <= card.Bounds.Width - card.Padding.Right, $"notice ends at {right} in a card {card.Bounds.Width} wide");
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void WrongCodeLeavesTheInlineErrorOnTheCodePage()
     {
         // No import context here: the verify ends at once, as a refused code does, with the
