@@ -61,12 +61,14 @@ public class Site
     }
 
     /// <summary>The global credential: gzip, then AES under the user credential's aes_key.</summary>
-    public string EncryptGlobal()
+    public string EncryptGlobal() => EncryptGlobal(GlobalJson, Str(User, "aes_key"));
+
+    public static string EncryptGlobal(string json, string aesKey)
     {
         using var zipped = new MemoryStream();
         using (var gz = new GZipStream(zipped, CompressionLevel.Optimal, leaveOpen: true))
-            gz.Write(Encoding.UTF8.GetBytes(GlobalJson));
-        return Convert.ToBase64String(Aes256(zipped.ToArray(), Convert.FromBase64String(Str(User, "aes_key"))));
+            gz.Write(Encoding.UTF8.GetBytes(json));
+        return Convert.ToBase64String(Aes256(zipped.ToArray(), Convert.FromBase64String(aesKey)));
     }
 
     /// <summary>The invite link that takes the LAN route to this console at <paramref name="address"/>.</summary>
