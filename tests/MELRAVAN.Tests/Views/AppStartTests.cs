@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -51,6 +52,29 @@ public class AppStartTests(DaemonSocketFixture fixture)
             foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
             ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
         }
+    }
+
+    [AvaloniaFact]
+    public void LifetimeStart_WithTheMainWindowLeftHiddenByAutorun_KeepsItHidden()
+    {
+        using var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        Program.KeepHiddenMainWindowHidden(lifetime);
+        // as AppModel leaves it with --autorun: created and set, not shown
+        var main = new Window();
+        lifetime.MainWindow = main;
+        var visible = true;
+        Window mainAfterStart = null;
+        Dispatcher.UIThread.Post(() =>
+        {
+            visible = main.IsVisible;
+            mainAfterStart = lifetime.MainWindow;
+            lifetime.Shutdown();
+        });
+
+        lifetime.Start([]);
+
+        Assert.False(visible);
+        Assert.Same(main, mainAfterStart);
     }
 
     [AvaloniaFact]

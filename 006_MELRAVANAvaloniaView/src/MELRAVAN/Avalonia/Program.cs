@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using Identity.Net.Log;
 using System.Runtime.InteropServices;
@@ -58,7 +59,7 @@ internal static class Program
                 // them afterwards restores default signal handling.
                 using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnTerminationSignal);
                 using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnTerminationSignal);
-                BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+                BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, KeepHiddenMainWindowHidden);
             }
             finally
             {
@@ -94,6 +95,23 @@ internal static class Program
             .UsePlatformDetect()
             .WithInterFont()
             .LogToTrace();
+
+    /// <summary>
+    /// The lifetime's Start shows whatever MainWindow holds once Startup has run, which would undo
+    /// --autorun's notShow. A main window created hidden is kept out of that call and handed back
+    /// before any posted work runs, still hidden, so a later ShowMainWindow finds it.
+    /// </summary>
+    internal static void KeepHiddenMainWindowHidden(IClassicDesktopStyleApplicationLifetime lifetime)
+    {
+        lifetime.Startup += (_, _) =>
+        {
+            if (lifetime.MainWindow is { IsVisible: false } hidden)
+            {
+                lifetime.MainWindow = null;
+                Dispatcher.UIThread.Post(() => lifetime.MainWindow ??= hidden, DispatcherPriority.Send);
+            }
+        };
+    }
 
     private static void OnTerminationSignal(PosixSignalContext context)
     {
