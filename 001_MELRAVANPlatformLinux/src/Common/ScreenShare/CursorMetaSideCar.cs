@@ -162,6 +162,10 @@ internal sealed class CursorMetaSideCar : ICursorSideCar, IDisposable
         try
         {
             if (!Build()) return;
+            lock (_sync)
+            {
+                if (_stopping) return;
+            }
             PwInterop.pw_main_loop_run(_loop);
         }
         catch (Exception ex)
@@ -578,10 +582,13 @@ internal sealed class CursorMetaSideCar : ICursorSideCar, IDisposable
             _context = IntPtr.Zero;
         }
 
-        if (_loop != IntPtr.Zero)
+        lock (_sync)
         {
-            PwInterop.pw_main_loop_destroy(_loop);
-            _loop = IntPtr.Zero;
+            if (_loop != IntPtr.Zero)
+            {
+                PwInterop.pw_main_loop_destroy(_loop);
+                _loop = IntPtr.Zero;
+            }
         }
 
         if (_hook != IntPtr.Zero)
@@ -613,11 +620,14 @@ internal sealed class CursorMetaSideCar : ICursorSideCar, IDisposable
     {
         // Dispose is meant to be called once; a second call returns immediately.
         if (_stopping) return;
-        _stopping = true;
+        lock (_sync)
+        {
+            _stopping = true;
 
-        var loop = _loop;
-        if (loop != IntPtr.Zero)
-            PwInterop.pw_main_loop_quit(loop);
+            var loop = _loop;
+            if (loop != IntPtr.Zero)
+                PwInterop.pw_main_loop_quit(loop);
+        }
 
         var thread = _thread;
         _thread = null;
