@@ -105,9 +105,16 @@ internal sealed class PortalScreenCastClient
                     {
                         // RemoteDesktop refused or unsupported - degrade, do not fail.
                         Log.Warn("[SCREENSHARE] Portal SelectDevices refused - continuing view-only");
-                        // The session handle was created on the RemoteDesktop interface, but Start
-                        // now goes through ScreenCast, so the portal is not asked for input again.
+                        // The portal closes a session whose SelectDevices was refused, so view-only
+                        // goes on in a new session created on the ScreenCast interface.
                         joinedRemoteDesktop = false;
+                        interfaceToUse = "org.freedesktop.portal.ScreenCast";
+                        sessionHandle = await CreateSessionAsync(connection, interfaceToUse,
+                            timeout.Token, () => declined = true).ConfigureAwait(false);
+                        if (sessionHandle == null)
+                        {
+                            return PortalHandshakeResult.Failed(declined);
+                        }
                     }
 
                     // SelectDevices can succeed even when input is denied at Start();
@@ -131,11 +138,9 @@ internal sealed class PortalScreenCastClient
                     return PortalHandshakeResult.Failed(declined);
                 }
 
-                // The Start interface follows joinedRemoteDesktop as it stands after
-                // SelectDevices, not the interface CreateSession used.
-                string startInterface = joinedRemoteDesktop
-                    ? "org.freedesktop.portal.RemoteDesktop"
-                    : "org.freedesktop.portal.ScreenCast";
+                // The Start interface is the interface CreateSession used, since the portal
+                // only accepts Start on the interface that created the session.
+                string startInterface = interfaceToUse;
 
                 PortalStartResult? start = await StartAsync(connection, sessionHandle,
                     startInterface, timeout.Token, () => declined = true).ConfigureAwait(false);
