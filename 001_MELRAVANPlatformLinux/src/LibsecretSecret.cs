@@ -36,6 +36,9 @@ internal static class LibsecretSecret
     /// </summary>
     private static readonly Dictionary<string, byte[]> _keyCache = new(StringComparer.Ordinal);
     private static readonly object _cacheLock = new();
+    // Set by LookupBase64 (always called under _cacheLock): true when the last lookup could not
+    // tell whether a value exists (timeout, backend error, exception).
+    private static bool _lookupFailed;
 
     // Binary presence is re-checked on every call. The backend probe result is
     // cached while the binary stays present; once the binary disappears the
@@ -110,6 +113,10 @@ internal static class LibsecretSecret
             // would invalidate every encrypted payload minted by the first
             // caller).
             string? existingB64 = LookupBase64(service, purpose);
+            if (existingB64 is null && _lookupFailed)
+            {
+                return null;
+            }
             byte[]? existingKey = null;
             if (existingB64 is not null)
             {
@@ -223,6 +230,7 @@ internal static class LibsecretSecret
     // rest of the process lifetime.
     private static string? LookupBase64(string service, string purpose)
     {
+        _lookupFailed = true;
         try
         {
             ProcessStartInfo psi = NewPsi();
@@ -256,16 +264,18 @@ internal static class LibsecretSecret
             // secret-tool ends its output with a line break; trimming it keeps the trailing
             // newline out of the base64 text and the passwords.
             string stdout = outTask.GetAwaiter().GetResult().TrimEnd('\n', '\r');
-            // Drain the auxiliary reader's exception path so finalizer doesn't warn.
-            errTask.GetAwaiter().GetResult();
+            string stderr = errTask.GetAwaiter().GetResult();
 
             if (process.ExitCode != 0)
             {
-                // Exit code 1 = lookup found nothing (normal "no secret yet" path);
-                // any other code means the secret-service backend is gone.
+                // Exit code 1 with nothing on stderr = lookup found nothing (normal "no secret
+                // yet" path); secret-tool reports a secret-service error as 1 with its message on
+                // stderr, and any other code means the backend is gone.
+                _lookupFailed = process.ExitCode != 1 || !string.IsNullOrWhiteSpace(stderr);
                 return null;
             }
 
+            _lookupFailed = false;
             // An empty stored value is reported the same as no value at all.
             return string.IsNullOrEmpty(stdout) ? null : stdout;
         }
