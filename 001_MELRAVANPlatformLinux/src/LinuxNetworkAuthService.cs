@@ -74,8 +74,9 @@ namespace MELRAVAN.Platform.Linux
 
             string connectionName = ConnectionName(adapterName);
             // The keyfile is built only after every value has passed the newline and NUL check
-            // above. BuildKeyfileContent itself does no escaping. As on the Wi-Fi path, the keyfile
-            // names the connection's own CA file, which the helper writes from CaCertContent.
+            // above. BuildKeyfileContent escapes backslashes, tabs and a leading space in the
+            // identity and password. As on the Wi-Fi path, the keyfile names the connection's own
+            // CA file, which the helper writes from CaCertContent.
             string keyfileContent = BuildKeyfileContent(connectionName, adapterName, cred, LinuxWifiService.EapCaCertPath(connectionName));
 
             var resp = WiredAuthIpcData.Send(new WiredAuthIpcData
@@ -233,9 +234,9 @@ namespace MELRAVAN.Platform.Linux
             sb.AppendLine("[802-1x]");
             // The trailing semicolon is the keyfile list separator for the eap value.
             sb.AppendLine("eap=peap;");
-            sb.AppendLine($"identity={cred.Username}");
+            sb.AppendLine($"identity={EscapeKeyfileValue(cred.Username)}");
             sb.AppendLine("phase2-auth=mschapv2");
-            sb.AppendLine($"password={cred.Password}");
+            sb.AppendLine($"password={EscapeKeyfileValue(cred.Password)}");
             sb.AppendLine($"ca-cert={caCertPath}");
             sb.AppendLine();
             sb.AppendLine("[ipv4]");
@@ -344,6 +345,40 @@ namespace MELRAVAN.Platform.Linux
 
         private static bool IsHex(char ch) =>
             ch >= '0' && ch <= '9' || ch >= 'A' && ch <= 'F';
+
+        /// <summary>
+        /// Escape a string value for a keyfile line: backslashes and tabs are escaped, and a
+        /// leading space is written as <c>\s</c> so the parser does not trim it.
+        /// </summary>
+        internal static string EscapeKeyfileValue(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+            var sb = new StringBuilder(value.Length);
+            for (int i = 0; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (c == '\\')
+                {
+                    sb.Append("\\\\");
+                }
+                else if (c == '\t')
+                {
+                    sb.Append("\\t");
+                }
+                else if (c == ' ' && i == 0)
+                {
+                    sb.Append("\\s");
+                }
+                else
+                {
+                    sb.Append(c);
+                }
+            }
+            return sb.ToString();
+        }
 
         /// <summary>
         /// Reject bytes that would let a value escape its keyfile line (embedded CR/LF)

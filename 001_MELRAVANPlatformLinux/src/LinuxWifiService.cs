@@ -998,9 +998,9 @@ public sealed class LinuxWifiService : IWifiService
         sb.AppendLine("[802-1x]");
         sb.AppendLine("eap=ttls;");
         sb.AppendLine("anonymous-identity=anonymous");
-        sb.AppendLine($"identity={username}");
+        sb.AppendLine($"identity={LinuxNetworkAuthService.EscapeKeyfileValue(username)}");
         sb.AppendLine("phase2-auth=pap");
-        sb.AppendLine($"password={password}");
+        sb.AppendLine($"password={LinuxNetworkAuthService.EscapeKeyfileValue(password)}");
         sb.AppendLine($"ca-cert={caCertPath}");
         sb.AppendLine();
         sb.AppendLine("[ipv4]");
@@ -1030,7 +1030,7 @@ public sealed class LinuxWifiService : IWifiService
             sb.AppendLine("[wifi-security]");
             sb.AppendLine($"key-mgmt={keyMgmt}");
             if (!string.IsNullOrEmpty(password))
-                sb.AppendLine($"psk={password}");
+                sb.AppendLine($"psk={LinuxNetworkAuthService.EscapeKeyfileValue(password)}");
         }
         sb.AppendLine();
         sb.AppendLine("[ipv4]");
