@@ -372,15 +372,10 @@ public sealed class LinuxWifiService : IWifiService
                 if (!candidates.Contains(conn.Id))
                     continue;
 
-                // Capture the settings path before Deactivate: NM tears
-                // Connection.Active down on disconnect and the property read
-                // races to D-Bus error if we re-query after.
-                var settingsPath = await events.GetActiveConnectionSettingsPathAsync(conn.ActiveConnectionPath).ConfigureAwait(false);
-
                 await events.DeactivateConnectionAsync(conn.ActiveConnectionPath).ConfigureAwait(false);
 
                 // A profile the app installed is removed through the helper by name; any other
-                // matching profile is deleted through its settings path captured above.
+                // matching profile is deactivated only and left in place.
                 if (IsManagedProfileName(conn.Id, managedSsid))
                 {
                     RemoveManagedProfile(managedSsid);
@@ -388,10 +383,7 @@ public sealed class LinuxWifiService : IWifiService
                     break;
                 }
 
-                if (string.IsNullOrEmpty(settingsPath))
-                    break;
-
-                await events.DeleteConnectionProfileAsync(settingsPath).ConfigureAwait(false);
+                Logger.Info("LinuxWifiService.DisconnectViaDbus: active wifi profile is not app-managed; deactivated only, profile left in place", "[WIFI]");
                 break;
             }
         }
