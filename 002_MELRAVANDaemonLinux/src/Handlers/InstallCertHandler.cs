@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -26,6 +27,30 @@ namespace MELRAVAN.Daemon.Linux.Handlers
 
         
         private readonly IPrivilegedHelper _helper;
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern IntPtr realpath(string path, IntPtr resolvedPath);
+
+        [DllImport("libc")]
+        private static extern void free(IntPtr ptr);
+
+        private static string RealPath(string path)
+        {
+            IntPtr p = realpath(path, IntPtr.Zero);
+            if (p == IntPtr.Zero)
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                return Marshal.PtrToStringUTF8(p) ?? string.Empty;
+            }
+            finally
+            {
+                free(p);
+            }
+        }
 
         public InstallCertHandler(IPrivilegedHelper helper)
         {
@@ -118,6 +143,11 @@ namespace MELRAVAN.Daemon.Linux.Handlers
             try
             {
                 using FileStream stream = new FileStream(resolvedPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                if (!IsAcceptablePath(RealPath("/proc/self/fd/" + stream.SafeFileHandle.DangerousGetHandle().ToInt64())))
+                {
+                    return Failure("InstallCert: path resolution failed (symlink target outside allowed dirs?)");
+                }
+
                 if (stream.Length > MaxCertFileBytes)
                 {
                     return Failure($"InstallCert: cert file too large ({stream.Length} bytes)");
@@ -195,6 +225,9 @@ namespace MELRAVAN.Daemon.Linux.Handlers
 
             List<string> roots = new List<string>();
             roots.Add(localAppData);
+            // Its real path too, as resolved paths are compared, so a folder reached through a
+            // link still admits its own files.
+            roots.Add(RealPath(localAppData));
             foreach (string root in roots)
             {
                 if (string.IsNullOrEmpty(root))
@@ -235,17 +268,17 @@ namespace MELRAVAN.Daemon.Linux.Handlers
             try
             {
                 // SECURITY: resolve symlinks so that a symlink placed inside the allowed
-                // dir cannot redirect to e.g. /etc/shadow. ResolveLinkTarget returns null
-                // for non-symlinks — fall back to the absolute path then.
+                // dir cannot redirect to e.g. /etc/shadow. Every component of the path,
+                // directories included, is resolved.
                 FileInfo info = new FileInfo(path);
                 if (!info.Exists)
                 {
                     return false;
                 }
 
-                // returnFinalTarget follows the whole chain of links, and the final target must
+                // The whole chain of links is followed, and the final target must
                 // also be inside the root.
-                string resolved = info.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? info.FullName;
+                string resolved = RealPath(info.FullName);
                 if (!IsAcceptablePath(resolved))
                 {
                     return false;
