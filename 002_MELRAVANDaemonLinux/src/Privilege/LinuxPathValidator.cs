@@ -39,7 +39,9 @@ internal static class LinuxPathValidator {
             if (string.IsNullOrEmpty(resolved)) return false;
 
             foreach (string root in EnumerateAllowedRoots(envLookup)) {
-                if (IsUnder(resolved, root)) {
+                // The root is resolved as the path is, so a root reached through a link still
+                // admits its own files.
+                if (IsUnder(resolved, ResolvePathChain(root))) {
                     resolvedPath = resolved;
                     return true;
                 }
@@ -54,10 +56,17 @@ internal static class LinuxPathValidator {
     private static string? ResolveSymlink(string path) {
         // Returns empty for a missing file, which the caller treats as rejection.
         if (!File.Exists(path)) return string.Empty;
-        var fi = new FileInfo(path);
-        // Following to the final target means a link inside a root that points outside is judged
-        // by where it points.
-        return fi.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? fi.FullName;
+        // Every component, directories included, is followed to its final target, so a link
+        // inside a root that points outside is judged by where it points.
+        return ResolvePathChain(path);
+    }
+
+    private static string ResolvePathChain(string path) {
+        string? parent = Path.GetDirectoryName(path);
+        if (parent == null) return path;
+        string current = Path.Combine(ResolvePathChain(parent), Path.GetFileName(path));
+        FileSystemInfo? target = new FileInfo(current).ResolveLinkTarget(returnFinalTarget: true);
+        return target == null ? current : ResolvePathChain(target.FullName);
     }
 
     private static bool IsUnder(string path, string root) {
