@@ -9,8 +9,8 @@ namespace BrariRia.Net.WebRTC
 {
     /// <summary>
     /// Wraps one RTCPeerConnection acting as the offerer: Connect builds the local offer, then the
-    /// caller supplies the remote answer and candidates. Calling Connect again replaces the
-    /// connection without closing the old one.
+    /// caller supplies the remote answer and candidates. Calling Connect again closes the old
+    /// connection before replacing it.
     /// </summary>
     public class Connector
     {
@@ -46,6 +46,8 @@ namespace BrariRia.Net.WebRTC
             Logger.Info("connecting rtc peer connection...");
             _connectStopwatch.Restart();
 
+            if (_pc != null)
+                Disconnect();
             // Nothing here checks that the list is non-null or non-empty.
             _pc = new RTCPeerConnection(new RTCConfiguration
             {
@@ -199,6 +201,7 @@ namespace BrariRia.Net.WebRTC
         {
             // On failed, the caller is notified first, and only then is the connection closed from
             // inside this handler.
+            var pc = _pc;
             _pc.onconnectionstatechange += (RTCPeerConnectionState state) =>
             {
                 Logger.Info($"onconnectionstatechange state {state}");
@@ -206,9 +209,9 @@ namespace BrariRia.Net.WebRTC
                 if (state == RTCPeerConnectionState.failed)
                 {
                     Logger.Info($"ice disconnection, close peer connection...");
-                    // This reads the field at event time, so if Disconnect has already set it to
-                    // null, this line throws.
-                    _pc.Close("ice disconnection");
+                    // This closes the connection that raised the event, captured when the
+                    // handler was attached.
+                    pc.Close("ice disconnection");
                 }
             };
 
@@ -258,8 +261,8 @@ namespace BrariRia.Net.WebRTC
 
             _pc.onsignalingstatechange += () =>
             {
-                Logger.Info($"onsignalingstatechange state {_pc.signalingState}.");
-                OnSignalStateChanged?.Invoke(_pc.signalingState);
+                Logger.Info($"onsignalingstatechange state {pc.signalingState}.");
+                OnSignalStateChanged?.Invoke(pc.signalingState);
             };
             _pc.onicegatheringstatechange += (state) =>
             {
