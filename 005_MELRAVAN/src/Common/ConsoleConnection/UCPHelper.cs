@@ -42,14 +42,13 @@ namespace MELRAVAN.Common.ConsoleConnection
         /// </summary>
         public static byte[] GenerateMessage(string url, string bodyStr, string authToken = null)
         {
-            // Content-Length is the UTF-16 character count of bodyStr. It matches the byte count
-            // only when the body is ASCII.
+            // Content-Length is the UTF-8 byte count of bodyStr.
             ApiRequestData apiRequestData = new ApiRequestData
             {
                 path = url,
                 headers = new ApiRequestData.ApiHeaders
                 {
-                    content_length = bodyStr.Length.ToString(),
+                    content_length = Encoding.UTF8.GetByteCount(bodyStr).ToString(),
                     authorization = authToken == null ? null : "Bearer " + authToken,
                 },
             };
@@ -60,7 +59,7 @@ namespace MELRAVAN.Common.ConsoleConnection
             });
 
             // Each length is set with HostToNetworkOrder so the struct's raw bytes hold it
-            // big-endian. On a little-endian host, a header of 300 characters (0x12C) is stored as
+            // big-endian. On a little-endian host, a header of 300 bytes (0x12C) is stored as
             // bytes 00 00 01 2C.
             var arr = GetBytes(new Message
             {
@@ -71,7 +70,7 @@ namespace MELRAVAN.Common.ConsoleConnection
                         compression = (byte)MetaCompression.MetaCompression_NONE,
                         format = (byte)MetaFormat.MetaFormat_JSON,
                         type = (byte)MetaType.MetaType_HEADER,
-                        length = (uint)System.Net.IPAddress.HostToNetworkOrder(header.Length),
+                        length = (uint)System.Net.IPAddress.HostToNetworkOrder(Encoding.UTF8.GetByteCount(header)),
                     },
                     data = header,
                 },
@@ -82,7 +81,7 @@ namespace MELRAVAN.Common.ConsoleConnection
                         compression = (byte)MetaCompression.MetaCompression_NONE,
                         format = (byte)MetaFormat.MetaFormat_BINARY,
                         type = (byte)MetaType.MetaType_BODY,
-                        length = (uint)System.Net.IPAddress.HostToNetworkOrder(bodyStr.Length),
+                        length = (uint)System.Net.IPAddress.HostToNetworkOrder(Encoding.UTF8.GetByteCount(bodyStr)),
                     },
                     data = bodyStr,
                 },
@@ -103,10 +102,9 @@ namespace MELRAVAN.Common.ConsoleConnection
             try
             {
                 var metadata_size = Marshal.SizeOf(msgJson.header.metadata);
-                // Sizes are string lengths, while the copies below read ANSI bytes. Only
-                // single-byte characters fill the array exactly.
-                int header_date_size = msgJson.header.data.Length;
-                int body_data_size = msgJson.body.data.Length;
+                // Sizes are UTF-8 byte counts, matching the UTF-8 bytes copied below.
+                int header_date_size = Encoding.UTF8.GetByteCount(msgJson.header.data);
+                int body_data_size = Encoding.UTF8.GetByteCount(msgJson.body.data);
                 var arr = new byte[metadata_size * 2 + header_date_size + body_data_size];
                 // Each metadata struct is marshalled to unmanaged memory and then copied out, so
                 // the frame gets its exact native byte layout.
@@ -115,14 +113,14 @@ namespace MELRAVAN.Common.ConsoleConnection
                 Marshal.StructureToPtr(msgJson.header.metadata, unmanagedPointer, false);
                 Marshal.Copy(unmanagedPointer, arr, 0, metadata_size);
 
-                headerDataPointer = Marshal.StringToCoTaskMemAnsi(msgJson.header.data);
+                headerDataPointer = Marshal.StringToCoTaskMemUTF8(msgJson.header.data);
                 Marshal.Copy(headerDataPointer, arr, metadata_size, header_date_size);
 
                 bodyPointer = Marshal.AllocHGlobal(metadata_size);
                 Marshal.StructureToPtr(msgJson.body.metadata, bodyPointer, false);
                 Marshal.Copy(bodyPointer, arr, metadata_size + header_date_size, metadata_size);
 
-                bodyDataPointer = Marshal.StringToCoTaskMemAnsi(msgJson.body.data);
+                bodyDataPointer = Marshal.StringToCoTaskMemUTF8(msgJson.body.data);
                 Marshal.Copy(bodyDataPointer, arr, metadata_size + header_date_size + metadata_size, body_data_size);
                 return arr;
             }

@@ -17,7 +17,7 @@ namespace MELRAVAN.Common.ConsoleConnection.Data.UCPv4
         public class ApiHeaders
         {
             /// <summary>
-            /// Filled with the body's character count by GenerateMessage.
+            /// Filled with the body's UTF-8 byte count by GenerateMessage.
             /// </summary>
             [JsonProperty("Content-Length")]
             public string content_length;
