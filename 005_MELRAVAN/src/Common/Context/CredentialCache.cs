@@ -15,7 +15,7 @@ namespace MELRAVAN.Common.Context {
 	/// <summary>
 	/// Per-site pair of user and organization credentials, persisted as one encrypted
 	/// credential.dat. Writes and RestoreData hold ReadWriteDataLock; the Get methods read the
-	/// dictionary without taking it.
+	/// dictionary under its read lock.
 	/// </summary>
 	class CredentialCache {
 		static Dictionary<string, (string userCred, string globalCred)> _credData = new Dictionary<string, (string, string)>();
@@ -157,19 +157,29 @@ namespace MELRAVAN.Common.Context {
 		}
 
 		public static string? GetSiteUserCred(string? siteId) {
-			if (string.IsNullOrWhiteSpace(siteId) || !_credData.ContainsKey(siteId!)) {
+			if (string.IsNullOrWhiteSpace(siteId)) {
 				return null;
 			}
 
-			return _credData[siteId!].userCred;
+			ReadWriteDataLock.EnterReadLock();
+			try {
+				return _credData.TryGetValue(siteId!, out var entry) ? entry.userCred : null;
+			} finally {
+				ReadWriteDataLock.ExitReadLock();
+			}
 		}
 
 		public static string? GetSiteGlobalCred(string? siteId) {
-			if (string.IsNullOrWhiteSpace(siteId) || !_credData.ContainsKey(siteId!)) {
+			if (string.IsNullOrWhiteSpace(siteId)) {
 				return null;
 			}
 
-			return _credData[siteId!].globalCred;
+			ReadWriteDataLock.EnterReadLock();
+			try {
+				return _credData.TryGetValue(siteId!, out var entry) ? entry.globalCred : null;
+			} finally {
+				ReadWriteDataLock.ExitReadLock();
+			}
 		}
 
 		/// <summary>
