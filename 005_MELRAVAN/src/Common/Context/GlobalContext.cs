@@ -394,9 +394,10 @@ internal class GlobalContext : IGlobalContext
         try
         {
             ContextDict.Remove(siteId);
-            // After removal the active site falls back to the first remaining entry in dictionary
-            // order, or null when none remain.
-            CurSiteId = ContextDict?.Count > 0 ? ContextDict.FirstOrDefault().Key : null;
+            // If the active site is no longer present, it falls back to the first remaining entry
+            // in dictionary order, or null when none remain.
+            if (string.IsNullOrEmpty(CurSiteId) || !ContextDict.ContainsKey(CurSiteId))
+                CurSiteId = ContextDict?.Count > 0 ? ContextDict.FirstOrDefault().Key : null;
         }
         finally
         {
