@@ -90,7 +90,8 @@ namespace MELRAVAN.Common.ConsoleConnection
           // Any successful probe clears that ip's backoff early.
           _probeBackoffUntil.TryRemove(ip, out _);
         }
-        else if (ShouldArmBackoff(result?.exceptionType))
+        // A probe cancelled by its caller is no transport failure.
+        else if (!cts.IsCancellationRequested && ShouldArmBackoff(result?.exceptionType))
         {
           // For example, a timeout at 12:00:00 UTC skips probes for that ip until 12:00:30.
           _probeBackoffUntil[ip] = DateTime.UtcNow.AddSeconds(ProbeBackoffSeconds);

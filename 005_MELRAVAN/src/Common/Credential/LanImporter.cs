@@ -109,13 +109,23 @@ internal class LanImporter
             if (gatewayIps.Count < 1)
                 return null;
 
-            // Reading task.Result inside Where blocks until every probe finishes, so no probe is
-            // cancelled early. If no gateway answers, WhenAny gets an empty set and throws
-            // ArgumentException, which the catch turns into null.
-            var wait = await Task.WhenAny(gatewayIps.Select((ip) => IsUnderImportConsoleLan(ip, cts.Token)).ToArray().Where(task => task.Result.Item1));
+            // The first gateway whose probe succeeds is used and the remaining probes are
+            // cancelled. If no gateway answers, null is returned.
+            var pending = gatewayIps.Select((ip) => IsUnderImportConsoleLan(ip, cts.Token)).ToList();
+            while (pending.Count > 0)
+            {
+                var done = await Task.WhenAny(pending);
+                pending.Remove(done);
+                var probe = await done;
+                if (probe.Item1)
+                {
+                    cts.Cancel();
+                    return probe.Item2;
+                }
+            }
             cts.Cancel();
 
-            return wait.Result.Item2;
+            return null;
         }
         catch (Exception ex)
         {
