@@ -53,23 +53,22 @@ namespace MELRAVAN.Common.Credential
         internal static event Action<string> OnSessionExpiredAny;   // any site cred expired -> main window check site sessionexp status
 
         /// <summary>
-        /// Builds the signed rotate request from the site's own context, but the credential
-        /// versions come from the current site's context. Any reply with data reschedules the
-        /// expiry timers, even when the expiry field is absent.
+        /// Builds the signed rotate request, credential versions included, from the site's own
+        /// context. Any reply with data reschedules the expiry timers, even when the expiry field
+        /// is absent.
         /// </summary>
         public static async Task<JsonResult<CredentialResponse>> GetRotateResponse(string siteId)
         {
             IGlobalContext globalCtx = PlatformServices.GlobalContext;
             DataContext context = globalCtx?.GetContext(siteId);
-            DataContext curContext = globalCtx?.CurrentContext;
 
             UcsCredentialRotateParam data = new UcsCredentialRotateParam()
             {
                 Domain = context?.InviteData?.Domain,
                 CredentialId = context?.ImportCredDataV2?.Id,
                 DeviceId = context?.ImportCredDataV2?.DeviceId,
-                UserCredVersion = curContext?.CredResponse?.Version ?? curContext?.ImportCredDataV2?.Version,
-                GlobalCredVersion = curContext?.CredResponse?.ConsoleConfigVersion ?? curContext?.ImportCredDataV2?.ConsoleConfigVersion
+                UserCredVersion = context?.CredResponse?.Version ?? context?.ImportCredDataV2?.Version,
+                GlobalCredVersion = context?.CredResponse?.ConsoleConfigVersion ?? context?.ImportCredDataV2?.ConsoleConfigVersion
             };
             // Signed with the site's "console" key after all fields are set, so the signature
             // covers the final values.
