@@ -1601,7 +1601,14 @@ internal static class UIDHttp
             return new JsonResult<object> { code = 1, msg = "" };
         }
 
-        return HandleResponseResult<object>(responseBody);
+        try
+        {
+            return HandleResponseResult<object>(responseBody);
+        }
+        catch (Exception e)
+        {
+            return new JsonResult<object> { code = -1, exceptionType = typeof(Exception), msg = e.Message };
+        }
     }
 
     /// <summary>
