@@ -508,14 +508,14 @@ namespace MELRAVAN.Common.Json.SplitVPN {
         }
 
         private static bool HasValidEndpoint(VpnGlobalInfoV3 vpn) {
-            // Only the presence of a colon and a host is checked here. The port text is parsed
-            // later in CreateEndpoints.
+            // A colon, a host and a numeric port are checked here. The port text is parsed
+            // again later in CreateEndpoints.
             if (string.IsNullOrEmpty(vpn.ServerEndpoint) ||
                 !vpn.ServerEndpoint.Contains(":")) {
                 return false;
             }
             var parts = vpn.ServerEndpoint.Split(':');
-            return !string.IsNullOrEmpty(parts[0]);
+            return !string.IsNullOrEmpty(parts[0]) && int.TryParse(parts[1], out _);
         }
 
         private Dictionary<string, IEnumerable<string>> GenerateUrltestOutbounds(List<VpnGlobalInfoV3> allowedVpns,
