@@ -333,7 +333,10 @@ namespace MELRAVAN.Common.Json.Utunnel
                 return outbounds;
 
             if (customUrltestOutbounds.Count == 1)
+            {
+                outbounds.AddRange(customUrltestOutbounds);
                 return outbounds;
+            }
 
             IEnumerable<Outbound> customOutbouds = UrltestOutbounds?
                 .Where(ob => ob.Value.Count() > 1)?
@@ -399,7 +402,7 @@ namespace MELRAVAN.Common.Json.Utunnel
 
                     // When two rules reduce to the same id set, the first rule's entry is kept.
                     if (!result.ContainsKey(tag))
-                        result.Add(tag, ids);
+                        result.Add(tag, commonIds.ToList());
                 }
             }
 
