@@ -33,7 +33,7 @@ namespace MELRAVAN.Common.Network
             DefaultIpAddress = new Func<IPAddress>(() =>
             {
                 var defaultBytes = NetworkAddress.GetAddressBytes();
-                defaultBytes[3] = 1;
+                defaultBytes[3] = (byte)(defaultBytes[3] + 1);
                 return new IPAddress(defaultBytes);
             }).Invoke();
             NetworkAddressAsInt = IpAddressToUint(NetworkAddress);
