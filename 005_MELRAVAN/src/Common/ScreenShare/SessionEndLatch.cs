@@ -80,8 +80,11 @@ namespace MELRAVAN.Common.ScreenShare
         {
             lock (_lock)
             {
-                // Re-arms the latch for a new session. Any old grace timer is not disposed here;
-                // its callback still carries the old id and fails TryRaiseSessionEnd's id check.
+                // Re-arms the latch for a new session. Any old grace timer is disposed here; a
+                // callback already queued still carries the old id and fails TryRaiseSessionEnd's
+                // id check.
+                _disconnectGraceTimer?.Dispose();
+                _disconnectGraceTimer = null;
                 _sessionEndRaised = false;
                 _activeSessionId = sessionId;
             }
