@@ -388,10 +388,10 @@ namespace MELRAVAN.Common.ScreenShare
 
             ConnectionStateChanged?.Invoke(this);
 
-            // Every disconnect, including one during refresh or after Disconnect(), attempts to
-            // arm the loop unless disposed. StartReconnectTimer ignores the call when a loop is
-            // already armed.
-            if (!_disposed)
+            // Every disconnect, including one during refresh, attempts to arm the loop unless
+            // disposed or the connector was cleared by Disconnect(). StartReconnectTimer ignores
+            // the call when a loop is already armed.
+            if (!_disposed && _mqttConnector != null)
                 StartReconnectTimer();
         }
 
@@ -604,6 +604,15 @@ namespace MELRAVAN.Common.ScreenShare
             if (!await ConnectMqttAsync())
                 return false;
 
+            if (_disposed)
+            {
+                var lateConnector = _mqttConnector;
+                _mqttConnector = null;
+                if (lateConnector != null)
+                    await lateConnector.Disconnect();
+                return false;
+            }
+
             await SubscribeWildcardAsync();
             ScheduleRefreshTimer();
 
@@ -614,19 +623,19 @@ namespace MELRAVAN.Common.ScreenShare
         /// <summary>
         /// Tap-to-retry entry. Collapses the current backoff to one immediate
         /// attempt; a busy tick is just postponed one interval. No-op if
-        /// disposed or no connect loop is armed. Fire-and-forget Timer schedule —
-        /// safe to call from a UI thread.
+        /// disposed; a site that a failed STS refresh tore down has no loop, so one is
+        /// armed. Fire-and-forget Timer schedule — safe to call from a UI thread.
         /// </summary>
         internal void RetryNow()
         {
             lock (_lock)
             {
-                // Only an armed loop is rescheduled; this call never creates one. If a tick is in
-                // flight, the new tick is skipped by _reconnecting, and the finally then rearms
-                // with backoff.
-                if (_disposed || _reconnectTimer == null) return;
+                // If a tick is in flight, the new tick is skipped by _reconnecting, and the finally
+                // then rearms with backoff.
+                if (_disposed) return;
+                StartReconnectTimer();
                 _reconnectAttempt = 0;
-                _reconnectTimer.Change(0, Timeout.Infinite);
+                _reconnectTimer!.Change(0, Timeout.Infinite);
             }
         }
 
