@@ -14,6 +14,7 @@ namespace MELRAVAN.Common.Utils
         private System.Timers.Timer _timer;
         private ConcurrentQueue<Func<Task<bool>>> _queue;
         private bool _isRunningTask;
+        private readonly object _runLock = new object();
         // max 3 tries
         private int _curTaskRunTime = 0;
         public TaskRetryBot()
@@ -27,13 +28,16 @@ namespace MELRAVAN.Common.Utils
         private void Run(object? sender, System.Timers.ElapsedEventArgs e)
         {
             // This flag keeps a slow attempt from overlapping the next tick or an AddTask call; it
-            // is a plain bool, so two checks landing at once are not excluded.
-            if (_isRunningTask)
+            // is checked and set under a lock, so two checks landing at once are excluded.
+            lock (_runLock)
             {
-                return;
-            }
+                if (_isRunningTask)
+                {
+                    return;
+                }
 
-            _isRunningTask = true;
+                _isRunningTask = true;
+            }
             Task.Run(async () =>
             {
                 var success = false;
