@@ -66,8 +66,8 @@ internal class WgHelper
         
         bool isExeRunning = false, isWgRunning = false;
         
-        // Read before the install request, so a tunnel that is already up makes the wait loop
-        // below exit at once.
+        // Read before the install request. The tunnel state is read again below once the new
+        // config file name is chosen.
         isExeRunning = IsWgRunning();
         isWgRunning = IsWgTunnelSetup();
 
@@ -78,6 +78,7 @@ internal class WgHelper
             // Unique per connect so a stale uid_wireguard still holding the previous file
             // does not keep the tunnel on the old instance.
             _wgConfigFile = $"UID-VPN-{new Random().Next(10, 100)}.conf";
+            isWgRunning = IsWgTunnelSetup();
         
             STDLog.Info($"start connect wireguard {_wgConfigFile}", "[VPN]");
             var cmdInfo = new RunCommandInfo();
