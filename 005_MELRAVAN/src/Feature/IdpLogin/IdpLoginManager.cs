@@ -453,10 +453,12 @@ namespace MELRAVAN.Feature.IdpLogin
                 return false;
             }
 
+            OrgInfoData orgInfo = response.data;
+            SortIdpInfo(ref orgInfo);
             IImportContext ictx = PlatformServices.ImportContext;
             if (ictx != null)
             {
-                ictx.IdpInfo = response.data;
+                ictx.IdpInfo = orgInfo;
             }
 
             DownloadOrgIcon();
