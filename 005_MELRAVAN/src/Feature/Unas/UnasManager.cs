@@ -1713,7 +1713,7 @@ namespace MELRAVAN.Feature.Unas
             var mountedUncs = mountService.GetMountedUncs() ?? new List<string>();
             foreach (var site in currentSites)
             {
-                // Drives whose PersistedEnabled is false are still checked here, because
+                // Drives whose PersistedEnabled is false are skipped below, because
                 // MountableDrives is not filtered on the toggle.
                 if (!site.AutoIntegrateEnabled) continue;
                 if (site.Ips == null || site.Ips.Count == 0) continue;
@@ -1721,6 +1721,7 @@ namespace MELRAVAN.Feature.Unas
                 foreach (var drive in site.MountableDrives())
                 {
                     if (string.IsNullOrEmpty(drive.ShareName)) continue;
+                    if (!drive.PersistedEnabled) continue;
 
                     // Auto-integrated sites without IPs are skipped, so they never make this
                     // report false.
