@@ -20,7 +20,7 @@ namespace MELRAVAN.Feature.Unas
         /// underscores, hyphens or dots, so 80 characters at most; backslashes and quotes cannot
         /// pass, which keeps the name inside the quoted UNC argument.
         /// </summary>
-        internal static readonly Regex ShareNamePattern = new Regex(@"^[A-Za-z0-9][A-Za-z0-9 _\-\.]{0,79}$", RegexOptions.Compiled);
+        internal static readonly Regex ShareNamePattern = new Regex(@"^[A-Za-z0-9][A-Za-z0-9 _\-\.]{0,79}\z", RegexOptions.Compiled);
 
         /// <summary>True iff the value is a dotted IPv4 literal with four octets in 0..255
         /// and no leading zeros.</summary>
