@@ -599,7 +599,20 @@ namespace MELRAVAN.Feature.VpnSession
                 // Every exit path completes Tcs: callback success or failure, timeout,
                 // supersession, cancellation or a failed launch. TrySetResult keeps the first
                 // result and ignores later ones.
-                return await pending.Tcs.Task;
+                using (ct.Register(() =>
+                {
+                    lock (_stateLock)
+                    {
+                        if (ReferenceEquals(_pending, pending))
+                        {
+                            _pending = null;
+                        }
+                    }
+                    pending.Tcs.TrySetResult(false);
+                }))
+                {
+                    return await pending.Tcs.Task;
+                }
             }
             finally
             {
