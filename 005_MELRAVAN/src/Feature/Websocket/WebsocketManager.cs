@@ -108,15 +108,21 @@ namespace MELRAVAN.Feature.Websocket
         /// <summary>
         /// Checks every 30 seconds and reconnects when the socket is not open.
         /// </summary>
-        private async void ListenState()
+        private void ListenState()
         {
-            while (_isListening)
+            try
             {
-                Logger.Info(_logger, $"websocket state: {_connector?.State}");
+                while (_isListening)
+                {
+                    Logger.Info(_logger, $"websocket state: {_connector?.State}");
 
-                await Reconnect();
-                await Task.Delay(30 * 1000);
+                    Reconnect().GetAwaiter().GetResult();
+                    // A stop whose interrupt a catch inside Reconnect took must not wait out the sleep.
+                    if (_isListening)
+                        Thread.Sleep(30 * 1000);
+                }
             }
+            catch (ThreadInterruptedException) { }
         }
 
         private async Task Reconnect()
