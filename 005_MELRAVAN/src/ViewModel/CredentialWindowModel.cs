@@ -169,6 +169,7 @@ namespace MELRAVAN.ViewModel
             }
             catch (Exception ex)
             {
+                ret = false;
                 Logger.Error("import credential error ", ex, "[CREDENTIAL]");
             }
             finally
