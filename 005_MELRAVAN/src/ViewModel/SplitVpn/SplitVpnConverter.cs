@@ -106,9 +106,9 @@ namespace MELRAVAN.ViewModel.SplitVpn
 				if (rule.VpnIds == null)
 					return rule;
 
-				// Expects allowedVpns to be non-null whenever such a rule exists; each entry is
-				// cast to VpnGlobalInfoV3 to read its id.
-				var canUsedVpnIds = rule.VpnIds.Intersect(allowedVpns!.Select(vpn => (vpn as VpnGlobalInfoV3).Id));
+				// A null allowedVpns counts as no allowed VPNs; only VpnGlobalInfoV3 entries
+				// supply an id.
+				var canUsedVpnIds = rule.VpnIds.Intersect((allowedVpns ?? new List<VpnGlobalInfo>()).OfType<VpnGlobalInfoV3>().Select(vpn => vpn.Id));
 				return new VpnSplitInfo.TunnelRule()
 				{
 					Type = rule.Type,
