@@ -585,6 +585,12 @@ namespace MELRAVAN.ViewModel
         private DriveSiteAutoMountTrigger? _autoMountTrigger;
 
         private Action<string>? _onConsolePinMismatch;
+        private Action<DateTimeOffset>? _onSessionExpiring;
+        private Action<DateTimeOffset>? _onSessionExpiryUrgent;
+        private Action? _onSessionExpiryReset;
+        private Action? _onAppSessionTimeout;
+        private Action? _onSessionExpired;
+        private Action<string>? _onSessionExpiredAny;
 
         // Re-entrancy guard: the periodic credential-poll timer can fire while a previous
         // credential rotate pass is still running.
@@ -661,7 +667,7 @@ namespace MELRAVAN.ViewModel
                 selectedSiteIdAccessor: () => PropSelectedDriveSite?.SiteId,
                 onSelectedSiteEvent: () => Dispatcher?.Post(RecomputeSelectedDriveSiteBodyKind));
             _unasMgr.OnSiteLanReachabilityChanged += _bodyKindNotifier.OnSiteEvent;
-            _unasMgr.OnSiteMountingChanged += (siteId, _) => _bodyKindNotifier.OnSiteEvent(siteId);
+            _unasMgr.OnSiteMountingChanged += OnSiteMountingChangedForBodyKind;
             _unasMgr.OnSiteAutoIntegrateChanged += _bodyKindNotifier.OnSiteEvent;
 
             Init();
@@ -683,9 +689,49 @@ namespace MELRAVAN.ViewModel
             WiFiModel?.Teardown();
 
             _networkListener.OnNetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+            _networkListener.OnNetworkChanged -= OnNetworkChanged;
+
+            var globalContext = PlatformServices.GlobalContext;
+            if (globalContext != null)
+            {
+                globalContext.OnCredentialChanged -= RefreshForChangeSite;
+                globalContext.OnCredentialRemoved -= RefreshForCredentialRemoved;
+                globalContext.OnCredentialRotated -= OnCredentialRotationCompleted;
+            }
+            UcsCredentialManager.OnSessionExpiring -= _onSessionExpiring;
+            UcsCredentialManager.OnSessionExpiryUrgent -= _onSessionExpiryUrgent;
+            UcsCredentialManager.OnSessionExpiryReset -= _onSessionExpiryReset;
+            UcsCredentialManager.OnSessionExpired -= _onSessionExpired;
+            UcsCredentialManager.OnSessionExpiredAny -= _onSessionExpiredAny;
+            if (PlatformServices.UidApi != null) PlatformServices.UidApi.OnAppSessionTimeout -= _onAppSessionTimeout;
+            if (PlatformServices.Vpn != null) PlatformServices.Vpn.VpnStateChanged -= OnVpnStateChanged;
+            if (PlatformServices.Wifi != null) PlatformServices.Wifi.NotifyWifiAdapterChanged -= OnWifiAdapterChanged;
+            SettingBoxModel.OnSmbAutoEnableChanged -= RefreshSmbUI;
+
+            _unasMgr.OnSmbResult -= ShowSmbResult;
+            if (_autoIntegrateNotifier != null) _unasMgr.OnSiteAutoIntegrateChanged -= _autoIntegrateNotifier.OnSiteAutoIntegrateChanged;
+            if (_lanReachabilityNotifier != null) _unasMgr.OnSiteLanReachabilityChanged -= _lanReachabilityNotifier.OnSiteLanReachabilityChanged;
+            if (_autoMountTrigger != null) _unasMgr.OnSiteLanReachabilityChanged -= _autoMountTrigger.OnSiteLanReachabilityChanged;
+            if (_mountingNotifier != null) _unasMgr.OnSiteMountingChanged -= _mountingNotifier.OnSiteMountingChanged;
+            if (_bodyKindNotifier != null)
+            {
+                _unasMgr.OnSiteLanReachabilityChanged -= _bodyKindNotifier.OnSiteEvent;
+                _unasMgr.OnSiteAutoIntegrateChanged -= _bodyKindNotifier.OnSiteEvent;
+            }
+            _unasMgr.OnSiteMountingChanged -= OnSiteMountingChangedForBodyKind;
 
             _credentialPollTimer?.Dispose();
             _credentialPollTimer = null;
+        }
+
+        private void OnSiteMountingChangedForBodyKind(string siteId, bool _) => _bodyKindNotifier?.OnSiteEvent(siteId);
+
+        private void OnWifiAdapterChanged(bool v)
+        {
+            Dispatcher?.Post(() =>
+            {
+                RefreshUIStatus();
+            });
         }
 
         private void Init()
@@ -696,7 +742,7 @@ namespace MELRAVAN.ViewModel
             PlatformServices.GlobalContext.OnCredentialRotated += OnCredentialRotationCompleted;
             ImageDownloader.OnIconDownloaded += OnIconDownloaded;
             _wsMgr.OnCredUpdate = Refresh;
-            UcsCredentialManager.OnSessionExpiring += (expireAt) =>
+            UcsCredentialManager.OnSessionExpiring += _onSessionExpiring = (expireAt) =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -709,7 +755,7 @@ namespace MELRAVAN.ViewModel
                     StdModelSessionState.OnSessionExpiryWarning?.Invoke(expireAt);
                 });
             };
-            UcsCredentialManager.OnSessionExpiryUrgent += (expireAt) =>
+            UcsCredentialManager.OnSessionExpiryUrgent += _onSessionExpiryUrgent = (expireAt) =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -722,7 +768,7 @@ namespace MELRAVAN.ViewModel
                     OnSessionExpiryUrgent?.Invoke(expireAt);
                 });
             };
-            UcsCredentialManager.OnSessionExpiryReset += () =>
+            UcsCredentialManager.OnSessionExpiryReset += _onSessionExpiryReset = () =>
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -735,18 +781,18 @@ namespace MELRAVAN.ViewModel
                     StdModelSessionState.OnSessionExpiryReset?.Invoke();
                 });
             };
-            PlatformServices.UidApi.OnAppSessionTimeout += () =>
+            PlatformServices.UidApi.OnAppSessionTimeout += _onAppSessionTimeout = () =>
             {
                 if (PlatformServices.GlobalContext?.CurrentContext?.CredUnavailable == true) return;
                 if (!StdModelSessionState.IsSessionTimedOut)
                     PlatformServices.Notifications?.ShowSessionExpired(PlatformServices.GlobalContext?.CurSiteId);
                 HandleSessionExpired(fireTimeoutGuard: false); // SDK listener already set its own guard before invoking us
             };
-            UcsCredentialManager.OnSessionExpired += () =>
+            UcsCredentialManager.OnSessionExpired += _onSessionExpired = () =>
             {
                 HandleSessionExpired(fireTimeoutGuard: true); // need to arm the SDK guard
             };
-            UcsCredentialManager.OnSessionExpiredAny += (siteId) =>
+            UcsCredentialManager.OnSessionExpiredAny += _onSessionExpiredAny = (siteId) =>
             {
                 PlatformServices.Notifications?.ShowSessionExpired(siteId);
             };
@@ -766,13 +812,7 @@ namespace MELRAVAN.ViewModel
             PlatformServices.Vpn.VpnStateChanged += OnVpnStateChanged;
             SettingBoxModel.OnSmbAutoEnableChanged += RefreshSmbUI;
  
-            PlatformServices.Wifi.NotifyWifiAdapterChanged += (v) =>
-            {
-                Dispatcher?.Post(() =>
-                {
-                    RefreshUIStatus();
-                });
-            };
+            PlatformServices.Wifi.NotifyWifiAdapterChanged += OnWifiAdapterChanged;
 
             _unasMgr.OnSmbResult += ShowSmbResult;
 
@@ -863,7 +903,7 @@ namespace MELRAVAN.ViewModel
                 {
                     await RefreshCredentialInfo(force);
                     RefreshResourceInfo();
-                    RefreshUIStatus();
+                    Dispatcher.Invoke(RefreshUIStatus);
                 }
                 catch (Exception e)
                 {
@@ -883,7 +923,7 @@ namespace MELRAVAN.ViewModel
 
             await RefreshCredentialInfo();
             RefreshResourceInfo();
-            RefreshUIStatus();
+            Dispatcher.Invoke(RefreshUIStatus);
         }
 
         public void RefreshSitesInfo()
