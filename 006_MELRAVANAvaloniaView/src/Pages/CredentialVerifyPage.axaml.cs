@@ -81,8 +81,7 @@ public partial class CredentialVerifyPage : UserControl
                     }
                 }
                 // Focusing the last cell also raises OnCodeBoxGotFocus, which calls TryVerifyCode;
-                // a second call then finds the cells disabled but still filled, so verification
-                // may be requested twice.
+                // a second call then finds the cells disabled and requests nothing.
                 _cells[model.PropCodeLength - 1]?.Focus();
                 TryVerifyCode();
             }
@@ -328,7 +327,10 @@ public partial class CredentialVerifyPage : UserControl
         // Rewriting Text raises TextChanged again; the second pass finds the text already
         // normalised and continues from there.
         if (tb.Text != normalised)
+        {
             tb.Text = normalised;
+            return;
+        }
 
         // Filling a cell before the last moves focus on; only the last cell triggers verification.
         if (index < LastIndex)
@@ -458,8 +460,8 @@ public partial class CredentialVerifyPage : UserControl
         {
             TextBox? dest = _cells[i];
             // Verification starts only when each of the first len cells holds exactly one
-            // character.
-            if (dest == null || dest.Text?.Length != 1)
+            // character and no verification has disabled them.
+            if (dest == null || !dest.IsEnabled || dest.Text?.Length != 1)
             {
                 return;
             }
