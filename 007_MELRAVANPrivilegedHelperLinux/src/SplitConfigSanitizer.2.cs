@@ -490,6 +490,14 @@ internal static class SplitConfigSanitizer
     {
         if (obj[key] is not JsonArray arr)
         {
+            // A lone string value is checked against the same pattern as an array element.
+            if (obj[key] is JsonValue single
+                && single.TryGetValue<string>(out var singleValue)
+                && !string.IsNullOrEmpty(singleValue)
+                && !pattern.IsMatch(singleValue!))
+            {
+                throw new ArgumentException("split-sanitize: invalid value in '" + label + "'");
+            }
             return;
         }
         foreach (var child in arr)
