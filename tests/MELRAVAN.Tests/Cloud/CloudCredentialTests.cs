@@ -90,6 +90,24 @@ public class CloudCredentialTests : IDisposable
     }
 
     [Fact]
+    public async Task RemovingAnotherSite_LeavesTheActiveSiteActive()
+    {
+        using var http = new HttpTest();
+        GlobalContext.Instance.ContextDict["SITE-A"] = new DataContext();
+        await ImportFromCloud(http);
+        GlobalContext.Instance.ContextDict["SITE-B"] = new DataContext();
+        try
+        {
+            GlobalContext.Instance.RemoveCredential("SITE-B");
+            Assert.Equal("SITE-C", GlobalContext.Instance.CurSiteId);
+        }
+        finally
+        {
+            GlobalContext.Instance.RemoveCredential("SITE-A");
+        }
+    }
+
+    [Fact]
     public async Task FeedbackAndDriveWebAccess_CarryTheUserToken()
     {
         using var http = new HttpTest();

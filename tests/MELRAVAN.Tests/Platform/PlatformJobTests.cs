@@ -48,6 +48,21 @@ public class PlatformJobTests
     }
 
     [Fact]
+    public void Keyfiles_EscapeBackslashesAndALeadingSpace_SoNetworkManagerReadsTheValuesGiven()
+    {
+        var name = LinuxNetworkAuthService.ConnectionName("eth0");
+        var cred = new WiredAuthCred { CertFingerPrint = new string('a', 40), Username = "CORP\\alice", Password = " p\\w" };
+
+        var wired = LinuxNetworkAuthService.BuildKeyfileContent(name, "eth0", cred, LinuxWifiService.EapCaCertPath(name)).Replace("\r", "");
+        var wifi = LinuxWifiService.BuildPersonalKeyfileContent(LinuxWifiService.WifiConnectionName("Cafe"), "Cafe", "wpa-psk", "pa\\ss").Replace("\r", "");
+
+        Assert.Contains("\nidentity=CORP\\\\alice\n", wired);
+        Assert.Contains("\npassword=\\sp\\\\w\n", wired);
+        Assert.Contains("\npsk=pa\\\\ss\n", wifi);
+        Assert.True(NmConnectionOps.IsValidKeyfileBody(wired, out var error, name), error);
+    }
+
+    [Fact]
     public void WireGuard_ConfigSentForAFullTunnelPassesTheHelperSanitizer()
     {
         var user = new VpnUserInfoV3 { Address = "10.8.0.2/32", PrivateKey = Key };

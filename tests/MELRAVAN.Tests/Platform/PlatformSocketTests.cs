@@ -73,6 +73,34 @@ public class PlatformSocketTests(DaemonSocketFixture fixture)
     }
 
     [Fact]
+    public void KeyringKey_ALookupTheKeyringFailsIsNoMissingKey_SoNoNewKeyReplacesIt()
+    {
+        // secret-tool exits 1 both for no match and, with its message on stderr, for an error.
+        var bin = Directory.CreateDirectory(Path.Combine(fixture.Root, "bin")).FullName;
+        var stored = Path.Combine(fixture.Root, "stored");
+        File.WriteAllText(Path.Combine(bin, "secret-tool"), $"""
+            #!/bin/sh
+            case "$1 $2" in
+              "lookup melravan-probe") exit 1 ;;
+              lookup*) echo "secret-tool: Cannot get secret of a locked object" >&2; exit 1 ;;
+            esac
+            touch {stored}
+            """);
+        File.SetUnixFileMode(Path.Combine(bin, "secret-tool"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Assert.Null(LibsecretSecret.GetOrCreateKey("platform-test", "master-key", 32, "test key"));
+            Assert.False(File.Exists(stored));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void SingleInstance_SecondLaunchHandsItsArgumentsToTheFirst()
     {
         using var first = new LinuxSingleInstanceGuard();

@@ -22,11 +22,13 @@ namespace MELRAVAN.Tests.RemoteConsole
     {
         public void Dispose() => ServiceLocator.Initialize(new ServiceCollection().BuildServiceProvider());
 
-        [Fact]
-        public void RequestFrame_CarriesRoutingHeaderAndBody_BigEndianLengths()
+        [Theory]
+        [InlineData("{\"deviceId\":\"d1\"}")]
+        [InlineData("{\"name\":\"Zoë Müller\"}")]
+        public void RequestFrame_CarriesRoutingHeaderAndBody_BigEndianLengths(string body)
         {
             const string path = "/proxy/users/api/v2/identity/public_key";
-            const string body = "{\"deviceId\":\"d1\"}";
+            var bodyBytes = Encoding.UTF8.GetByteCount(body);
 
             var frame = UCPHelper.GenerateMessage(path, body);
 
@@ -35,13 +37,13 @@ namespace MELRAVAN.Tests.RemoteConsole
             Assert.Equal(path, (string)header["path"]);
             Assert.Equal("POST", (string)header["method"]);
             Assert.Equal("httpRequest", (string)header["type"]);
-            Assert.Equal(body.Length.ToString(), (string)header["headers"]["Content-Length"]);
+            Assert.Equal(bodyBytes.ToString(), (string)header["headers"]["Content-Length"]);
             Assert.Null(header["headers"]["Authorization"]);
 
             var bodyMeta = 8 + headerLength;
-            Assert.Equal((uint)body.Length, BinaryPrimitives.ReadUInt32BigEndian(frame.AsSpan(bodyMeta + 4, 4)));
-            Assert.Equal(body, Encoding.UTF8.GetString(frame, bodyMeta + 8, body.Length));
-            Assert.Equal(frame.Length, bodyMeta + 8 + body.Length);
+            Assert.Equal((uint)bodyBytes, BinaryPrimitives.ReadUInt32BigEndian(frame.AsSpan(bodyMeta + 4, 4)));
+            Assert.Equal(body, Encoding.UTF8.GetString(frame, bodyMeta + 8, bodyBytes));
+            Assert.Equal(frame.Length, bodyMeta + 8 + bodyBytes);
             // Header and body blocks are typed apart, so the console can tell them from each other.
             Assert.NotEqual(frame[0], frame[bodyMeta]);
         }

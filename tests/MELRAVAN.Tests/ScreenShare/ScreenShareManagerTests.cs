@@ -214,6 +214,18 @@ namespace MELRAVAN.Tests.ScreenShare
         }
 
         [Fact]
+        public void NewSession_WhileTheLastOnesGraceIsPending_ArmsAGraceOfItsOwn()
+        {
+            var latch = new SessionEndLatch("test", () => 60);
+            latch.SetActiveSession("s1");
+            Assert.True(latch.ArmGrace(_ => { }));
+
+            latch.SetActiveSession("s2");
+            Assert.True(latch.ArmGrace(_ => { }));
+            latch.CancelGrace();
+        }
+
+        [Fact]
         public void Stop_SendsEnd_AndDisposesEverything()
         {
             StartSharing();

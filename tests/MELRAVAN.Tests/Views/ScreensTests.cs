@@ -14,6 +14,7 @@ using MELRAVAN.Avalonia.View.UserControls;
 using Identity.Net.Mvvm;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Error;
+using MELRAVAN.Common.Json.Credential;
 using MELRAVAN.Common.Platform;
 using MELRAVAN.Feature.Unas;
 using MELRAVAN.Platform.Linux;
@@ -98,6 +99,14 @@ public class ScreensTests : IDisposable
 
         Assert.NotNull(window.Content);
         window.Close();
+    }
+
+    [Fact]
+    public void SplitRulesWindowWithTunnelRulesButNoVpnListShowsNoTunnelRows()
+    {
+        var service = new VpnGlobalService { Splitting = new VpnSplitInfo { Tunnel = [new VpnSplitInfo.TunnelRule { Value = "corp.example", VpnIds = ["v1"] }] } };
+
+        Assert.Empty(new MELRAVAN.ViewModel.SplitVpn.SplitVpnTunnelRuleViewConverter().ConvertCredentialToRules(service, null)!);
     }
 
     [AvaloniaFact]
@@ -253,6 +262,32 @@ public class ScreensTests : IDisposable
         Assert.True(verified);
         Assert.True(model.PropCanShowErrorText);
         Assert.All(window.GetVisualDescendants().OfType<TextBox>(), cell => Assert.True(string.IsNullOrEmpty(cell.Text)));
+        ImportContext.Instance.CredErrorType = CredentialErrorType.Default;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ALowercaseLastCharacterVerifiesTheCodeOnce()
+    {
+        ImportContext.Instance.CredErrorType = CredentialErrorType.VerifyCodeError;
+        var window = new CredentialWindow(true);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var model = (CredentialWindowModel)window.DataContext;
+        var verifies = 0;
+        model.OnVerifyResult += _ => Interlocked.Increment(ref verifies);
+        foreach (var c in "ZZ9z")
+        {
+            window.KeyTextInput(c.ToString());
+            Dispatcher.UIThread.RunJobs();
+        }
+        for (var i = 0; i < 25; i++)
+        {
+            Thread.Sleep(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.Equal(1, verifies);
         ImportContext.Instance.CredErrorType = CredentialErrorType.Default;
         window.Close();
     }
