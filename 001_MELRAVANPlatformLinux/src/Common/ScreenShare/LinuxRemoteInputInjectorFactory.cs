@@ -5,13 +5,13 @@ using MELRAVAN.Common.ScreenShare;
 namespace MELRAVAN.Platform.Linux.Common.ScreenShare;
 
 /// <summary>
-/// The Wayland portal path's remote input factory (ADR-016): builds the
+/// The Wayland portal path's remote input factory: builds the
 /// injector for the active portal capture session instead of it being
 /// constructed inline in the capture session.
 /// </summary>
 /// <remarks>
 /// The negotiated size is read at injector creation - the portal session (and
-/// its negotiated-size publication, ADR-006 Arc 4) exists by then - while
+/// its negotiated-size publication) exists by then - while
 /// the capability check is re-evaluated each time it is asked, so a session
 /// that is not remote-control reports unsupported without a factory rebuild.
 /// </remarks>

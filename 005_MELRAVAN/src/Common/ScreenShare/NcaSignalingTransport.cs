@@ -33,17 +33,17 @@ internal class NcaSignalingTransport : ISignalingTransport
 
     // Cached so a sessionStart emitted inside the disconnect-grace window can be RE-EMITTED if
     // publish failed because the link was down; marked delivered only once published (or the
-    // session clears), so a publish failed inside grace re-sends on reconnect (#217).
+    // session clears), so a publish failed inside grace re-sends on reconnect.
     // Synchronized by _latch - read and written only under _latch.MutateUnderLock.
     private DateTime? _sessionStartStartedAt;
     private bool _sessionStartDelivered;
 
-    // Raised-teardown latch for NCA (#193).
+    // Raised-teardown latch for NCA.
     // Cleared on every session-clear event so the next SetActiveSession starts a fresh episode.
     // The grace duration is held in a mutable static so tests can change it.
     private readonly SessionEndLatch _latch;
 
-    // T181 grace tuning: how long a disconnected site must stay disconnected before its in-progress
+    // Grace tuning: how long a disconnected site must stay disconnected before its in-progress
     // screen-share session is torn down.
     internal static int DISCONNECT_GRACE_SECONDS = 30;
 
@@ -72,7 +72,7 @@ internal class NcaSignalingTransport : ISignalingTransport
     private bool _initialized;
     private bool _shutdown;
 
-    // #275: most recent inbound message across all site connections (OBS-only, reset on relaunch).
+    // The most recent inbound message across all site connections (OBS-only, reset on relaunch).
     private LastInboundMessageEventArgs _lastInboundMessage;
     private readonly object _lastInboundLock = new();
 
@@ -246,7 +246,7 @@ internal class NcaSignalingTransport : ISignalingTransport
     }
 
     /// <summary>
-    /// #275: the most recent inbound screen-share message seen across any site connection (null until
+    /// The most recent inbound screen-share message seen across any site connection (null until
     /// the first one - the OBS feed then stays empty). Best-effort, reset on relaunch.
     /// </summary>
     public LastInboundMessageEventArgs TryGetLastInboundMessage()
@@ -307,11 +307,11 @@ internal class NcaSignalingTransport : ISignalingTransport
         var networkListener = Network.NetworkListener.GetInstance();
         networkListener.OnNetworkChanged -= OnNetworkChanged;
 
-        // #193: capture the active session id and cancel any pending disconnect grace.
+        // Capture the active session id and cancel any pending disconnect grace.
         var shutdownActiveSessionId = _latch.ActiveSessionId;
         _latch.CancelGrace();
 
-        // #193 (B3): raise SessionEndReceived for an active session before every SiteConnection
+        // Raise SessionEndReceived for an active session before every SiteConnection
         // is disposed, so the upstream teardown still gets a chance to publish sessionEnd.
         if (!string.IsNullOrEmpty(shutdownActiveSessionId))
         {
@@ -675,7 +675,7 @@ internal class NcaSignalingTransport : ISignalingTransport
     /// </summary>
     private void EvaluateDisconnectGrace(SiteConnection connection)
     {
-        // #217: decide re-emit + latch arm/cancel atomically under the latch lock so the read of
+        // Decide re-emit + latch arm/cancel atomically under the latch lock so the read of
         // ActiveSessionId / _sessionStartDelivered cannot race a concurrent session-clear.
         DateTime? reemitStartedAt = null;
         string reemitSessionId = null;
@@ -705,7 +705,7 @@ internal class NcaSignalingTransport : ISignalingTransport
             {
                 Log.Info($"[SCREENSHARE] NCA: site {connection.LogId} reconnected within grace - cancelling disconnect grace");
                 _latch.CancelGrace();
-                // #217: the link recovered while the sessionStart was still undelivered.
+                // The link recovered while the sessionStart was still undelivered.
                 // Re-emit now that MQTT is back.
                 if (_sessionStartStartedAt.HasValue && !_sessionStartDelivered)
                 {
@@ -741,7 +741,7 @@ internal class NcaSignalingTransport : ISignalingTransport
     internal bool IsDisconnectGraceArmed => _latch.IsGraceArmed;
 
     /// <summary>
-    /// Raise <see cref="SessionEndReceived"/> at most once per episode, keyed by session id (#193):
+    /// Raise <see cref="SessionEndReceived"/> at most once per episode, keyed by session id:
     /// a MQTT drop and an explicit end racing in the same episode must not double-raise the event.
     /// Test seam too.
     /// </summary>
@@ -777,10 +777,10 @@ internal class NcaSignalingTransport : ISignalingTransport
 
             var messageType = json.Value<string>("type");
 
-            // Logged at INFO while the #154 silent-drop post-mortem is still open.
+            // Logged at INFO, so a message dropped without a trace can still be followed.
             Log.Info($"[SCREENSHARE] NCA: inbound type={messageType ?? "<none>"}, site={connection.LogId}, peer={peerId}, requestId={requestId}, activeRequestId={_activeSessionRequestId ?? "<none>"}, activeSessionId={_latch.ActiveSessionId ?? "<none>"}");
 
-            // #275: surface every inbound (peer-sent) message to the OBS transport feed.
+            // Surface every inbound (peer-sent) message to the OBS transport feed.
             PublishLastInbound(connection.SiteId, topic, payload, messageType);
 
             // Dispatch by message type
@@ -845,7 +845,7 @@ internal class NcaSignalingTransport : ISignalingTransport
         }
     }
 
-    // #275: record the most recent inbound message and push it to the OBS feed.
+    // Record the most recent inbound message and push it to the OBS feed.
     private void PublishLastInbound(string siteId, string topic, string payload, string msgType)
     {
         var args = new LastInboundMessageEventArgs
@@ -885,7 +885,7 @@ internal class NcaSignalingTransport : ISignalingTransport
 
         // Claim the active session only when nothing else owns it. A session request arriving
         // while another request is already active must NOT hijack routing - replies to this
-        // request go to its own peerId via the requestId-keyed routing above (#154).
+        // request go to its own peerId via the requestId-keyed routing above.
         if (string.IsNullOrEmpty(_activeSessionRequestId)
             || string.Equals(_activeSessionRequestId, requestId, StringComparison.Ordinal))
         {
@@ -971,7 +971,7 @@ internal class NcaSignalingTransport : ISignalingTransport
     }
 
     /// <summary>
-    /// Viewer requested a session extension for the active session. #154: raised as
+    /// Viewer requested a session extension for the active session. Raised as
     /// ExtendRequestReceived with the active sessionId.
     /// </summary>
     private void HandleInboundExtend(SiteConnection connection, string peerId, string requestId, JObject json)
@@ -1460,9 +1460,9 @@ internal class NcaSignalingTransport : ISignalingTransport
         return PublishOnActiveSessionAsync(sessionId, state, json, suffix);
     }
 
-    // #217: cache the one-shot sessionStart so a publish that fails while the link is down is
+    // Cache the one-shot sessionStart so a publish that fails while the link is down is
     // still delivered on reconnect.
-    // #223: writes go through _latch.MutateUnderLock.
+    // Writes go through _latch.MutateUnderLock.
     public Task<bool> SendSessionStartAsync(string sessionId, DateTime startedAt)
     {
         // The start time is cached before the first publish attempt, so a reconnect that races
