@@ -1,7 +1,7 @@
 // Stand-in for the fixed cloud hosts the app calls (sign-in, credential services, update check,
 // feedback, user token, screen share's configuration), not the maker's code. It is reached only
 // inside ../shared/ns-run, where /etc/hosts maps the names to 127.0.0.1 and ca.pem, which it makes
-// and keeps in its folder, is added to the namespace's CA store (../shared/notes/cloud-routes.md).
+// and keeps in its folder, is added to the namespace's CA store.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -1,7 +1,7 @@
 // Stand-in for the organisation sign-in service (org lookup, AD, SAML and code login, the V3
 // credential's refresh with its expiry, VPN MFA sessions), not the maker's code. Its answers are
-// computed from cloud.json's "signin" object, the V3 credential files it names and the request
-// (../shared/notes/cloud-routes.md §1); issued credentials, codes and sessions live in memory.
+// computed from cloud.json's "signin" object, the V3 credential files it names and the request;
+// issued credentials, codes and sessions live in memory.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
