@@ -1,29 +1,25 @@
-using MELRAVAN.Common;
+using System;
 
 namespace MELRAVAN.Platform.Linux.Common.ScreenShare;
 
 /// <summary>
-/// The most recent cursor information seen on a capture stream.
-///
-/// <para>Positions are in the coordinate space of the captured frames;
-/// mapping them onto the admin's window is the caller's job.</para>
+/// A separate portal stream that carries only cursor metadata: position and sprite.
 /// </summary>
-internal readonly record struct CursorMetaReport(
-    int X,
-    int Y,
-    int HotspotX,
-    int HotspotY,
-    int SpriteWidth,
-    int SpriteHeight,
-    int SpriteVersion,
-    int CropWidth,
-    int CropHeight);
+internal interface ICursorSideCar : IDisposable
+{
+    /// <summary>
+    /// Connects to the cursor stream over the given PipeWire file descriptor.
+    /// </summary>
+    bool Start(int fd);
 
-/// <summary>
-/// A rectangle where a cursor sprite is placed.
-/// </summary>
-internal readonly record struct CursorSpriteRect(
-    int X,
-    int Y,
-    int Width,
-    int Height);
+    /// <summary>
+    /// The latest position report, or <see langword="false"/> with nothing new to say.
+    /// </summary>
+    bool TryGetReport(out CursorMetaReport report);
+
+    /// <summary>
+    /// The current sprite, its dimensions and version, or <see langword="null"/> with nothing
+    /// to attach.
+    /// </summary>
+    byte[]? TryGetSprite(out int width, out int height, out int version);
+}
