@@ -60,7 +60,7 @@ public partial class CredentialVerifyPage : UserControl
             model.PropIsVerifying = true;
             model.PropCode = ImportContext.Instance.InviteData?.VerifyCode;
 
-            FireAndLog(() => model.VefiryCode(null));
+            FireAndLog(() => model.VerifyCode(null));
             // async - no await, dispatched async via Task
         }
         if (needCode && autoLoadWhenNeedCode)
@@ -475,7 +475,7 @@ public partial class CredentialVerifyPage : UserControl
             sb.Append(_cells[i].Text);
         string code = sb.ToString();
         mode.PropCode = code;
-        FireAndLog(() => mode.VefiryCode(code));
+        FireAndLog(() => mode.VerifyCode(code));
     }
 
     private static void FireAndLog(Func<Task> operation)
@@ -490,7 +490,7 @@ public partial class CredentialVerifyPage : UserControl
             }
             catch (Exception ex)
             {
-                Logger.Error("CredentialVerifyPage VefiryCode threw", ex, "[CREDENTIAL]");
+                Logger.Error("CredentialVerifyPage VerifyCode threw", ex, "[CREDENTIAL]");
             }
         });
     }

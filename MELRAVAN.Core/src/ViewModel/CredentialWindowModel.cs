@@ -100,7 +100,7 @@ namespace MELRAVAN.ViewModel
         /// Every exit path, including early returns and exceptions, reaches the finally block, so
         /// OnVerifyResult fires exactly once per call, with false unless all steps succeed.
         /// </summary>
-        public async Task VefiryCode(string code = null)
+        public async Task VerifyCode(string code = null)
         {
             PropIsVerifying = true;
             var ret = false;

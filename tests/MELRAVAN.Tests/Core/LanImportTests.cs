@@ -63,13 +63,13 @@ public class LanImportTests(DaemonSocketFixture fixture)
             ImportContext.Instance.LoadInviteData(decoded.Substring(decoded.IndexOf("url=") + 4), null);
             var window = new CredentialWindowModel();
             window.Load();
-            await window.VefiryCode("ZZ99");
+            await window.VerifyCode("ZZ99");
             Assert.Equal(CredentialErrorType.VerifyCodeError, ImportContext.Instance.CredErrorType);
             Assert.Equal("share-L1", (string)JObject.Parse(posted)["token"]);
 
             var verified = new TaskCompletionSource<bool>();
             window.OnVerifyResult = ok => verified.TrySetResult(ok);
-            await window.VefiryCode("AB12");
+            await window.VerifyCode("AB12");
 
             Assert.True(await verified.Task);
             var site = GlobalContext.Instance.GetContext("SITE-A");

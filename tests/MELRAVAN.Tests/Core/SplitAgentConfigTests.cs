@@ -22,7 +22,7 @@ public class SplitAgentConfigTests
             Tunnel = tunnel.ToList(),
             Bypass = new List<VpnSplitInfo.SplitRule> { new() { Type = "ip_cidr", Value = "192.168.0.0/16" } },
             Dns = new List<string> { "10.0.0.53" },
-            TetstUrl = "https://probe.cloud.example/",
+            TestUrl = "https://probe.cloud.example/",
         },
     };
 

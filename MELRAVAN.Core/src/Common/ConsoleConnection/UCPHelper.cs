@@ -103,9 +103,9 @@ namespace MELRAVAN.Common.ConsoleConnection
             {
                 var metadata_size = Marshal.SizeOf(msgJson.header.metadata);
                 // Sizes are UTF-8 byte counts, matching the UTF-8 bytes copied below.
-                int header_date_size = Encoding.UTF8.GetByteCount(msgJson.header.data);
+                int header_data_size = Encoding.UTF8.GetByteCount(msgJson.header.data);
                 int body_data_size = Encoding.UTF8.GetByteCount(msgJson.body.data);
-                var arr = new byte[metadata_size * 2 + header_date_size + body_data_size];
+                var arr = new byte[metadata_size * 2 + header_data_size + body_data_size];
                 // Each metadata struct is marshalled to unmanaged memory and then copied out, so
                 // the frame gets its exact native byte layout.
                 unmanagedPointer = Marshal.AllocHGlobal(metadata_size);
@@ -114,14 +114,14 @@ namespace MELRAVAN.Common.ConsoleConnection
                 Marshal.Copy(unmanagedPointer, arr, 0, metadata_size);
 
                 headerDataPointer = Marshal.StringToCoTaskMemUTF8(msgJson.header.data);
-                Marshal.Copy(headerDataPointer, arr, metadata_size, header_date_size);
+                Marshal.Copy(headerDataPointer, arr, metadata_size, header_data_size);
 
                 bodyPointer = Marshal.AllocHGlobal(metadata_size);
                 Marshal.StructureToPtr(msgJson.body.metadata, bodyPointer, false);
-                Marshal.Copy(bodyPointer, arr, metadata_size + header_date_size, metadata_size);
+                Marshal.Copy(bodyPointer, arr, metadata_size + header_data_size, metadata_size);
 
                 bodyDataPointer = Marshal.StringToCoTaskMemUTF8(msgJson.body.data);
-                Marshal.Copy(bodyDataPointer, arr, metadata_size + header_date_size + metadata_size, body_data_size);
+                Marshal.Copy(bodyDataPointer, arr, metadata_size + header_data_size + metadata_size, body_data_size);
                 return arr;
             }
             catch (Exception e)

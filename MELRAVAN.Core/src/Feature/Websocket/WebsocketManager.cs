@@ -169,7 +169,7 @@ namespace MELRAVAN.Feature.Websocket
             Logger.Info(_logger, $"try connect websocket...");
             // A fresh token source per attempt; Disconnect cancels only the latest one.
             _cts = new CancellationTokenSource();
-            _connector = new WebsocketConnector(_cts, OnMessagsReceived);
+            _connector = new WebsocketConnector(_cts, OnMessageReceived);
             if (!await _connector!.Connect(url, headers))
                 return false;
 
@@ -203,7 +203,7 @@ namespace MELRAVAN.Feature.Websocket
             StartListen();
         }
 
-        private void OnMessagsReceived(byte[] data)
+        private void OnMessageReceived(byte[] data)
         {
             Logger.Info(_logger, $"recv data, length: {data?.Length}");
             Logger.Debug(_logger, $"{Encoding.UTF8.GetString(data!)}");

@@ -98,7 +98,7 @@ namespace MELRAVAN.Common.Json.Credential
 		public List<string> Dns { get; set; }
 
 		[JsonProperty("test_url")]
-		public string TetstUrl { get; set; }
+		public string TestUrl { get; set; }
 
 		[JsonProperty("revision")]
 		public long Revision { get; set; }

@@ -493,7 +493,7 @@ namespace MELRAVAN.Common.Json.SplitVPN {
                 .Select(ob => new Outbound {
                     Type = "urltest",
                     Tag = ob.Key,
-                    Url = globalService.Splitting?.TetstUrl,
+                    Url = globalService.Splitting?.TestUrl,
                     Outbounds = ob.Value.Select(id => $"wg-{id}").ToList()
                 })?.ToList();
 

@@ -252,9 +252,9 @@ namespace MELRAVAN.Common.Json.Utunnel
             string? serverAddress = globalService?.Splitting?.Dns?.First();
             // The hub DNS server is reached through the tunnel rule whose ip_cidr range contains
             // its address; without one, FetchTunnelRuleOutbound returns "direct".
-            VpnSplitInfo.TunnelRule? actvieRule = globalService?.Splitting?.Tunnel?.Where(t => t.Type == "ip_cidr")?.FirstOrDefault(t => NetworkUtils.IsIpAddressUnderRange(serverAddress, t.Value));
+            VpnSplitInfo.TunnelRule? activeRule = globalService?.Splitting?.Tunnel?.Where(t => t.Type == "ip_cidr")?.FirstOrDefault(t => NetworkUtils.IsIpAddressUnderRange(serverAddress, t.Value));
 
-            string outbound = FetchTunnelRuleOutbound(actvieRule, allowedVpns);
+            string outbound = FetchTunnelRuleOutbound(activeRule, allowedVpns);
 
             return new DnsConfig()
             {
@@ -314,7 +314,7 @@ namespace MELRAVAN.Common.Json.Utunnel
                     {
                         Type = "urltest",
                         Tag = "urltest-all",
-                        Url = globalService?.Splitting?.TetstUrl,
+                        Url = globalService?.Splitting?.TestUrl,
                         Outbounds = allowedVpns?.Select(wg => "wg-" + wg.Id).ToList()
                     }
                 );
@@ -325,7 +325,7 @@ namespace MELRAVAN.Common.Json.Utunnel
                 {
                     Type = "urltest",
                     Tag = "urltest-" + ob.Key,
-                    Url = globalService.Splitting?.TetstUrl,
+                    Url = globalService.Splitting?.TestUrl,
                     Outbounds = [.. ob.Value.Select(id => "wg-" + id)]
                 })?.ToList() ?? [];
 
@@ -338,19 +338,19 @@ namespace MELRAVAN.Common.Json.Utunnel
                 return outbounds;
             }
 
-            IEnumerable<Outbound> customOutbouds = UrltestOutbounds?
+            IEnumerable<Outbound> customOutbounds = UrltestOutbounds?
                 .Where(ob => ob.Value.Count() > 1)?
                 .Select(ob =>
                     new Outbound()
                     {
                         Type = "urltest",
                         Tag = "urltest-" + ob.Key,
-                        Url = globalService.Splitting?.TetstUrl,
+                        Url = globalService.Splitting?.TestUrl,
                         Outbounds = [.. ob.Value.Select(id => "wg-" + id)]
                     });
 
-            if (customOutbouds != null && customOutbouds.Any())
-                outbounds.AddRange(customOutbouds);
+            if (customOutbounds != null && customOutbounds.Any())
+                outbounds.AddRange(customOutbounds);
 
             return outbounds;
         }
