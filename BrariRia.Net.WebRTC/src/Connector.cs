@@ -115,7 +115,7 @@ namespace BrariRia.Net.WebRTC
         /// Only an answer is accepted, so this fits only after this side has made the offer in
         /// Connect. Empty input, or a call before Connect, is ignored.
         /// </summary>
-        public void SetRemoteDescrpition(string answer)
+        public void SetRemoteDescription(string answer)
         {
             if (string.IsNullOrEmpty(answer) || _pc == null)
                 return;

@@ -491,7 +491,7 @@ namespace MELRAVAN.Avalonia.View
                 }
             }, "bdErrorUsableCondition");
             ApplyPanelStyle(errorUsableCondition);
-            errorUsableCondition.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowCredenialErrorUsable"));
+            errorUsableCondition.Bind(Visual.IsVisibleProperty, new Binding("PropCanShowCredentialErrorUsable"));
 
             // Dashboard update warning.
             var updateText = new TextBlock

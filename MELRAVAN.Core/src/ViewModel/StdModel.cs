@@ -180,11 +180,11 @@ namespace MELRAVAN.ViewModel
             }
         }
 
-        private bool _canShowCredenitalErrorUsable;
-        public bool PropCanShowCredenialErrorUsable
+        private bool _canShowCredentialErrorUsable;
+        public bool PropCanShowCredentialErrorUsable
         {
-            get { return _canShowCredenitalErrorUsable; }
-            set { SetProperty(ref _canShowCredenitalErrorUsable, value); }
+            get { return _canShowCredentialErrorUsable; }
+            set { SetProperty(ref _canShowCredentialErrorUsable, value); }
         }
 
         private bool _canShowErrorAddNewCred;
@@ -1130,7 +1130,7 @@ namespace MELRAVAN.ViewModel
             PropCanShowResource = false;
             PropCanShowCredentialError = true;
             PropAdminAccessVisible = false;
-            PropCanShowCredenialErrorUsable = false;
+            PropCanShowCredentialErrorUsable = false;
             PropCanShowUpdate = false;
             // A credential error replaces every session-expiry banner and resets the shared
             // session state, so the two kinds of banner never show together.
@@ -1308,7 +1308,7 @@ namespace MELRAVAN.ViewModel
             // Both the credential error flag and its type come from the current context. A type of
             // null falls back to UcsCredNotFound.
             PropCanShowCredentialError = PlatformServices.GlobalContext?.CurrentContext?.CredUnavailable == true;
-            PropCanShowCredenialErrorUsable = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Expired_Usable;
+            PropCanShowCredentialErrorUsable = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Expired_Usable;
             PropCanShowUpdate = PlatformServices.GlobalContext?.CredErrorType == CredentialErrorType.Update;
 
             // CredentialError

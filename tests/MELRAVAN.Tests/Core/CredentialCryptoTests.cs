@@ -42,7 +42,7 @@ public class CredentialCryptoTests
 
         var globalJson = "{\"workspace_name\":\"Acme\",\"sites\":[\"a\",\"b\"]}";
         var globalCipher = ConsoleSide.EncryptGlobal(globalJson, aesKey);
-        Assert.Equal(globalJson, CredentialHelper.DescryptGlobalCredential(globalCipher, aesKey));
+        Assert.Equal(globalJson, CredentialHelper.DecryptGlobalCredential(globalCipher, aesKey));
     }
 
     [Fact]
@@ -55,7 +55,7 @@ public class CredentialCryptoTests
         Assert.NotEqual("{\"secret\":1}", plain);
 
         Assert.Equal("", CredentialHelper.DecryptUserCredential("", Pkcs8(NewKeyPair())));
-        Assert.Equal("", CredentialHelper.DescryptGlobalCredential(cipher, " "));
+        Assert.Equal("", CredentialHelper.DecryptGlobalCredential(cipher, " "));
     }
 
     [Fact]

@@ -345,7 +345,7 @@ namespace MELRAVAN.Common.ConsoleConnection
                 switch (data?.Event)
                 {
                     case EVENT_ANSWER:
-                        _rtc?.SetRemoteDescrpition(data.Answer);
+                        _rtc?.SetRemoteDescription(data.Answer);
                         break;
                     case EVENT_CANDIDATE:
                         _rtc?.SetIceCandidate(data.Candidate, data.Mid, (ushort)data.MlineIndex);

@@ -90,7 +90,7 @@ namespace MELRAVAN.Common.Credential
         /// The payload is AES-encrypted gzip. Decryption must run before decompression. The result
         /// is read as UTF-8 text.
         /// </summary>
-        public static string DescryptGlobalCredential(string credEncryptStr, string aesKeyStr)
+        public static string DecryptGlobalCredential(string credEncryptStr, string aesKeyStr)
         {
             if (string.IsNullOrWhiteSpace(credEncryptStr) || string.IsNullOrWhiteSpace(aesKeyStr))
             {

@@ -254,7 +254,7 @@ internal class CredentialManager : ICredentialCrypto
             };
     }
 
-    public bool CheckIfUserDeativated(string siteId)
+    public bool CheckIfUserDeactivated(string siteId)
     {
         var context = PlatformServices.GlobalContext?.GetContext(siteId);
         if (context != null)
@@ -309,7 +309,7 @@ internal class CredentialManager : ICredentialCrypto
         bool screenShowCredentialError = false;
         // Deactivation is checked before the upgrade, and both set CredErrorType as a side effect.
         // The switch below only runs when neither matched.
-        if (CheckIfUserDeativated(siteId))
+        if (CheckIfUserDeactivated(siteId))
         {
             screenShowCredentialError = true;
         }
@@ -362,7 +362,7 @@ internal class CredentialManager : ICredentialCrypto
         // The decrypt result is not checked. The method returns true once the new encrypted value
         // is stored, and the deactivation check then reads whatever UserCred holds.
         DecryptUserCredential(false, siteId);
-        CheckIfUserDeativated(siteId);
+        CheckIfUserDeactivated(siteId);
         return true;
     }
 
@@ -666,7 +666,7 @@ internal class CredentialManager : ICredentialCrypto
         Logger.Info("decrypting global credential", "[CREDENTIAL]");
         try
         {
-            var globalCredStr = CredentialHelper.DescryptGlobalCredential(credEncrypted, aesKey);
+            var globalCredStr = CredentialHelper.DecryptGlobalCredential(credEncrypted, aesKey);
             if (string.IsNullOrEmpty(globalCredStr))
                 return false;
             Logger.Info($"global credential decrypted (length={globalCredStr.Length})", "[CREDENTIAL]");
