@@ -202,7 +202,7 @@ internal static class SplitConfigSanitizer
     /// Each element is mapped one to one, so array length and order are preserved.
     /// </summary>
     private static JsonNode? FilterArray(JsonNode? node, Func<JsonNode?, JsonNode?> filter) =>
-        node is not JsonArray arr ? node?.DeepClone() : (JsonArray)new JsonArray(arr.Select(filter).ToArray());
+        node is not JsonArray arr ? node?.DeepClone() : new JsonArray(arr.Select(filter).ToArray());
 
     private static JsonNode? SanitizeExperimental(JsonNode? node)
     {

@@ -302,7 +302,7 @@ namespace MELRAVAN.ViewModel
             PropAccountError = !result;
             // The error type comes from the import context even when login succeeded; it is shown
             // only while PropAccountError is true.
-            PropLoginErrorType = (CredentialErrorType)(PlatformServices.ImportContext?.CredErrorType ?? CredentialErrorType.IdpLoginUnknownError);
+            PropLoginErrorType = PlatformServices.ImportContext?.CredErrorType ?? CredentialErrorType.IdpLoginUnknownError;
         }, CanExecute);
 
         private void ShowIdpError()
