@@ -54,8 +54,7 @@ public partial class ScreenShareEndConfirmDialog : Window
 
         try
         {
-            var result = await dlg.ShowDialog<bool>(owner);
-            return result;
+            return await dlg.ShowDialog<bool>(owner);
         }
         finally
         {

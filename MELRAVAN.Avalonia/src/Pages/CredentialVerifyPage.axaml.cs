@@ -448,8 +448,7 @@ public partial class CredentialVerifyPage : UserControl
 
     private void TryVerifyCode()
     {
-        object model = DataContext;
-        CredentialWindowModel? mode = model as CredentialWindowModel;
+        CredentialWindowModel? mode = DataContext as CredentialWindowModel;
         if (mode == null)
         {
             return;

@@ -612,8 +612,7 @@ internal class AppModel : BaseCommand
 
     public void ImportIdpLoginedContext()
     {
-        var cm = CredentialManager.GetInstance();
-        cm.AddNewCredential();
+        CredentialManager.GetInstance().AddNewCredential();
         WindowService.ShowMainWindow(true, false);
         WindowService.CloseWelcomeWindow();
         WindowService.CloseCredentialWindow();

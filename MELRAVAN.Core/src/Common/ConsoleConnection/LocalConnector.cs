@@ -141,8 +141,7 @@ namespace MELRAVAN.Common.ConsoleConnection
         return false;
       }
 
-      var result = await CheckIfUnderConsoleLAN(lda.ip, lda.sid, lda.canPublicProxy);
-      return result;
+      return await CheckIfUnderConsoleLAN(lda.ip, lda.sid, lda.canPublicProxy);
     }
 
     /// <summary>

@@ -782,15 +782,13 @@ internal static class UIDHttp
         // The signature is masked in the log. Only the timestamp and id appear in clear.
         Logger.Info(HttpLog, $"rotate credential request ts: {ts}, id: {req.id}, sig: {Identity.Net.Security.Desensitizer.GetDesenValue(req.sig)}", "[HTTP]");
 
-        var rt = await HandleRequestTask<CredentialResponse>(
+        return await HandleRequestTask<CredentialResponse>(
             async (token) => await UrlController.GetCredentialUrlV2()
                 .NewRequest("RotateCredentialV2")
                 .PostJsonAsync(req, token, HttpCompletionOption.ResponseContentRead)
                 .ReceiveString(),
             null
         );
-
-        return rt;
     }
 
     /// <summary>

@@ -127,8 +127,7 @@ namespace MELRAVAN.Common.Network
             {
                 return null;
             }
-            var ethernet = physicalPhysicalAdapters.FirstOrDefault();
-            return ethernet;
+            return physicalPhysicalAdapters.FirstOrDefault();
         }
 
         public static string GetEthernetInterfaceName()
