@@ -639,8 +639,8 @@ namespace MELRAVAN.ViewModel
 
             // The credential rotate poll interval starts at 10 and backs off up to 240, driven by
             // the outcomes recorded in RecordCredentialRotateReachability.
-            _credRefreshTimer = new RefreshIntervalTimer( 10,240);
-            _mdmRefreshTimer = new RefreshIntervalTimer(10);
+            _credRefreshTimer = new RefreshIntervalTimer(Constants.REFRESH_CREDENTIAL_INTERVAL_LIMIT, Constants.REFRESH_CREDENTIAL_BACKOFF_MAX_SEC);
+            _mdmRefreshTimer = new RefreshIntervalTimer(Constants.REFRESH_MDM_INTERVAL_LIMIT);
 
             _autoIntegrateNotifier = new DriveSiteAutoIntegrateNotifier(
                 sitesAccessor: () => PropBraririaDriveSites,
@@ -819,7 +819,7 @@ namespace MELRAVAN.ViewModel
             // Refresh runs every 300 seconds starting 300 seconds after Init. It goes through the
             // same pending check and rotate gate as a manual refresh, so a tick that lands during
             // a rotate pass is skipped.
-            _credentialPollTimer = new Timer(_ => Refresh(), null, TimeSpan.FromSeconds(300), TimeSpan.FromSeconds(300));
+            _credentialPollTimer = new Timer(_ => Refresh(), null, TimeSpan.FromSeconds(Constants.BACKGROUND_CREDENTIAL_POLL_INTERVAL_SEC), TimeSpan.FromSeconds(Constants.BACKGROUND_CREDENTIAL_POLL_INTERVAL_SEC));
 
             // Notification-access card visibility at startup; RefreshUIStatus updates it later.
             PropShowNotificationsUnavailable = PlatformServices.Notifications?.HasNoticeAccess() == false;

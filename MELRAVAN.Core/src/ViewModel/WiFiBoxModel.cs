@@ -376,7 +376,7 @@ namespace MELRAVAN.ViewModel
                 PlatformServices.AppConfig?.AutoConnectWifiOnStartup ?? false,
                 _autoConnectPendingSince,
                 DateTime.UtcNow,
-                15);
+                Constants.WIFI_AUTO_CONNECT_PENDING_TIMEOUT_MINUTES);
             if (result == BridgeResult.Expired)
             {
                 ResetAutoConnectPending();
@@ -530,7 +530,7 @@ namespace MELRAVAN.ViewModel
         {
             // Reconnect attempts are limited to 3 in a row. The counter is reset on a successful
             // connect and when the radio comes back on.
-            if (PropIsWifiConnected || !(PlatformServices.AppConfig?.AutoReconnectWifi ?? false) || PropStopReconnectWifi || _wifiReconnectTimes >= 3)
+            if (PropIsWifiConnected || !(PlatformServices.AppConfig?.AutoReconnectWifi ?? false) || PropStopReconnectWifi || _wifiReconnectTimes >= Constants.WIFI_RECONNECT_TIMES_LIMIT)
                 return;
             Logger.Info("auto reconnect wifi", "[WIFI]");
             _wifiReconnectTimes++;
@@ -675,7 +675,7 @@ namespace MELRAVAN.ViewModel
                 var delays = Constants.WIFI_AUTO_CONNECT_RETRY_DELAYS;
                 // The retry count is capped at 3 and also by the length of the delay table. An
                 // empty table skips the loop and goes straight to the exhausted handling.
-                int maxRetries = Math.Min(3, delays.Length);
+                int maxRetries = Math.Min(Constants.WIFI_AUTO_CONNECT_RETRY_COUNT, delays.Length);
                 for (int i = 0; i < maxRetries; i++)
                 {
                     token.ThrowIfCancellationRequested();

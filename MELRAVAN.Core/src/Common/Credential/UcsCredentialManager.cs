@@ -409,7 +409,7 @@ namespace MELRAVAN.Common.Credential
                     persisted,
                     GetLastCapabilityAttempt(siteId),
                     DateTimeOffset.UtcNow,
-                    TimeSpan.FromSeconds(14400));
+                    TimeSpan.FromSeconds(Constants.CAPABILITY_BACKFILL_RETRY_INTERVAL));
 
                 if (action == CapabilitySyncAction.SkipMatched)
                 {

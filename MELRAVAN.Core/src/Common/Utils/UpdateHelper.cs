@@ -21,7 +21,7 @@ namespace MELRAVAN.Common.Utils
             var timestamp = TimeHelper.GetTimestampSec();
             // At most one automatic check per 24 hours (86400 seconds). The timestamp is held only
             // in memory, so a restart allows a check right away.
-            if (timestamp - _lastCheckUpdateTime < 86400)
+            if (timestamp - _lastCheckUpdateTime < Constants.CHECK_UPDATE_INTERVAL)
             {
                 return;
             }

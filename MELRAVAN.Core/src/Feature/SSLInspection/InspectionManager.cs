@@ -193,7 +193,7 @@ namespace MELRAVAN.Feature.SSLInspection
             return false;
         }
 
-        private readonly RefreshIntervalTimer _lanReportTimer = new RefreshIntervalTimer("ssl lan report", 60);
+        private readonly RefreshIntervalTimer _lanReportTimer = new RefreshIntervalTimer("ssl lan report", Constants.SSL_REPORT_LAN_INTERVAL_LIMIT);
         private async Task<bool> ReportViaLAN(bool force, string fingerprint)
         {
             var gc = PlatformServices.GlobalContext;
@@ -229,7 +229,7 @@ namespace MELRAVAN.Feature.SSLInspection
             return res?.IsSuccess ?? false;
         }
         
-        private readonly RefreshIntervalTimer _remoteReportTimer = new RefreshIntervalTimer("ssl remote report", 600);
+        private readonly RefreshIntervalTimer _remoteReportTimer = new RefreshIntervalTimer("ssl remote report", Constants.SSL_REPORT_REMOTE_INTERVAL_LIMIT);
         private async Task<bool> ReportViaRemote(bool force, string fingerprint)
         {
             var deviceId = PlatformServices.GlobalContext?.ImportCredDeviceId;

@@ -560,7 +560,7 @@ namespace MELRAVAN.Common.Json.SplitVPN {
                         // 정책 별 VPN 선택 제한 증가: rule.VpnIds.Count <= 5
                         var filterVpns = allowedVpns.Where(
                             v => rule.VpnIds?.Contains(v.Id) ?? false)
-                                .Take(5);
+                                .Take(RuleMaxSites);
                         if (filterVpns == null || !filterVpns.Any())
                             continue;
                         // Iterates over the selected VPN ID.
