@@ -428,9 +428,8 @@ namespace MELRAVAN.Platform.Linux.Common.ScreenShare
                         GstInterop.g_object_set_uint(_encoderElement, _encoder.KeyframeProperty,
                                                      (uint)Math.Max(1, tier.KeyframeInterval), IntPtr.Zero);
                     }
+                    ApplySourceKeepalive(tier.Fps);
                 }
-                // Called outside the native lock; it reads _source without taking the lock.
-                ApplySourceKeepalive(tier.Fps);
             }
             catch (Exception e)
             {
