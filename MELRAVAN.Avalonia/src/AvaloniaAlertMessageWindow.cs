@@ -8,6 +8,7 @@ using Identity.Net;
 using MELRAVAN.Common;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Platform;
+using MELRAVAN.Common.Utils;
 using MELRAVAN.ViewModel;
 using static MELRAVAN.ViewModel.DialogParameter;
 
@@ -215,10 +216,10 @@ namespace MELRAVAN.Avalonia.View
         }
 
         /// <summary>
-        /// Strips a trailing query string from a URL and returns its filename. Used to
+        /// Strips a trailing query string from a URL and returns its icon cache file name. Used to
         /// convert server-supplied icon URLs (e.g.
-        /// <c>https://.../icon.png?v=1</c>) into just the
-        /// on-disk filename. Returns null when <paramref name="url"/> is null/empty.
+        /// <c>https://.../icon.png?v=1</c>) into the
+        /// on-disk file name that the downloader wrote. Returns null when <paramref name="url"/> is null/empty.
         /// </summary>
         private static string? ExtractFilename(string? url)
         {
@@ -233,7 +234,7 @@ namespace MELRAVAN.Avalonia.View
                 return null;
             }
 
-            return Path.GetFileName(withoutQuery);
+            return ImageDownloader.IconCacheFileName(withoutQuery);
         }
 
         /// <summary>

@@ -187,7 +187,7 @@ internal static class StdWindowConverters
 
     internal static string DeriveIconCacheFileName(string url)
     {
-        return Path.GetFileName((url ?? string.Empty).Split('?').FirstOrDefault() ?? string.Empty) ?? string.Empty;
+        return ImageDownloader.IconCacheFileName(url ?? string.Empty);
     }
 
     internal static bool IsLocalFileUri(Uri uri)

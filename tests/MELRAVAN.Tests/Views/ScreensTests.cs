@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -12,6 +17,7 @@ using MELRAVAN.Avalonia.View;
 using MELRAVAN.Avalonia.View.Pages;
 using MELRAVAN.Avalonia.View.UserControls;
 using Identity.Net.Mvvm;
+using MELRAVAN.Common;
 using MELRAVAN.Common.Context;
 using MELRAVAN.Common.Error;
 using MELRAVAN.Common.Json.Credential;
@@ -304,5 +310,30 @@ public class ScreensTests : IDisposable
         Assert.Equal(before, app.Resources.MergedDictionaries.Count);
         Assert.True(app.TryGetResource("about.version", null, out var text));
         Assert.Equal("Version {0}", text);
+    }
+
+    [AvaloniaFact]
+    public void TwoSitesIconsOfOneFileNameEachShowTheirOwn()
+    {
+        var saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var root = Directory.CreateTempSubdirectory("icons-test-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        try
+        {
+            // The Office site's icon is cached; the Lab site's icon has the same file name.
+            const string officeIcon = "https://localhost:9/office/logo.png", labIcon = "https://localhost:9/lab/logo.png";
+            using (var bitmap = new RenderTargetBitmap(new PixelSize(1, 1)))
+                bitmap.Save(Path.Combine(Directory.CreateDirectory(FileHelper.GetIconsPath()).FullName,
+                                         StdWindowConverters.DeriveIconCacheFileName(officeIcon)));
+            IImage Show(string url) => StdWindowConverters.ImageStringToBitmap.Convert(url, typeof(IImage), null, CultureInfo.InvariantCulture) as IImage;
+
+            Assert.NotNull(Show(officeIcon));
+            Assert.Null(Show(labIcon));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+            Directory.Delete(root, recursive: true);
+        }
     }
 }

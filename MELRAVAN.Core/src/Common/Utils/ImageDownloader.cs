@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Flurl.Http;
 using System.Threading.Tasks;
@@ -47,9 +49,7 @@ namespace MELRAVAN.Common.Utils
             if (string.IsNullOrEmpty(url) || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 return url;
 
-            // Query string is dropped before naming the file, so URLs differing only in the query
-            // share one cached file.
-            string filename = Path.GetFileName(url.Split("?".ToCharArray())[0]);
+            string filename = IconCacheFileName(url);
             string filePath = Path.Combine(FileHelper.GetIconsPath(), filename);
 
             if (HasDownloaded(url))
@@ -96,6 +96,19 @@ namespace MELRAVAN.Common.Utils
                 InFlight.TryRemove(url, out _);
             }
             return url;
+        }
+
+        /// <summary>
+        /// The query string is dropped before naming the file, so URLs differing only in the query
+        /// share one cached file. A hash of the rest leads the URL's file name, so icons of one
+        /// name on other sites or paths keep their own files.
+        /// </summary>
+        internal static string IconCacheFileName(string url)
+        {
+            string withoutQuery = url.Split('?')[0];
+            string name = Path.GetFileName(withoutQuery);
+            return string.IsNullOrEmpty(name) ? name
+                : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(withoutQuery)), 0, 8).ToLowerInvariant() + "_" + name;
         }
 
         /// <summary>
